@@ -1,0 +1,11 @@
+using Eto.Drawing;
+using Eto.Forms;
+
+namespace Beltelor.Grasshopper.Dialogs
+{
+    public enum VerificationMode
+    {
+        Live,
+        Oracle
+    }
+}
