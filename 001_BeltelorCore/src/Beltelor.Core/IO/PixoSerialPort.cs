@@ -204,8 +204,7 @@ namespace Beltelor.Core.IO
                     RedirectStandardOutput = true,
                     CreateNoWindow = true
                 };
-                foreach (var arg in args)
-                    psi.ArgumentList.Add(arg);
+                psi.Arguments = string.Join(" ", args);
                 using (var p = Process.Start(psi))
                     p?.WaitForExit(2000);
             }

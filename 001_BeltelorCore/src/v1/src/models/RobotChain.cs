@@ -144,7 +144,7 @@ namespace Beltelor.Core.Models
         /// fixed, or the value is outside the URDF limits — no silent
         /// fallback.
         /// </summary>
-        public bool LockJoint(string jointName, double value, out string error)
+        public bool LockJoint(string jointName, double value, ref string error)
         {
             error = null;
             JointData target = null;

@@ -136,6 +136,7 @@ namespace Beltelor.Core.Parsers
                     axis.Unitize();
                     jd.Axis = axis;
                 }
+                else jd.Axis = Vector3d.XAxis; // URDF default axis is (1,0,0)
                 var limitEl = jEl.Elements().FirstOrDefault(e => e.Name.LocalName == "limit");
                 if (limitEl != null)
                 {

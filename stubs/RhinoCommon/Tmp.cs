@@ -1,0 +1,1 @@
+namespace Rhino.Geometry { public struct Point3d { } }
