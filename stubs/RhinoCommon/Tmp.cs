@@ -1,1 +1,0 @@
-namespace Rhino.Geometry { public struct Point3d { } }
