@@ -44,8 +44,8 @@ namespace Beltelor.Grasshopper.Components
             }
 
             var cleaned = data
-                .Where(n => !string.IsNullOrWhiteSpace(n))
-                .Select(n => n.Trim(' ', '\r', '\n', ','));
+                .Select(n => n.Trim(' ', '\r', '\n', ','))
+                .Where(n => !string.IsNullOrWhiteSpace(n));
 
             string res = string.Join(",", cleaned);
 

@@ -30,7 +30,7 @@ namespace Beltelor.Grasshopper.Components
             pManager[4].Optional = true;
             pManager[5].Optional = true;
 
-            if (pManager[4] is Grasshopper.Kernel.Parameters.Param_Integer modeParam)
+            if (pManager[4] is global::Grasshopper.Kernel.Parameters.Param_Integer modeParam)
             {
                 modeParam.AddNamedValue("Local", 0);
                 modeParam.AddNamedValue("World", 1);

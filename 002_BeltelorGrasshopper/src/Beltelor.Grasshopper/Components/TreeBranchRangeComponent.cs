@@ -62,6 +62,7 @@ namespace Beltelor.Grasshopper.Components
             for (int i = start; i <= end; i++)
             {
                 GH_Path p = tree.Paths[i];
+                outTree.EnsurePath(p);
                 foreach (var item in tree.get_Branch(p))
                     outTree.Append((IGH_Goo)item, p);
             }

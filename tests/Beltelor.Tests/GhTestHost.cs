@@ -1,0 +1,43 @@
+using System.Collections.Generic;
+using System.Linq;
+using Grasshopper.Kernel;
+using Grasshopper.Kernel.Data;
+using Grasshopper.Kernel.Types;
+
+namespace Beltelor.Tests
+{
+    /// <summary>
+    /// Places, wires and solves components in a Grasshopper document the way examples/GhHost does:
+    /// GH_Document.AddObject, an input's persistent data or AddSource, NewSolution, the output's VolatileData.
+    /// </summary>
+    internal sealed class GhTestHost
+    {
+        public GH_Document Document { get; } = new GH_Document();
+
+        public T Add<T>() where T : IGH_DocumentObject, new()
+        {
+            var obj = new T();
+            Document.AddObject(obj, false);
+            return obj;
+        }
+
+        public void Solve() => Document.NewSolution(true);
+
+        public static IGH_Param In(IGH_Component c, string name) => c.Params.Input.Single(p => p.Name == name || p.NickName == name);
+        public static IGH_Param Out(IGH_Component c, string name) => c.Params.Output.Single(p => p.Name == name || p.NickName == name);
+
+        /// <summary>Persistent data on an input: plain values or goo, or one tree (DataTree / GH_Structure).</summary>
+        public static void Set(IGH_Component c, string input, params object[] values) => In(c, input).SetPersistentData(values);
+
+        public static void Wire(IGH_Component to, string input, IGH_Param source) => In(to, input).AddSource(source);
+
+        public static GH_Structure<IGH_Goo> Tree(IGH_Component c, string output) => Out(c, output).VolatileData;
+        public static List<IGH_Goo> Items(IGH_Component c, string output) => Tree(c, output).AllData(false).ToList();
+
+        public static T Item<T>(IGH_Component c, string output, int index = 0)
+        {
+            Items(c, output)[index].CastTo(out T value);
+            return value;
+        }
+    }
+}
