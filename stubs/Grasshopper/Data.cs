@@ -57,7 +57,6 @@ namespace Grasshopper.Kernel.Data
         public IList get_Branch(GH_Path path) => get_DataList(path);
         public List<T> get_DataList(GH_Path path) => _branches.TryGetValue(path, out var branch) ? branch : null;
         public IEnumerable<IGH_Goo> AllData(bool skipNulls) => _branches.Values.SelectMany(b => b).Where(g => g != null || !skipNulls).Cast<IGH_Goo>();
-        public List<T> FlattenData() => _branches.Values.SelectMany(b => b).ToList();
         public void Clear() => _branches.Clear();
     }
 }

@@ -10,7 +10,6 @@ namespace GH_IO.Serialization
         void SetString(string name, int index, string value);
         void SetInt32(string name, int value);
         void SetBoolean(string name, bool value);
-        void SetDouble(string name, double value);
         GH_IWriter CreateChunk(string name);
         GH_IWriter CreateChunk(string name, int index);
     }
@@ -22,10 +21,8 @@ namespace GH_IO.Serialization
         string GetString(string name, int index);
         int GetInt32(string name);
         bool GetBoolean(string name);
-        double GetDouble(string name);
         bool TryGetString(string name, ref string value);
         bool TryGetInt32(string name, ref int value);
-        bool TryGetBoolean(string name, ref bool value);
         GH_IReader FindChunk(string name);
         GH_IReader FindChunk(string name, int index);
     }
@@ -49,7 +46,6 @@ namespace GH_IO.Serialization
         public void SetString(string name, int index, string value) => _items[Key(name, index)] = value;
         public void SetInt32(string name, int value) => _items[name] = Text(value);
         public void SetBoolean(string name, bool value) => _items[name] = value.ToString();
-        public void SetDouble(string name, double value) => _items[name] = value.ToString("R", CultureInfo.InvariantCulture);
         public GH_IWriter CreateChunk(string name) => CreateChunk(name, -1);
 
         public GH_IWriter CreateChunk(string name, int index)
@@ -64,7 +60,6 @@ namespace GH_IO.Serialization
         public string GetString(string name, int index) => _items[Key(name, index)];
         public int GetInt32(string name) => int.Parse(_items[name], CultureInfo.InvariantCulture);
         public bool GetBoolean(string name) => bool.Parse(_items[name]);
-        public double GetDouble(string name) => double.Parse(_items[name], CultureInfo.InvariantCulture);
 
         public bool TryGetString(string name, ref string value)
         {
@@ -77,13 +72,6 @@ namespace GH_IO.Serialization
         {
             if (!ItemExists(name)) return false;
             value = GetInt32(name);
-            return true;
-        }
-
-        public bool TryGetBoolean(string name, ref bool value)
-        {
-            if (!ItemExists(name)) return false;
-            value = GetBoolean(name);
             return true;
         }
 

@@ -16,7 +16,7 @@ namespace Grasshopper.Kernel
     public enum GH_DocumentContext { Unknown, Open, Loaded, Close, Unloaded }
 
     [Flags]
-    public enum GH_Exposure { hidden = -1, primary = 2, secondary = 4, tertiary = 8, quarternary = 16, obscure = 65536 }
+    public enum GH_Exposure { hidden = -1, primary = 2, secondary = 4, tertiary = 8 }
 
     public delegate void GH_ScheduleDelegate(GH_Document doc);
 
@@ -25,6 +25,7 @@ namespace Grasshopper.Kernel
         Guid ComponentGuid { get; }
         string Name { get; }
         string NickName { get; set; }
+        string Description { get; }
         string Category { get; }
         string SubCategory { get; }
         IGH_Attributes Attributes { get; set; }
