@@ -77,6 +77,55 @@ namespace Beltelor.Grasshopper.Dialogs
             private set;
         }
         
+        public CalibrationWizardDialog(Func<ICalibrationTransport> transportFactory, JointPlan[] plan, int urdfDof,
+            RobotChain chain, CalibrationYamlWriter.RobotIdentity identity, CalibrationSettings settings,
+            HashSet<int> ghostlessJoints, ToolData tool, Func<double[], bool> isPoseSafe)
+        {
+            _transportFactory = transportFactory;
+            _plan = plan;
+            _urdfDof = urdfDof;
+            _chain = chain;
+            _identity = identity;
+            _settings = settings ?? new CalibrationSettings();
+            _ghostlessJoints = ghostlessJoints ?? new HashSet<int>();
+            _tool = tool;
+            _isPoseSafe = isPoseSafe;
+            if (_chain != null) _chain.ActiveTool = tool;
+            _conduit = new GhostPoseConduit();
+
+            Title = "Px-CalibrateMapping — " + identity.ModelId;
+            Resizable = true;
+            ClientSize = new Size(720, 560);
+            Padding = 10;
+
+            _stageLabel = new Label { Text = "Starting..." };
+            _progress = new ProgressBar { MinValue = 0, MaxValue = 1000 };
+            _readbackLabel = new Label { Text = "Firmware readback: —" };
+            _questionLabel = new Label();
+            _answerPanel = new Panel();
+            _log = new TextArea { ReadOnly = true };
+            _stopButton = new Button { Text = "■ Stop" };
+            _writeButton = new Button { Text = "Write config", Enabled = false };
+            _closeButton = new Button { Text = "Close" };
+            _stopButton.Click += OnStopClicked;
+            _writeButton.Click += OnWriteClicked;
+            _closeButton.Click += OnCloseClicked;
+
+            Content = new StackLayout
+            {
+                Spacing = 8,
+                Items =
+                {
+                    _stageLabel, _progress, _readbackLabel, _questionLabel, _answerPanel,
+                    new StackLayoutItem(_log, true),
+                    new StackLayout { Orientation = Orientation.Horizontal, Spacing = 8, Items = { _stopButton, _writeButton, _closeButton } }
+                }
+            };
+            Shown += OnDialogShown;
+            Closing += OnClosing;
+            Closed += OnDialogClosed;
+        }
+
         private void StartWorker()
         {
             _conduit.Enabled = true;
@@ -223,7 +272,7 @@ namespace Beltelor.Grasshopper.Dialogs
             switch (answer)
             {
                 case 0:
-                    return DirectionAnswer.Unknown;
+                    return DirectionAnswer.Repeat;
                 case 1:
                     return DirectionAnswer.Same;
                 case 2:
