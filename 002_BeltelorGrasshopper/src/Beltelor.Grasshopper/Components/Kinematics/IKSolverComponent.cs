@@ -134,7 +134,7 @@ namespace Beltelor.Grasshopper.Components
                 {
                     solvedAngles = DLSSolver.Solve(
                         chain, wTarget, seedAngles, out log, tool, rotWeight,
-                        goalBiasOn: true, goalBiasScale: 0.05, tol: 0.002);
+                        rotTolRad: 0.002);
                 }
 
                 // Output angles in requested unit
