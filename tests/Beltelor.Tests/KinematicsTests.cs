@@ -16,17 +16,6 @@ namespace Beltelor.Tests
 {
     public class KinematicsTests
     {
-        // The test runner may load the plug-in from a shadow copy; the built-in robots the build put
-        // beside it go there too, as they sit beside an installed plug-in.
-        static KinematicsTests()
-        {
-            string from = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "Robots");
-            string to = Path.Combine(Path.GetDirectoryName(typeof(RobotLibraryComponent).Assembly.Location), "Robots");
-            if (Directory.Exists(to)) return;
-            Directory.CreateDirectory(to);
-            foreach (var f in Directory.GetFiles(from)) File.Copy(f, Path.Combine(to, Path.GetFileName(f)));
-        }
-
         // Px-Robots with its auto-created dropdown set to the named robot.
         static RobotLibraryComponent Robot(GhTestHost host, string name)
         {
