@@ -42,14 +42,15 @@ namespace Beltelor.Slicer.PostProcessing
             {
                 var pts = rings[r].Points;
                 if (r == rings.Count - 1) { spiral.AddRange(pts); break; }
-                double length = rings[r].Length, run = 0.0;
+                double length = rings[r].Length;
+                var run = new double[pts.Count];
+                for (int i = 1; i < pts.Count; i++) run[i] = run[i - 1] + pts[i - 1].Position.DistanceTo(pts[i].Position);
                 var next = rings[r + 1];
                 // The last point is where the next turn starts.
                 for (int i = 0; i < pts.Count - 1; i++)
                 {
-                    if (i > 0) run += pts[i - 1].Position.DistanceTo(pts[i].Position);
                     var p = pts[i];
-                    double f = length > 0 ? run / length : 0.0;
+                    double f = length > 0 ? run[i] / length : 0.0;
                     if (f > 0)
                     {
                         var target = p.Position + f * (next.ClosestPoint(p.Position) - p.Position);

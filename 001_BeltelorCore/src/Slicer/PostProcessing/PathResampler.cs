@@ -5,7 +5,7 @@ using Beltelor.Slicer.DataStructures;
 
 namespace Beltelor.Slicer.PostProcessing
 {
-    /// <summary>Even point spacing along each path, keeping the start (the seam as sliced), open ends and sharp corners.</summary>
+    /// <summary>Even point spacing along each path, keeping open ends and sharp corners; a loop keeps starting where it did.</summary>
     public static class PathResampler
     {
         /// <summary>
@@ -21,6 +21,10 @@ namespace Beltelor.Slicer.PostProcessing
                 {
                     var pts = path.Points;
                     if (pts.Count < 2) continue;
+                    // A loop is divided from its first corner; afterwards it starts again nearest where it started.
+                    var start = pts[0].Position;
+                    int first = path.IsClosed ? FirstCorner(pts, cornerCos) : 0;
+                    if (first > 0) path.SetRing(SeamAligner.Rotate(path.Ring(), first));
                     // Kept points: the start, the end and every sharp corner between.
                     var keep = new List<int> { 0 };
                     for (int i = 1; i < pts.Count - 1; i++)
@@ -38,7 +42,6 @@ namespace Beltelor.Slicer.PostProcessing
                         double length = 0.0;
                         for (int i = i0; i < i1; i++) length += pts[i].Position.DistanceTo(pts[i + 1].Position);
                         int steps = Math.Max(1, (int)Math.Round(length / spacing));
-                        double run = 0.0;
                         int seg = i0;
                         double segStart = 0.0;
                         for (int s = 1; s < steps; s++)
@@ -50,14 +53,28 @@ namespace Beltelor.Slicer.PostProcessing
                                 seg++;
                             }
                             double segLength = pts[seg].Position.DistanceTo(pts[seg + 1].Position);
-                            run = segLength > 0 ? (target - segStart) / segLength : 0.0;
-                            result.Add(PrintPoint.Lerp(pts[seg], pts[seg + 1], Math.Max(0, Math.Min(1, run))));
+                            double t = segLength > 0 ? (target - segStart) / segLength : 0.0;
+                            result.Add(PrintPoint.Lerp(pts[seg], pts[seg + 1], Math.Max(0, Math.Min(1, t))));
                         }
                         if (length > 0 || k == keep.Count - 1) result.Add(pts[i1]);
                     }
                     pts.Clear();
                     pts.AddRange(result);
+                    if (first > 0) path.SetRing(SeamAligner.Rotate(path.Ring(), SeamAligner.Nearest(path.Ring(), new[] { start })));
                 }
+        }
+
+        // Index of the first point of a closed path where it turns sharply (the closing point wraps to the second); 0 if none.
+        private static int FirstCorner(List<PrintPoint> pts, double cornerCos)
+        {
+            int n = pts.Count - 1;
+            for (int i = 0; i < n; i++)
+            {
+                var a = pts[i].Position - pts[(i + n - 1) % n].Position;
+                var b = pts[i + 1].Position - pts[i].Position;
+                if (a.Unitize() && b.Unitize() && a * b < cornerCos) return i;
+            }
+            return 0;
         }
     }
 }
