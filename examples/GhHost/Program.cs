@@ -80,7 +80,9 @@ namespace GhHost
                         break;
                     }
                     var valueList = Input(target).Sources.OfType<GH_ValueList>().First();
-                    valueList.SelectItem(valueList.ListItems.FindIndex(i => i.Name == rest.Trim('"')));
+                    int item = valueList.ListItems.FindIndex(i => i.Name == rest.Trim('"'));
+                    if (item < 0) throw new ArgumentException("the value list has no item " + rest);
+                    valueList.SelectItem(item);
                     break;
                 case "solve":
                     _doc.NewSolution(true);
