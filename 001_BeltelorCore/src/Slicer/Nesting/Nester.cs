@@ -23,15 +23,16 @@ namespace Beltelor.Slicer.Nesting
     /// </summary>
     public static class Nester
     {
-        /// <param name="rotations">Number of quarter-turn orientations a part may take: 1 keeps it as laid, 2 or more allows a 90° turn.</param>
+        /// <param name="rotations">Number of quarter-turn orientations a part may take: 1 keeps it as laid (long side along the sheet's width), 2 or more allows a 90° turn where only that fits.</param>
         public static NestingResult Pack(List<Curve> parts, double sheetWidth, double sheetHeight, double spacing, int rotations)
         {
             var result = new NestingResult();
+            double tol = 1e-9 * Math.Max(sheetWidth, sheetHeight), width = sheetWidth + tol, height = sheetHeight + tol;
             var flat = new List<(Transform xf, double w, double h)>();
             foreach (var part in parts)
             {
-                // Into the fitted plane, turned to the smallest rectangle along one of its edges, rectangle corner at the origin;
-                // then turned a quarter when that makes it fit or lie wide.
+                // Into the fitted plane, turned to the smallest rectangle along one of its edges and lying wide, rectangle corner
+                // at the origin; then turned a quarter when only that makes it fit.
                 var pts = Points(part);
                 var xf = Transform.PlaneToPlane(FitPlane(pts), Plane.WorldXY);
                 var flatPts = pts.Select(p => xf * p).ToList();
@@ -43,12 +44,13 @@ namespace Beltelor.Slicer.Nesting
                 var box = new BoundingBox(pts.Select(p => xf * p));
                 xf = Transform.Translation(-box.Min.X, -box.Min.Y, 0) * xf;
                 double w = box.Max.X - box.Min.X, h = box.Max.Y - box.Min.Y;
-                bool fits = w <= sheetWidth && h <= sheetHeight, fitsTurned = h <= sheetWidth && w <= sheetHeight;
-                if (rotations > 1 && fitsTurned && (!fits || h > w))
+                void Quarter()
                 {
                     xf = Transform.Translation(h, 0, 0) * Transform.Rotation(1, 0, Vector3d.ZAxis, Point3d.Origin) * xf;
                     (w, h) = (h, w);
                 }
+                if (h > w) Quarter();
+                if (rotations > 1 && !(w <= width && h <= height) && h <= width && w <= height) Quarter();
                 flat.Add((xf, w, h));
                 result.Transformations.Add(Transform.Unset);
                 result.SheetIndices.Add(-1);
@@ -60,11 +62,11 @@ namespace Beltelor.Slicer.Nesting
             foreach (int i in Enumerable.Range(0, parts.Count).OrderByDescending(i => flat[i].h))
             {
                 var (xf, w, h) = flat[i];
-                if (w > sheetWidth || h > sheetHeight) continue;
-                int s = shelves.FindIndex(sh => h <= sh.h && sh.x + w <= sheetWidth);
+                if (w > width || h > height) continue;
+                int s = shelves.FindIndex(sh => h <= sh.h + tol && sh.x + w <= width);
                 if (s < 0)
                 {
-                    int sheet = sheetTop.FindIndex(top => top + spacing + h <= sheetHeight);
+                    int sheet = sheetTop.FindIndex(top => top + spacing + h <= height);
                     if (sheet < 0) { sheet = sheetTop.Count; sheetTop.Add(-spacing); result.Sheets.Add(new List<Curve>()); }
                     shelves.Add((sheet, sheetTop[sheet] + spacing, h, 0));
                     sheetTop[sheet] += spacing + h;

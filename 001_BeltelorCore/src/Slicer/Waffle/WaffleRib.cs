@@ -152,7 +152,18 @@ namespace Beltelor.Slicer.Waffle
             {
                 double x0 = c.X - lw / 2, x1 = c.X + lw / 2, y0 = c.Y - size / 2, y1 = c.Y + size / 2;
                 var corners = new[] { new Point3d(x0, y0, 0), new Point3d(x1, y0, 0), new Point3d(x1, y1, 0), new Point3d(x0, y1, 0) };
-                return corners.All(OnMaterial) && !loops.Any(l => l.Any(p => p.X > x0 && p.X < x1 && p.Y > y0 && p.Y < y1));
+                // Whether the edge passes the line a = at between lo and hi along b.
+                bool Crosses(double at, double a0, double a1, double b0, double b1, double lo, double hi)
+                {
+                    if ((a0 < at) == (a1 < at)) return false;
+                    double m = b0 + (at - a0) / (a1 - a0) * (b1 - b0);
+                    return m > lo && m < hi;
+                }
+                bool Cuts(Point3d a, Point3d b) =>
+                    (a.X > x0 && a.X < x1 && a.Y > y0 && a.Y < y1)
+                    || Crosses(y0, a.Y, b.Y, a.X, b.X, x0, x1) || Crosses(y1, a.Y, b.Y, a.X, b.X, x0, x1)
+                    || Crosses(x0, a.X, b.X, a.Y, b.Y, y0, y1) || Crosses(x1, a.X, b.X, a.Y, b.Y, y0, y1);
+                return corners.All(OnMaterial) && !loops.Any(l => l.Where((p, i) => Cuts(p, l[(i + 1) % l.Count])).Any());
             }
             var candidates = new List<Point3d>();
             for (int i = 1; i < 20; i++)
