@@ -232,7 +232,7 @@ namespace Beltelor.Grasshopper.Components
                         var jm = m.Value;
                         string prov = jm.Provenance.HasValue
                             ? " — " + ProvenanceLabels.ToDisplayLabel(jm.Provenance.Value) : "";
-                        if (jm.Verification == ProvenanceMethod.ManufacturerSimulatorOracle) prov += " (oracle-verified)";
+                        if (jm.Verification == ProvenanceMethod.VendorSimulatorVerification) prov += " (oracle-verified)";
                         Menu_AppendItem(menu, $"  {m.Key}{prov}", (s, e) => SetSelection(key),
                             true, _selectionKey == key);
                     }

@@ -173,7 +173,7 @@ namespace Beltelor.Grasshopper.Components
             {
                 provLabel = " · " + ProvenanceLabels.ToDisplayLabel(mapping.Provenance.Value);
             }
-            if (mapping.Verification == ProvenanceMethod.OracleBundleEnumerated)
+            if (mapping.Verification == ProvenanceMethod.VendorSimulatorVerification)
             {
                 provLabel += " · oracle-verified";
             }
@@ -302,7 +302,7 @@ namespace Beltelor.Grasshopper.Components
                         {
                             provBadge = " — " + ProvenanceLabels.ToDisplayLabel(mapping.Provenance.Value);
                         }
-                        if (mapping.Verification == ProvenanceMethod.OracleBundleEnumerated)
+                        if (mapping.Verification == ProvenanceMethod.VendorSimulatorVerification)
                         {
                             provBadge += " (oracle-verified)";
                         }
