@@ -4,7 +4,12 @@ using System.Linq;
 using Beltelor.Core.Calibration;
 using Beltelor.Core.Configs;
 using Beltelor.Core.Models;
+using Beltelor.Grasshopper.Components;
+using GH_IO.Serialization;
+using Grasshopper.Kernel;
+using Grasshopper.Kernel.Special;
 using Xunit;
+using static Beltelor.Tests.GhTestHost;
 
 namespace Beltelor.Tests
 {
@@ -100,6 +105,45 @@ convention_profile:
             Assert.Equal("2024-05-01", maps["cal"].VerificationDate);
             Assert.Equal(ProvenanceMethod.HandAuthored, maps["est"].Provenance);
             Assert.Null(maps["est"].Verification);
+        }
+    
+        [Fact]
+        public void JointMapListsTheRegistryAndOutputsThePickedMappingAcrossSaveAndOpen()
+        {
+            var host = new GhTestHost();
+            var jm = host.Add<JointMappingComponent>();
+            var list = (GH_ValueList)In(jm, "config").Sources.Single();
+            var names = list.ListItems.Select(i => i.Name).ToList();
+            Assert.Equal("Identity (simulation)", names[0]);
+            Assert.Contains("Waveshare RoArm-M3 (4 DOF) — Hand-authored estimate", names);
+            host.Solve();
+            Assert.Equal("Identity", Item<JointMapping>(jm, "jointMap").Name);
+
+            list.SelectItem(names.IndexOf("Waveshare RoArm-M2-S (4 DOF) — Based on manufacturer standard"));
+            host.Solve();
+            Assert.Equal("vendor-urdf-to-esp32 · Based on manufacturer standard", jm.Message);
+            Assert.Equal(new[] { -0.5, -0.25, Math.PI / 2, Math.PI }, Item<JointMapping>(jm, "jointMap").ToFirmware(new[] { 0.5, 0.25, 0, 0 }));
+
+            var saved = new GH_Chunk("Data");
+            jm.Write(saved);
+            var legacy = new GH_Chunk("Data");
+            legacy.SetInt32("JointMappingPreset", 2);
+            var gone = new GH_Chunk("Data");
+            gone.SetString("JointMappingKey", "roarm-m9/identity");
+            var reopened = new[] { saved, legacy, gone }.Select(chunk =>
+            {
+                var c = new JointMappingComponent();
+                c.Read(chunk);
+                var h = new GhTestHost();
+                h.Document.AddObject(c, false);
+                h.Solve();
+                return c;
+            }).ToList();
+
+            Assert.Equal("vendor-urdf-to-esp32", Item<JointMapping>(reopened[0], "jointMap").Name);
+            Assert.Equal("identity · Hand-authored estimate", reopened[1].Message);
+            Assert.Equal("Identity", reopened[2].Message);
+            Assert.Contains(reopened[2].RuntimeMessages(GH_RuntimeMessageLevel.Warning), w => w.StartsWith("No robot config named 'roarm-m9/identity'"));
         }
     }
 }
