@@ -126,6 +126,8 @@ namespace Beltelor.Grasshopper.Components
                 "movable joint in URDF order.\n" +
                 "e.g. SO-ARM: {shoulder_pan, shoulder_lift, elbow_flex, wrist_flex, wrist_roll}.",
                 GH_ParamAccess.list);
+            pManager[3].Optional = true;
+            pManager[4].Optional = true;
             pManager[8].Optional = true;
             pManager[13].Optional = true;
             pManager[14].Optional = true;

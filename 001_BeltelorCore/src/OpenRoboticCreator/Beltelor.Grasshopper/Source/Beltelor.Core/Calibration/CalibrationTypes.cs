@@ -74,7 +74,7 @@ namespace Beltelor.Core.Calibration
         public double StallTolerance = 0.05;
         public int PollIntervalMs = 50;
         public int MaxSettleMs = 15000;
-        public double ArriveTolerance = 0.01;
+        public double ArriveTolerance = 0.005;
         public double SettleEpsilon = 0.003;
         public int StableReads = 3;
     }

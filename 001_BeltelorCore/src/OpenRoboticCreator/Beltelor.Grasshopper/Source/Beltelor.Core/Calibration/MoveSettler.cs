@@ -17,7 +17,7 @@ namespace Beltelor.Core.Calibration
 
         public int PollIntervalMs = 50;
         public int MaxSettleMs = 15000;
-        public double ArriveTolerance = 0.01;
+        public double ArriveTolerance = 0.005;
         /// <summary>A joint that moved less than this between two reads counts as still.</summary>
         public double SettleEpsilon = 0.003;
         /// <summary>Consecutive still reads that end the wait.</summary>
