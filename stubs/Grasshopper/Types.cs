@@ -56,7 +56,9 @@ namespace Grasshopper.Kernel.Types
     public class GH_Transform : GH_Goo<Transform> { public GH_Transform() { } public GH_Transform(Transform v) : base(v) { } public override string TypeName => "Transform"; }
     public class GH_ObjectWrapper : GH_Goo<object> { public GH_ObjectWrapper() { } public GH_ObjectWrapper(object v) : base(v) { } public override string TypeName => m_value?.GetType().Name ?? "Null"; }
 
-    public class GH_Point : GH_Goo<Point3d>, IGH_GeometricGoo { public GH_Point() { } public GH_Point(Point3d v) : base(v) { } public override bool IsValid => m_value.IsValid; public override string TypeName => "Point"; }
+    public class GH_Point : GH_Goo<Point3d>, IGH_GeometricGoo { public GH_Point() { } public GH_Point(Point3d v) : base(v) { } public override bool IsValid => m_value.IsValid; public override string TypeName => "Point";
+        // A point turns into a plane only where a plane parameter converts it (GH_Plane.CastFrom), not when asked to cast itself.
+        public override bool CastTo<Q>(out Q target) { target = default; return typeof(Q) != typeof(Plane) && base.CastTo(out target); } }
     public class GH_Vector : GH_Goo<Vector3d>, IGH_GeometricGoo { public GH_Vector() { } public GH_Vector(Vector3d v) : base(v) { } public override bool IsValid => m_value.IsValid; public override string TypeName => "Vector"; }
     public class GH_Plane : GH_Goo<Plane>, IGH_GeometricGoo { public GH_Plane() { } public GH_Plane(Plane v) : base(v) { } public override bool IsValid => m_value.IsValid; public override string TypeName => "Plane"; }
     public class GH_Line : GH_Goo<Line>, IGH_GeometricGoo { public GH_Line() { } public GH_Line(Line v) : base(v) { } public override bool IsValid => m_value.IsValid; public override string TypeName => "Line"; }

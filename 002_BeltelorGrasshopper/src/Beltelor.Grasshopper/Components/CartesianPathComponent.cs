@@ -144,7 +144,7 @@ namespace Beltelor.Grasshopper.Components
 
             if (!DA.GetData(0, ref urdfPath)) return;
 
-            Grasshopper.Kernel.Data.GH_Structure<IGH_Goo> pathTree;
+            GH_Structure<IGH_Goo> pathTree;
             if (!DA.GetDataTree(1, out pathTree)) return;
 
             DA.GetData(2, ref subdivisions);
@@ -213,7 +213,7 @@ namespace Beltelor.Grasshopper.Components
             DA.GetData(_retractDistIdx, ref retractDist);
 
             // Optional Px-PlacePart configs: when present, they are replayed instead of solved.
-            Grasshopper.Kernel.Data.GH_Structure<GH_Number> configsTree;
+            GH_Structure<GH_Number> configsTree;
             DA.GetDataTree(_configsIdx, out configsTree);
             bool hasConfigs = configsTree != null && configsTree.DataCount > 0;
 
@@ -224,7 +224,7 @@ namespace Beltelor.Grasshopper.Components
             }
 
             // Convert path input to flat list of target planes
-            var planesTree = new Grasshopper.Kernel.Data.GH_Structure<GH_Plane>();
+            var planesTree = new GH_Structure<GH_Plane>();
             int validBranches = 0;
 
             // What was actually wired — reported below, because the toolAxis-default-
@@ -409,7 +409,7 @@ namespace Beltelor.Grasshopper.Components
                     {
                         var target = branch[ptIdx].Value;
                         solvedTargets.Add(target);
-                        var idxPath = new Grasshopper.Kernel.Data.GH_Path(wpIndex);
+                        var idxPath = new GH_Path(wpIndex);
 
                         string err = "";
                         bool recover = (bIdx == 0 && ptIdx == 0) | needKick;
@@ -424,9 +424,9 @@ namespace Beltelor.Grasshopper.Components
                         {
                             result = DLSSolver.Solve(
                                 chain: chain, 
-                                targetPlane: target, 
-                                initialGuess: workingSeed, 
-                                error: ref err,
+                                target: target, 
+                                seedAngles: workingSeed, 
+                                debugLog: out err,
                                 tool: tool,
                                 rotWeight: rotWeight);
                         }
@@ -475,10 +475,10 @@ namespace Beltelor.Grasshopper.Components
                 }
 
                 // Convert to GH tree
-                var tree = new Grasshopper.Kernel.Data.GH_Structure<GH_Number>();
+                var tree = new GH_Structure<GH_Number>();
                 for (int i = 0; i < trajectory.Count; i++)
                 {
-                    var pIdx = new Grasshopper.Kernel.Data.GH_Path(i);
+                    var pIdx = new GH_Path(i);
                     var row = trajectory[i];
                     for (int j = 0; j < row.Length; j++)
                     {
@@ -588,7 +588,7 @@ namespace Beltelor.Grasshopper.Components
             for (int i = 0; i < result.Waypoints.Count; i++)
             {
                 var wp = result.Waypoints[i];
-                var path = new Grasshopper.Kernel.Data.GH_Path(i);
+                var path = new GH_Path(i);
                 foreach (var v in wp.Config)
                     tree.Append(new GH_Number(useDegrees ? v * 180.0 / Math.PI : v), path);
 
