@@ -132,7 +132,7 @@ namespace Beltelor.Core.IO
             if (servoIds == null) servoIds = DefaultServoIds;
 
             var log = new StringBuilder();
-            var result = new double[servoIds.Length];
+            var result = Enumerable.Repeat(double.NaN, servoIds.Length).ToArray();
 
             PixoSerialPort port = null;
             try
