@@ -66,7 +66,8 @@ namespace Beltelor.Tests
             Set(send, "send", true);
             host.Solve();
             Assert.Contains("Port opened. Sending 3 waypoints...", WaitForLog(send, "Port closed."));
-            Assert.Equal(3, bus.Log.Count(l => l.StartsWith("SYNC WRITE 0x2A  id 1: ") && l.Contains("id 3: ")));
+            Func<string, bool> syncWrite = l => l.StartsWith("SYNC WRITE 0x2A  id 1: ") && l.Contains("id 3: ");
+            Assert.Equal(3, bus.WaitFor(log => log.Count(syncWrite) >= 3).Count(syncWrite));
             Thread.Sleep(500); // the last waypoint is driven at top speed
 
             var readHost = new GhTestHost();
@@ -118,7 +119,8 @@ namespace Beltelor.Tests
                 var firmware = RoarmProtocol.ReadCurrentPositions(bus.Port).angles;
                 double[] expected = { -0.25, 0.5, Math.PI / 2 - 0.25, Math.PI + 0.5 };
                 for (int i = 0; i < 4; i++) Assert.Equal(expected[i], firmware[i], 5);
-                Assert.Equal(2, bus.Log.Count(l => l.StartsWith("received {\"T\":102,")));
+                Func<string, bool> move = l => l.StartsWith("received {\"T\":102,");
+                Assert.Equal(2, bus.WaitFor(log => log.Count(move) >= 2).Count(move));
             }
             finally { RoarmProtocol.ClosePort(); }
         }
