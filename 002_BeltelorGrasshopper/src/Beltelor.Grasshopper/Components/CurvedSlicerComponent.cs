@@ -167,7 +167,7 @@ namespace Beltelor.Grasshopper.Components
                     string weldMsg = $"Mesh was unwelded ({beforeVerts} → {mesh.Vertices.Count} verts after welding). " +
                         "Welded automatically so contours stay whole.";
                     warnings.Add(weldMsg);
-                    AddRuntimeMessage(GH_RuntimeMessageLevel.Remind, weldMsg);
+                    AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, weldMsg);
                 }
             }
 
@@ -261,7 +261,7 @@ namespace Beltelor.Grasshopper.Components
                     layers = ContourSpiralizer.Spiralize(layers, mesh, out var spWarnings);
                     warnings.AddRange(spWarnings);
                     foreach (var w in spWarnings)
-                        AddRuntimeMessage(GH_RuntimeMessageLevel.Remind, w);
+                        AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, w);
                 }
 
                 // Pass mesh for physically-based nozzle up vectors
