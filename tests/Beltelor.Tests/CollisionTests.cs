@@ -25,18 +25,6 @@ namespace Beltelor.Tests
   <joint name='flange' type='fixed'><parent link='hand'/><child link='tool0'/><origin xyz='0.3 0 0'/></joint>
 </robot>";
 
-        internal static Mesh Box(double x0, double y0, double z0, double x1, double y1, double z1)
-        {
-            var m = new Mesh();
-            foreach (var z in new[] { z0, z1 })
-            {
-                m.Vertices.Add(x0, y0, z); m.Vertices.Add(x1, y0, z); m.Vertices.Add(x1, y1, z); m.Vertices.Add(x0, y1, z);
-            }
-            int[][] quads = { new[] { 0, 3, 2, 1 }, new[] { 4, 5, 6, 7 }, new[] { 0, 1, 5, 4 }, new[] { 1, 2, 6, 5 }, new[] { 2, 3, 7, 6 }, new[] { 3, 0, 4, 7 } };
-            foreach (var q in quads) m.Faces.AddFace(q[0], q[1], q[2], q[3]);
-            return m;
-        }
-
         internal static string RobotFile(string id)
         {
             var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
@@ -54,8 +42,8 @@ namespace Beltelor.Tests
             var scene = new CollisionScene(chain, null);
             scene.Build();
             scene.LearnAllowedFromPose(new double[chain.DOF]);
-            scene.AddObstacle("on_forearm", Box(600, -10, 80, 640, 40, 120));     // the forearm runs along x at y 16, z 89
-            scene.AddObstacle("above_forearm", Box(600, -10, 160, 640, 40, 200));
+            scene.AddObstacle("on_forearm", GhTestHost.Box(600, -10, 80, 640, 40, 120));     // the forearm runs along x at y 16, z 89
+            scene.AddObstacle("above_forearm", GhTestHost.Box(600, -10, 160, 640, 40, 200));
             Assert.Equal(new[] { "forearm_link vs on_forearm" }, Pairs(scene, new double[6]));
             Assert.Empty(Pairs(scene, new double[] { 0, -0.6, 0, 0, 0, 0 }));      // shoulder lifts the arm clear of both
             Assert.Equal(9, scene.Names.Count);
@@ -79,11 +67,11 @@ namespace Beltelor.Tests
         public void ToolContactIsAllowedOnlyWithTheNamedBody()
         {
             var chain = CoreTests.LoadChain(Urdf);
-            var tool = new ToolData { VisualMesh = Box(-10, -10, 0, 10, 10, 20) };   // tool0 at (500,0,100)
+            var tool = new ToolData { VisualMesh = GhTestHost.Box(-10, -10, 0, 10, 10, 20) };   // tool0 at (500,0,100)
             var scene = new CollisionScene(chain, tool);
             scene.Build();
-            scene.AddObstacle("workpiece", Box(490, -10, 115, 510, 10, 140));
-            scene.AddObstacle("obstacle_0", Box(505, -10, 100, 530, 10, 110));
+            scene.AddObstacle("workpiece", GhTestHost.Box(490, -10, 115, 510, 10, 140));
+            scene.AddObstacle("obstacle_0", GhTestHost.Box(505, -10, 100, 530, 10, 110));
             Assert.Equal(new[] { "__tool__ vs workpiece", "__tool__ vs obstacle_0" }, Pairs(scene, new double[2]));
             scene.AllowToolContactWith("workpiece");
             Assert.Equal(new[] { "__tool__ vs obstacle_0" }, Pairs(scene, new double[2]));

@@ -3,6 +3,7 @@ using System.Linq;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Types;
+using Rhino.Geometry;
 
 namespace Beltelor.Tests
 {
@@ -38,6 +39,16 @@ namespace Beltelor.Tests
         {
             Items(c, output)[index].CastTo(out T value);
             return value;
+        }
+
+        /// <summary>A closed, outward-facing triangle mesh of the box between two corners.</summary>
+        public static Mesh Box(double x0, double y0, double z0, double x1, double y1, double z1)
+        {
+            var m = new Mesh();
+            for (int i = 0; i < 8; i++) m.Vertices.Add((i & 1) == 0 ? x0 : x1, (i & 2) == 0 ? y0 : y1, (i & 4) == 0 ? z0 : z1);
+            int[][] quads = { new[] { 0, 2, 3, 1 }, new[] { 4, 5, 7, 6 }, new[] { 0, 1, 5, 4 }, new[] { 2, 6, 7, 3 }, new[] { 0, 4, 6, 2 }, new[] { 1, 3, 7, 5 } };
+            foreach (var q in quads) { m.Faces.AddFace(q[0], q[1], q[2]); m.Faces.AddFace(q[0], q[2], q[3]); }
+            return m;
         }
     }
 }

@@ -62,7 +62,7 @@ namespace Beltelor.Tests
             var lib = Robot(host, "Universal Robots UR5");
             var tcp = host.Add<CreateToolComponent>();
             Set(tcp, "tcpOffset", new Plane(new Point3d(0, 0, 100), Vector3d.XAxis, Vector3d.YAxis));
-            Set(tcp, "mesh", CollisionTests.Box(-20, -20, 0, 20, 20, 100));
+            Set(tcp, "mesh", Box(-20, -20, 0, 20, 20, 100));
             var ik = host.Add<IKSolverComponent>();
             Wire(ik, "urdfPath", Urdf(lib));
             Wire(ik, "tool", Out(tcp, "tcp"));
@@ -70,7 +70,7 @@ namespace Beltelor.Tests
             Set(ik, "targetPlane", target);
             Set(ik, "seedAngles", 20.0, -60.0, 80.0, -110.0, -90.0, 0.0);
             Set(ik, "run", true);
-            Set(ik, "obstacles", CollisionTests.Box(400, 150, 0, 600, 350, 60), CollisionTests.Box(480, 230, 170, 520, 270, 200));
+            Set(ik, "obstacles", Box(400, 150, 0, 600, 350, 60), Box(480, 230, 170, 520, 270, 200));
             Set(ik, "collisionOn", true);
             host.Solve();
 
@@ -90,7 +90,7 @@ namespace Beltelor.Tests
             var jt = host.Add<URDFJointTesterComponent>();
             Wire(jt, "urdfPath", Urdf(lib));
             Set(jt, "jointAngles", 0.0, 0.0, 200.0);                           // elbow past its 180° limit, the rest 0
-            Set(jt, "obstacles", CollisionTests.Box(600, -10, 80, 640, 40, 120));
+            Set(jt, "obstacles", Box(600, -10, 80, 640, 40, 120));
             Set(jt, "collisionOn", true);
             host.Solve();
 
@@ -136,7 +136,7 @@ namespace Beltelor.Tests
             var host = new GhTestHost();
             var cc = host.Add<CollisionCheckComponent>();
             Wire(cc, "urdfPath", Urdf(Robot(host, "KUKA KR10 R1100 sixx")));
-            Set(cc, "obstacles", CollisionTests.Box(700, -100, 300, 800, 100, 500));
+            Set(cc, "obstacles", Box(700, -100, 300, 800, 100, 500));
             Set(cc, "jointAngles", Configs(new double[6], new double[] { 0, -60, 0, 0, 0, 0 }));
             host.Solve();
 
@@ -153,7 +153,7 @@ namespace Beltelor.Tests
             var host = new GhTestHost();
             var vt = host.Add<ValidateTrajectoryComponent>();
             Wire(vt, "urdfPath", Urdf(Robot(host, "KUKA KR10 R1100 sixx")));
-            Set(vt, "obstacles", CollisionTests.Box(700, -100, 300, 800, 100, 500));
+            Set(vt, "obstacles", Box(700, -100, 300, 800, 100, 500));
             Set(vt, "trajectory", Configs(new double[] { 0, -60, 0, 0, 0, 0 }, new double[6], new double[] { 90, 0, 0, 0, 0, 0 }));
             host.Solve();
 

@@ -44,7 +44,7 @@ namespace Beltelor.Tests
             var host = new GhTestHost();
             var tcp = host.Add<CreateToolComponent>();
             Set(tcp, "tcpOffset", new Plane(new Point3d(0, 0, 100), Vector3d.XAxis, Vector3d.YAxis));
-            Set(tcp, "mesh", CollisionTests.Box(-20, -20, 0, 20, 20, 100));
+            Set(tcp, "mesh", Box(-20, -20, 0, 20, 20, 100));
             var place = host.Add<PlacePartComponent>();
             Set(place, "urdf", CollisionTests.RobotFile("ur5"));
             Wire(place, "tool", Out(tcp, "tcp"));
@@ -52,8 +52,8 @@ namespace Beltelor.Tests
             frames.AddRange(Frames().Take(2), new GH_Path(0, 0));
             frames.AddRange(Frames().Skip(2), new GH_Path(0, 1));
             Set(place, "F", frames);
-            Set(place, "M", CollisionTests.Box(-50, -50, 0, 50, 50, 50));
-            Set(place, "obs", CollisionTests.Box(350, -200, 0, 450, -100, 300));
+            Set(place, "M", Box(-50, -50, 0, 50, 50, 50));
+            Set(place, "obs", Box(350, -200, 0, 450, -100, 300));
             Set(place, "bX", new Interval(300, 600));
             Set(place, "bY", new Interval(-200, 200));
             Set(place, "grid", 2);
@@ -145,8 +145,8 @@ namespace Beltelor.Tests
         {
             var chain = URDFParser.Parse(CollisionTests.RobotFile("ur5"));
             var tool = new ToolData { TCPInFlange = new Plane(new Point3d(0, 0, 100), Vector3d.XAxis, Vector3d.YAxis) };
-            var part = CollisionTests.Box(-50, -50, 0, 50, 50, 50);
-            var pillar = CollisionTests.Box(400, -300, 0, 460, -240, 800);
+            var part = Box(-50, -50, 0, 50, 50, 50);
+            var pillar = Box(400, -300, 0, 460, -240, 800);
             var options = new PlacementFitnessOptions { WPathLength = 100, WManipulability = 100, WJointLimit = 100, WWindup = 100 };
             using var ev = new PlacementFitnessEvaluator(chain, tool, Frames(), part, new List<Mesh> { pillar }, options);
 

@@ -45,12 +45,12 @@ namespace Beltelor.Tests
             Wire(rrt, "urdfPath", urdf);
             Set(rrt, "startConfig", 0.0, -60.0, 60.0, -90.0, -90.0, 0.0);
             Set(rrt, "goalConfig", 120.0, -60.0, 60.0, -90.0, -90.0, 0.0);   // the straight sweep hits the box at 60°
-            Set(rrt, "obstacles", CollisionTests.Box(200, 550, 0, 350, 800, 600));
+            Set(rrt, "obstacles", Box(200, 550, 0, 350, 800, 600));
             Set(rrt, "collisionOn", true);
             var cc = host.Add<CollisionCheckComponent>();
             Wire(cc, "urdfPath", urdf);
             Wire(cc, "jointAngles", Out(rrt, "trajectory"));
-            Set(cc, "obstacles", CollisionTests.Box(200, 550, 0, 350, 800, 600));
+            Set(cc, "obstacles", Box(200, 550, 0, 350, 800, 600));
             host.Solve();
 
             var path = Tree(rrt, "trajectory");
@@ -83,7 +83,7 @@ namespace Beltelor.Tests
             var chain = Ur5Chain();
             var scene = new CollisionScene(chain, null);
             scene.Build();
-            scene.AddObstacle("box", CollisionTests.Box(200, 550, 0, 350, 800, 600));
+            scene.AddObstacle("box", Box(200, 550, 0, 350, 800, 600));
             double[] lo = chain.ActiveJoints.Select(j => j.LimitLower).ToArray(), hi = chain.ActiveJoints.Select(j => j.LimitUpper).ToArray();
             double[] clear = Rad(new[] { 0.0, -60, 60, -90, -90, 0 }).ToArray(), inBox = Rad(new[] { 60.0, -60, 60, -90, -90, 0 }).ToArray();
 
@@ -100,7 +100,7 @@ namespace Beltelor.Tests
             var urdf = Ur5(host);
             var tcp = host.Add<CreateToolComponent>();
             Set(tcp, "tcpOffset", new Plane(new Point3d(0, 0, 100), Vector3d.XAxis, Vector3d.YAxis));
-            Set(tcp, "mesh", CollisionTests.Box(-20, -20, 0, 20, 20, 100));
+            Set(tcp, "mesh", Box(-20, -20, 0, 20, 20, 100));
             var cp = host.Add<CartesianPathComponent>();
             Wire(cp, "urdfPath", urdf);
             Wire(cp, "tool", Out(tcp, "tcp"));
@@ -111,7 +111,7 @@ namespace Beltelor.Tests
             Set(cp, "subdivisions", 6);
             Set(cp, "seedAngles", Seed.Cast<object>().ToArray());
             Set(cp, "retractDist", 30.0);
-            Set(cp, "obstacles", CollisionTests.Box(380, 280, 0, 520, 320, 120));
+            Set(cp, "obstacles", Box(380, 280, 0, 520, 320, 120));
             Set(cp, "collisionOn", true);
             Set(cp, "run", true);
             host.Solve();
@@ -197,7 +197,7 @@ namespace Beltelor.Tests
             var frameOk = new DataTree<int>();
             frameOk.AddRange(new[] { 0, 0 }, new GH_Path(0)); frameOk.AddRange(new[] { 0, 2 }, new GH_Path(1));
             Set(cp, "frameOK", frameOk);
-            Set(cp, "obstacles", CollisionTests.Box(380, 280, 0, 520, 320, 120));   // the second branch runs into it
+            Set(cp, "obstacles", Box(380, 280, 0, 520, 320, 120));   // the second branch runs into it
             Set(cp, "collisionOn", true);
             Set(cp, "run", true);
             host.Solve();

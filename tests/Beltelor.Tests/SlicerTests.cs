@@ -18,15 +18,6 @@ namespace Beltelor.Tests
     public class SlicerTests
     {
         // Closed box mesh with outward faces, corners shared.
-        static Mesh Box(double x0, double y0, double z0, double x1, double y1, double z1)
-        {
-            var m = new Mesh();
-            for (int k = 0; k < 8; k++) m.Vertices.Add((k & 1) == 0 ? x0 : x1, (k & 2) == 0 ? y0 : y1, (k & 4) == 0 ? z0 : z1);
-            var f = new[] { 0, 2, 3, 0, 3, 1, 4, 5, 7, 4, 7, 6, 0, 1, 5, 0, 5, 4, 2, 6, 7, 2, 7, 3, 0, 4, 6, 0, 6, 2, 1, 3, 7, 1, 7, 5 };
-            for (int k = 0; k < f.Length; k += 3) m.Faces.AddFace(f[k], f[k + 1], f[k + 2]);
-            return m;
-        }
-
         static Curve Square(double x, double z) => new PolylineCurve(new[] { new Point3d(x, 0, z), new Point3d(x + 2, 0, z), new Point3d(x + 2, 2, z), new Point3d(x, 2, z), new Point3d(x, 0, z) });
 
         [Fact]

@@ -15,15 +15,6 @@ namespace Beltelor.Tests
 {
     public class WaffleTests
     {
-        internal static Mesh Box(double x0, double y0, double z0, double x1, double y1, double z1)
-        {
-            var m = new Mesh();
-            foreach (var z in new[] { z0, z1 }) foreach (var y in new[] { y0, y1 }) foreach (var x in new[] { x0, x1 }) m.Vertices.Add(x, y, z);
-            void Quad(int a, int b, int c, int d) { m.Faces.AddFace(a, b, c); m.Faces.AddFace(a, c, d); }
-            Quad(0, 2, 3, 1); Quad(4, 5, 7, 6); Quad(0, 1, 5, 4); Quad(2, 6, 7, 3); Quad(0, 4, 6, 2); Quad(1, 3, 7, 5);
-            return m;
-        }
-
         // Crossings of a curve lying in a plane of constant x or y with the horizontal line at height z.
         static int CrossingsAt(Curve c, double z)
         {
