@@ -21,7 +21,7 @@ namespace Beltelor.Tests
     public class CalibrateMappingTests
     {
         /// <summary>Presses the button under the component, as a click on the canvas does.</summary>
-        static void Click(IGH_DocumentObject obj)
+        internal static void Click(IGH_DocumentObject obj)
         {
             var attributes = obj.Attributes;
             attributes.PerformLayout();
@@ -36,7 +36,7 @@ namespace Beltelor.Tests
         /// The operator: presses the dialog buttons with these texts, one after the other, each as soon as it is
         /// offered. When one is not offered in time it closes the dialog instead and gives false.
         /// </summary>
-        static bool Answer(params string[] buttons)
+        internal static bool Answer(params string[] buttons)
         {
             foreach (string text in buttons)
             {
@@ -63,7 +63,7 @@ namespace Beltelor.Tests
             return true;
         }
 
-        static IEnumerable<Control> Controls(Control c)
+        internal static IEnumerable<Control> Controls(Control c)
         {
             var children = c is StackLayout s ? s.Items.Select(i => i?.Control) : c is Panel p ? new[] { p.Content } : new Control[0];
             return new[] { c }.Concat(children.Where(x => x != null).SelectMany(Controls));

@@ -384,10 +384,10 @@ namespace Beltelor.Grasshopper.Components
             bool verifyDegrees = string.Equals(profile?.AngleUnit, "degrees", StringComparison.OrdinalIgnoreCase);
 
             // ---- Fail-fast port ownership before any serial I/O (Live mode only) ----
-            var mode = _mode == 1 ? VerificationMode.OracleOnly : VerificationMode.LiveReadback;
+            var mode = _mode == 1 ? VerificationMode.Oracle : VerificationMode.Live;
             IDisposable portAuth = null;
             Func<ICalibrationTransport> makeTransport = null;
-            if (mode == VerificationMode.LiveReadback)
+            if (mode == VerificationMode.Live)
             {
                 portAuth = SerialPortArbiter.TryAcquire(_comPort, "Px-VerifyMapping wizard",
                         true, out string holder);

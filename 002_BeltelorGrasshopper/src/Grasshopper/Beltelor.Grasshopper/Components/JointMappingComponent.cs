@@ -177,6 +177,10 @@ namespace Beltelor.Grasshopper.Components
             {
                 provLabel += " · oracle-verified";
             }
+            else if (mapping.Verification == ProvenanceMethod.EmpiricalCalibration)
+            {
+                provLabel += " · live-verified";
+            }
             Message = mapping.Name + provLabel;
 
             DA.SetData(0, mapping);

@@ -65,6 +65,74 @@ namespace Beltelor.Grasshopper.Dialogs
         private readonly Button _closeButton;
         private readonly ToolData _tool;
 
+        public VerificationWizardDialog(VerificationMode mode, Func<ICalibrationTransport> transportFactory,
+            JointMapping mapping, RobotChain chain, string configPath, string mappingId, string operatorName,
+            double[] lower, double[] upper, string[] names, int poseCount, int seed, bool firmwareInDegrees, ToolData tool)
+        {
+            _mode = mode;
+            _transportFactory = transportFactory;
+            _mapping = mapping;
+            _chain = chain;
+            _configPath = configPath;
+            _mappingId = mappingId;
+            _operatorName = operatorName;
+            _jointNames = names;
+            _firmwareInDegrees = firmwareInDegrees;
+            _tool = tool;
+            if (_chain != null) _chain.ActiveTool = tool;
+            _conduit = new Helpers.GhostPoseConduit();
+            OutcomeSummary = "Verification not run; no record written.";
+
+            // Multi-joint test poses: every joint drawn uniformly inside its limits, the same poses for the same seed.
+            var rng = new Random(seed);
+            _poses = new System.Collections.Generic.List<double[]>();
+            for (int i = 0; i < poseCount; i++)
+            {
+                var q = new double[lower.Length];
+                for (int k = 0; k < q.Length; k++) q[k] = lower[k] + rng.NextDouble() * (upper[k] - lower[k]);
+                _poses.Add(q);
+            }
+
+            Title = "Px-VerifyMapping — " + mappingId + (mode == VerificationMode.Live ? " (live readback)" : " (vendor-simulator oracle)");
+            Resizable = true;
+            ClientSize = new Size(720, 620);
+            Padding = 10;
+
+            _stageLabel = new Label { Text = "Starting..." };
+            _progress = new ProgressBar { MinValue = 0, MaxValue = 1000 };
+            _readbackLabel = new Label { Text = "Firmware readback: —" };
+            _oracleNameBox = new TextBox();
+            _poseInfo = new TextArea { ReadOnly = true, Wrap = false };
+            _questionLabel = new Label();
+            _answerPanel = new Panel();
+            _log = new TextArea { ReadOnly = true };
+            _startButton = new Button { Text = "Start" };
+            _stopButton = new Button { Text = "■ Stop", Enabled = mode == VerificationMode.Live };
+            _closeButton = new Button { Text = "Close" };
+            _startButton.Click += (s, e) => Start();
+            _stopButton.Click += (s, e) => { AppendLog("STOP pressed — cancelling and commanding safe stop..."); _cts.Cancel(); };
+            _closeButton.Click += (s, e) => Close();
+
+            var layout = new StackLayout { Spacing = 8, Items = { _stageLabel, _progress } };
+            if (mode == VerificationMode.Live)
+                layout.Items.Add(_readbackLabel);
+            else
+            {
+                layout.Items.Add(new Label { Text = "Oracle (vendor simulator or controller, with version):" });
+                layout.Items.Add(_oracleNameBox);
+                layout.Items.Add(_poseInfo);
+            }
+            layout.Items.Add(_questionLabel);
+            layout.Items.Add(_answerPanel);
+            layout.Items.Add(new StackLayoutItem(_log, true));
+            layout.Items.Add(new StackLayout { Orientation = Orientation.Horizontal, Spacing = 8, Items = { _startButton, _stopButton, _closeButton } });
+            Content = layout;
+
+            Shown += (s, e) => ShowIntro();
+            Closing += OnClosing;
+            Closed += (s, e) => _conduit.Enabled = false;
+        }
+
         private void ShowIntro()
         {
             _conduit.Enabled = true;
@@ -349,7 +417,7 @@ namespace Beltelor.Grasshopper.Dialogs
         public Task<DirectionAnswer> AskDirectionAsync(int jointIndex, string jointName, CancellationToken ct)
         {
             // Verification has no direction question.
-            return Task.FromResult(DirectionAnswer.Abort);
+            return Task.FromResult(DirectionAnswer.Stop);
         }
 
         public void ShowPose(double[] urdfAngles)
