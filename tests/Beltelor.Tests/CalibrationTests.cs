@@ -45,12 +45,18 @@ namespace Beltelor.Tests
             Assert.Equal(stalled.Reads, op.Readbacks.Count);
             Assert.Equal(-0.3, op.Poses[op.Poses.Count - 1][0], 9);
 
+            // A joint still closing in is waited for past MaxSettleMs; one that moves but comes no closer is given up.
             var creeping = new CreepingJoint { Step = 0.01 };
             settler = new MoveSettler(creeping, op) { PollIntervalMs = 5, MaxSettleMs = 150 };
             clock.Restart();
-            got = await settler.MoveAndSettleAsync(new[] { 100.0 }, new[] { 0 }, null, CancellationToken.None);
+            got = await settler.MoveAndSettleAsync(new[] { 1.0 }, new[] { 0 }, null, CancellationToken.None);
             Assert.True(clock.ElapsedMilliseconds >= 150);
-            Assert.InRange(got[0], 0.01, 99.0);
+            Assert.Equal(1.0, got[0], 9);
+            settler = new MoveSettler(new CreepingJoint { Step = -0.01 }, op) { PollIntervalMs = 5, MaxSettleMs = 150 };
+            clock.Restart();
+            got = await settler.MoveAndSettleAsync(new[] { 1.0 }, new[] { 0 }, null, CancellationToken.None);
+            Assert.True(clock.ElapsedMilliseconds >= 150);
+            Assert.InRange(got[0], -99.0, -0.01);
 
             var cancelled = new CancellationTokenSource();
             cancelled.Cancel();

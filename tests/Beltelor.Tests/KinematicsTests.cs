@@ -78,6 +78,7 @@ namespace Beltelor.Tests
             Assert.True(tip.Origin.DistanceTo(target.Origin) < 0.1, Item<string>(ik, "error"));
             Assert.True((tip.ZAxis - target.ZAxis).Length < 0.01);
             Assert.Equal(100, Item<Plane>(ik, "eefPlane").Origin.DistanceTo(tip.Origin), 6);
+            Assert.Contains("Target shift distance: 100.00 mm", Item<string>(ik, "error"));   // the flange target behind the tool
             Assert.False(Item<bool>(ik, "isCollisionFree"));
             Assert.Equal(new[] { "__tool__ vs obstacle_1" }, Texts(ik, "collisionPairs"));
         }
@@ -126,6 +127,8 @@ namespace Beltelor.Tests
             var points = Items(map, "points");
             Assert.True(points.Count > 100);
             Assert.Equal(points.Count, Items(map, "colors").Count);
+            int nearest = Enumerable.Range(0, points.Count).OrderBy(i => Item<Point3d>(map, "points", i).DistanceTo(Point3d.Origin)).First();
+            Assert.Equal((0, 255), (Item<System.Drawing.Color>(map, "colors", nearest).R, Item<System.Drawing.Color>(map, "colors", nearest).B));   // blue nearest the base
             var outline = Item<Curve>(map, "boundary");
             Assert.True(outline.IsClosed);
         }

@@ -81,6 +81,15 @@ namespace Beltelor.Tests
             for (int i = 0; i < 3; i++) Assert.InRange(raw[i], expected[i] - 0.1, expected[i] + 0.1);
             Assert.True(double.IsNaN(raw[3]));
             Assert.Contains("Joint 3: FAILED (servo did not respond)", Item<string>(calibrate, "log"));
+
+            // A mapping of a subset of joints drives each servo from its own source joint: servo 2 from joint 2 (90° → 3071).
+            Set(send, "jointMap", new JointMapping("pan+elbow", new[] { new JointMapEntry(0, 1, 0), new JointMapEntry(2, 1, 0) }));
+            Set(send, "send", false);
+            host.Solve();
+            Set(send, "send", true);
+            host.Solve();
+            WaitForLog(send, "Port closed.");
+            Assert.Contains("  id 2: 3071 ", bus.Log.Last(l => l.StartsWith("SYNC WRITE")));
         }
 
         [Fact]

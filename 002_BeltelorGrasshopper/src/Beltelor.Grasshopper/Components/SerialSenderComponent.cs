@@ -351,7 +351,7 @@ namespace Beltelor.Grasshopper.Components
                     double[] angles;
                     if (jointMap != null && jointMap.Name != "Identity")
                     {
-                        angles = jointMap.UrdfToFirmwarePerJoint(rawAngles);
+                        angles = jointMap.ToFirmware(rawAngles);
                     }
                     else
                     {

@@ -129,11 +129,11 @@ namespace Beltelor.Grasshopper.Components
                 var solvedAngles = seedAngles;
                 string log = "";
                 
-                Plane wTarget = targetPlane;
+                Plane wTarget = tool != null ? tool.TCFToT0CF(targetPlane) : targetPlane;
                 if (run && chain.DOF > 0)
                 {
                     solvedAngles = DLSSolver.Solve(
-                        chain, wTarget, seedAngles, out log, tool, rotWeight,
+                        chain, targetPlane, seedAngles, out log, tool, rotWeight,
                         rotTolRad: 0.002);
                 }
 

@@ -180,8 +180,7 @@ namespace Beltelor.Grasshopper.Components
             }
             
             // Distances are measured from the robot base at the home pose.
-            var homePlane = chain.ComputeFK(new List<double>(new double[dof]));
-            Point3d baseOrigin = homePlane.Origin;
+            Point3d baseOrigin = chain.BaseTransform * Point3d.Origin;
             double minD = 0, maxDist = double.MaxValue;
             
             // Calculate min/max reach distances from down-sampled points

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -7,7 +8,7 @@ namespace Beltelor.Core.Calibration
 {
     /// <summary>
     /// Commands one move and polls the readback until the moving joints arrive, stop moving
-    /// short of the target (stall), or the time runs out. Every readback is shown to the operator,
+    /// short of the target (stall), or come no closer to it for MaxSettleMs. Every readback is shown to the operator,
     /// with the ghost pose derived from it. Judging a short move is left to the caller.
     /// </summary>
     public class MoveSettler
@@ -16,6 +17,7 @@ namespace Beltelor.Core.Calibration
         private readonly ICalibrationOperator _operator;
 
         public int PollIntervalMs = 50;
+        /// <summary>A move that comes no closer to its target for this long is given up.</summary>
         public int MaxSettleMs = 15000;
         public double ArriveTolerance = 0.005;
         /// <summary>A joint that moved less than this between two reads counts as still.</summary>
@@ -38,6 +40,7 @@ namespace Beltelor.Core.Calibration
 
             var clock = Stopwatch.StartNew();
             double[] last = null;
+            double[] closest = Enumerable.Repeat(double.PositiveInfinity, fwTarget.Length).ToArray();
             int still = 0;
             while (true)
             {
@@ -50,9 +53,12 @@ namespace Beltelor.Core.Calibration
                 foreach (int j in movingJoints)
                 {
                     // A silent joint neither arrives nor counts as moving.
-                    if (double.IsNaN(now[j]) || Math.Abs(now[j] - fwTarget[j]) > ArriveTolerance) arrived = false;
+                    double off = Math.Abs(now[j] - fwTarget[j]);
+                    if (double.IsNaN(now[j]) || off > ArriveTolerance) arrived = false;
                     if (last != null && !double.IsNaN(now[j]) && !double.IsNaN(last[j]) &&
                         Math.Abs(now[j] - last[j]) >= SettleEpsilon) moved = true;
+                    // Closer to the target than ever before: still making progress, so the time starts again.
+                    if (off <= closest[j] - SettleEpsilon) { closest[j] = off; clock.Restart(); }
                 }
                 if (arrived) return now;
 
