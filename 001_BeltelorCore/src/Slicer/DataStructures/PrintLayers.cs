@@ -48,8 +48,6 @@ namespace Beltelor.Slicer.DataStructures
     /// </summary>
     public class PrintPath
     {
-        public PrintPath() { }
-
         public PrintPath(IEnumerable<PrintPoint> points, bool isClosed)
         {
             Points.AddRange(points);

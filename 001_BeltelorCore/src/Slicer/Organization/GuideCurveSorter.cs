@@ -60,20 +60,14 @@ namespace Beltelor.Slicer.Organization
         /// Progress is the normalised arc length of the guide point closest to each contour's representative point.
         /// Items whose progress differs by no more than normalizedTieTolerance (chained) are tied; ties are ordered by
         /// distance to the guide, then source branch, then source index (in both directions). Descending sorts from the
-        /// guide's end. Throws ArgumentException on bad input (no curves, bad guide, custom points not matching).
+        /// guide's end. Throws ArgumentException when the custom points do not match the curves.
         /// </summary>
         public static GuideSortResult Sort(IReadOnlyList<IReadOnlyList<Curve>> curves, Curve guide, GuideRepresentativeMode mode,
             IReadOnlyList<IReadOnlyList<Point3d>> customOrNull, GuideGroupMode groupMode, bool descending,
             double normalizedTieTolerance, double tolerance)
         {
-            if (curves == null) throw new ArgumentException("No curves to sort.");
-            if (guide == null || !guide.IsValid || guide.GetLength() <= tolerance) throw new ArgumentException("Guide curve is null, invalid, or zero-length.");
-            if (!Enum.IsDefined(typeof(GuideRepresentativeMode), mode)) throw new ArgumentException($"Unknown representative mode {mode}.");
-            if (!Enum.IsDefined(typeof(GuideGroupMode), groupMode)) throw new ArgumentException($"Unknown group mode {groupMode}.");
-            if (!(normalizedTieTolerance >= 0)) throw new ArgumentException("Tie tolerance must be zero or positive.");
             if (mode == GuideRepresentativeMode.CustomPoints)
             {
-                if (customOrNull == null) throw new ArgumentException("CustomPoints mode needs one custom point per contour.");
                 if (customOrNull.Count != curves.Count)
                     throw new ArgumentException($"Custom Points has {customOrNull.Count} branch(es), Curves has {curves.Count}.");
                 for (int b = 0; b < curves.Count; b++)

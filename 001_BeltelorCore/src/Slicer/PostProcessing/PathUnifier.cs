@@ -11,26 +11,18 @@ namespace Beltelor.Slicer.PostProcessing
     {
         /// <summary>
         /// Closed paths end on a copy of their first point and run counter-clockwise about their build direction (the mean
-        /// up vector), keeping their start; open paths start at the end nearer the previous layer's start. With
-        /// joinFragments, open paths of a layer whose ends meet within joinTolerance are joined into one; with
-        /// closeFragments, an open path whose two ends meet within joinTolerance is closed.
+        /// up vector), keeping their start; open paths start at the end nearer the previous layer's start.
         /// </summary>
-        public static void Unify(List<Layer> layers, double joinTolerance, bool joinFragments, bool closeFragments)
+        public static void Unify(List<Layer> layers)
         {
             Point3d? previousStart = null;
             foreach (var layer in layers)
             {
-                if (joinFragments) Join(layer, joinTolerance);
                 foreach (var path in layer.Paths)
                 {
                     var pts = path.Points;
                     if (pts.Count < 2) continue;
                     Point3d first = pts[0].Position, last = pts[pts.Count - 1].Position;
-                    if (closeFragments && !path.IsClosed && pts.Count > 3 && first.DistanceTo(last) <= joinTolerance)
-                    {
-                        path.IsClosed = true;
-                        if (first != last) pts.Add(pts[0].Copy());
-                    }
                     if (path.IsClosed)
                     {
                         var ring = first == last ? path.Ring() : new List<PrintPoint>(pts);
@@ -56,25 +48,6 @@ namespace Beltelor.Slicer.PostProcessing
             for (int i = 0; i < ring.Count; i++)
                 area += Vector3d.CrossProduct(ring[i].Position - c, ring[(i + 1) % ring.Count].Position - c) * axis;
             return area;
-        }
-
-        private static void Join(Layer layer, double tolerance)
-        {
-            var open = layer.Paths.Where(p => !p.IsClosed).ToList();
-            bool Meet(PrintPoint a, PrintPoint b) => a.Position.DistanceTo(b.Position) <= tolerance;
-            for (int i = 0; i < open.Count; i++)
-                for (int j = 0; j < open.Count; j++)
-                {
-                    List<PrintPoint> a = open[i].Points, b = open[j].Points;
-                    if (i == j || a.Count < 2 || b.Count < 2) continue;
-                    if (Meet(a[0], b[0]) || Meet(a[0], b[b.Count - 1])) a.Reverse();
-                    if (Meet(a[a.Count - 1], b[b.Count - 1])) b.Reverse();
-                    if (!Meet(a[a.Count - 1], b[0])) continue;
-                    a.AddRange(b.Skip(1));
-                    b.Clear();
-                    j = -1;
-                }
-            layer.Paths.RemoveAll(p => p.Count == 0);
         }
     }
 }

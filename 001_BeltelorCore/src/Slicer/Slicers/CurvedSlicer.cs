@@ -36,18 +36,13 @@ namespace Beltelor.Slicer.Slicers
         public static List<Layer> Slice(Mesh mesh, Curve low, Curve high, double layerHeight, bool useGeodesic,
             IEnumerable<Curve> moreLow, IEnumerable<Curve> moreHigh, double minContourLength, double spineLength, double[] field)
         {
-            if (mesh == null) throw new ArgumentException("A mesh is needed.");
             if (!(layerHeight > 0)) throw new ArgumentException("Layer height must be positive.");
             var graph = new MeshGraph(mesh);
             double[] u;
             if (field != null)
-            {
-                if (field.Length != mesh.Vertices.Count) throw new ArgumentException("The field needs one value per mesh vertex.");
                 u = graph.ToNodes(field);
-            }
             else
             {
-                if (low == null || high == null) throw new ArgumentException("Needs the low and high boundary curves or a field.");
                 var dLow = Distances(graph, new[] { low }.Concat(moreLow ?? Enumerable.Empty<Curve>()), useGeodesic);
                 var dHigh = Distances(graph, new[] { high }.Concat(moreHigh ?? Enumerable.Empty<Curve>()), useGeodesic);
                 u = dLow.Select((d, i) => d <= Tolerance ? 0.0 : dHigh[i] <= Tolerance ? 1.0 : d / (d + dHigh[i])).ToArray();

@@ -241,8 +241,7 @@ namespace Beltelor.Grasshopper.Components
                 }
 
                 // Post-processing pipeline: unify → seam align → simplify → seam smooth → spiralize
-                double seamTol = joinTolerance > 0 ? joinTolerance : layerHeight * 2.0;
-                PathUnifier.Unify(layers, seamTol, false, false);
+                PathUnifier.Unify(layers);
 
                 if (seamModeInt >= 0 && seamModeInt <= 4)
                 {

@@ -7,10 +7,9 @@ using Beltelor.Core.Models;
 
 namespace Beltelor.Core.Calibration
 {
-    /// <summary>One tested pose: the URDF target, the firmware command, the readback in both spaces and the errors.</summary>
+    /// <summary>One tested pose: the firmware command, the readback in both spaces and the errors.</summary>
     public class VerificationPoseResult
     {
-        public double[] UrdfTarget;
         public double[] FirmwareTarget;
         public double[] FirmwareReadback;
         public double[] UrdfReadback;
@@ -75,7 +74,7 @@ namespace Beltelor.Core.Calibration
                         "Pose " + (i + 1) + " of " + urdfPoses.Count + ": moving slowly, then reading back.");
                     _operator.ShowPose(q);
 
-                    var pose = new VerificationPoseResult { UrdfTarget = q, FirmwareTarget = _mapping.ToFirmware(q) };
+                    var pose = new VerificationPoseResult { FirmwareTarget = _mapping.ToFirmware(q) };
                     pose.FirmwareReadback = await settler.MoveAndSettleAsync(
                         pose.FirmwareTarget, moving, fw => _mapping.ToUrdf(fw, q), ct);
                     pose.UrdfReadback = _mapping.ToUrdf(pose.FirmwareReadback, q);
