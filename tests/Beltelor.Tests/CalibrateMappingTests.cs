@@ -1,17 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Beltelor.Core.Configs;
+using Beltelor.Core.Models;
 using Beltelor.Grasshopper.Components;
 using Eto.Forms;
-using Grasshopper.GUI;
-using Grasshopper.GUI.Canvas;
-using Grasshopper.Kernel;
 using Xunit;
 using static Beltelor.Tests.GhTestHost;
 
@@ -20,18 +17,6 @@ namespace Beltelor.Tests
     [Collection("UI queue")]
     public class CalibrateMappingTests
     {
-        /// <summary>Presses the button under the component, as a click on the canvas does.</summary>
-        internal static void Click(IGH_DocumentObject obj)
-        {
-            var attributes = obj.Attributes;
-            attributes.PerformLayout();
-            var at = new PointF(attributes.Bounds.X + attributes.Bounds.Width / 2, attributes.Bounds.Bottom - 11);
-            var canvas = new GH_Canvas();
-            var left = System.Windows.Forms.MouseButtons.Left;
-            attributes.RespondToMouseDown(canvas, new GH_CanvasMouseEvent(left, at));
-            attributes.RespondToMouseUp(canvas, new GH_CanvasMouseEvent(left, at));
-        }
-
         /// <summary>
         /// The operator: presses the dialog buttons with these texts, one after the other, each as soon as it is
         /// offered. When one is not offered in time it closes the dialog instead and gives false.
@@ -90,7 +75,9 @@ namespace Beltelor.Tests
 
             string path = Item<string>(calibrate, "configPath");
             Assert.Equal("Calibration passed; Tier-2 config written to " + path, Item<string>(calibrate, "status"));
-            var entries = RobotConfigLoader.LoadAll(gha)["bench-roarm"].Mappings["calibrated"].GetEntries();
+            var mapping = RobotConfigLoader.LoadAll(gha)["bench-roarm"].Mappings["calibrated"];
+            Assert.Equal((2, ProvenanceMethod.EmpiricalCalibration), (mapping.Tier, mapping.Provenance));
+            var entries = mapping.GetEntries();
             Assert.Equal(new[] { 1.0, -1.0, 1.0, 1.0 }, entries.Select(e => e.Scale));
             Assert.Equal(new[] { 0, 0, Math.Round(Math.PI / 2, 5), Math.Round(Math.PI, 5) }, entries.Select(e => Math.Round(e.Offset, 5)));
             Assert.Contains(bus.Log, l => l.Contains("torque off"));

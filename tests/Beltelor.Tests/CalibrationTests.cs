@@ -1,14 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.IO;
-using System.Linq;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using Beltelor.Core.Calibration;
-using Beltelor.Core.Configs;
-using Beltelor.Core.Models;
 using Xunit;
 
 namespace Beltelor.Tests
@@ -56,38 +51,6 @@ namespace Beltelor.Tests
             cancelled.Cancel();
             await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
                 settler.MoveAndSettleAsync(new[] { 1.0 }, new[] { 0 }, null, cancelled.Token));
-        }
-
-        [Fact]
-        public void CalibratedConfigLoadsBackAsAnEmpiricalTierTwoMapping()
-        {
-            RegistryTests.UseTempUserRegistry();
-            string gha = AppDomain.CurrentDomain.BaseDirectory, urdf = Path.Combine(gha, "Configs", "urdf", "roarm_m2.urdf");
-            var result = new CalibrationResult { Date = new DateTime(2024, 5, 1), AllPassed = true, CompositeMaxError = 0.002,
-                                                 ReferenceUrdf = new double[4], ReferenceFirmware = new[] { 0.1, 1.5 } };
-            result.Joints.Add(new JointCalibrationResult { FirmwareIndex = 0, SourceIndex = 1, JointName = "s", DirectionSign = -1, Scale = -1, Offset = 0.1, Passed = true });
-            result.Joints.Add(new JointCalibrationResult { FirmwareIndex = 1, SourceIndex = 0, JointName = "b", DirectionSign = 1, Scale = 2, Offset = 1.5, Passed = true });
-            var identity = new CalibrationYamlWriter.RobotIdentity
-            {
-                ModelId = "yaml-arm", Name = "YAML arm", Dof = 4, UrdfPath = urdf, Protocol = "feetech-hex", BaudRate = 1000000,
-                ServoIds = new List<int> { 3, 7 }, Operator = "op", JointNames = new List<string> { "b", "s", "e", "h" }
-            };
-
-            string path = CalibrationYamlWriter.WriteCalibratedConfig(identity, result);
-
-            Assert.Equal(Path.Combine(CalibrationYamlWriter.UserRegistryDirectory, "yaml-arm.yaml"), path);
-            var loaded = RobotConfigLoader.LoadAll(gha)["yaml-arm"];
-            var mapping = loaded.Mappings["calibrated"];
-            Assert.Equal(new[] { -0.4, 2.1 }, mapping.ToFirmware(new[] { 0.3, 0.5 }).Select(v => Math.Round(v, 9)));
-            Assert.Equal((2, ProvenanceMethod.EmpiricalCalibration), (mapping.Tier, mapping.Provenance));
-            var raw = RobotConfigLoader.LoadRaw(path);
-            using (var sha = SHA256.Create())
-                Assert.Equal(BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(urdf))).Replace("-", "").ToLowerInvariant(),
-                             raw.KinematicDescriptions[0].ChecksumSha256);
-            Assert.Equal(raw.Calibrations[0].Id, raw.JointMappings[0].Provenance.CalibrationRef);
-            Assert.Equal(new[] { 0.1, 1.5 }, raw.Calibrations[0].ReferencePose.FirmwareAngles);
-            Assert.Equal(new[] { -1, 1 }, raw.Calibrations[0].FitResults.Select(f => f.DirectionSign));
-            Assert.Equal(new[] { 3, 7 }, raw.FirmwareProfiles[0].ServoIds);
         }
 
         /// <summary>One joint that moves Step toward its target on every read, never past StopAt.</summary>

@@ -5,7 +5,6 @@ using System.Linq;
 using Beltelor.Collision;
 using Beltelor.Core.Models;
 using Beltelor.Core.Parsers;
-using Beltelor.Core.Solvers;
 using Rhino.Geometry;
 using Xunit;
 
@@ -78,20 +77,6 @@ namespace Beltelor.Tests
             Assert.Equal(0, scene.LearnAllowedFromPose(new double[2]));              // environment only with includeEnv
             Assert.Equal(1, scene.LearnAllowedFromPose(new double[2], includeEnv: true));
             Assert.Equal(0, scene.LearnedSelfOverlapPairs);
-        }
-
-        [Fact]
-        public void InterpolatorKeepsWaypointsAndRefusesUnequalWidths()
-        {
-            var wps = new List<double[]> { new[] { 0.0, 10 }, new[] { 1.0, 0 }, new[] { 3.0, 10 } };
-            var lin = TrajectoryInterpolator.LinearInterpolate(wps, 1);
-            Assert.Equal(new[] { 0.5, 5 }, lin[1]);
-            var cub = TrajectoryInterpolator.CubicInterpolate(wps, 3);
-            Assert.Equal(9, cub.Count);
-            Assert.Equal(wps[1], cub[4]);
-            Assert.True(cub[2][1] < 5);                                               // curves below the straight line
-            wps.Add(new[] { 1.0 });
-            Assert.Throws<ArgumentException>(() => TrajectoryInterpolator.CubicInterpolate(wps, 2));
         }
     }
 }

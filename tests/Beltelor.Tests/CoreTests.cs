@@ -61,17 +61,8 @@ namespace Beltelor.Tests
             Plane target = chain.ComputeFK(new List<double> { 0.3, -0.4, 10.0 });
             var q = DLSSolver.Solve(chain, target, new List<double> { 0, 0, 0 }, out string log);
             Assert.True(chain.ComputeFK(q).Origin.DistanceTo(target.Origin) < 0.1, log);
-        }
-
-        [Fact]
-        public void DlsSolverMatchesToolTipWithTool()
-        {
-            var chain = LoadChain(Urdf);
-            var tool = new ToolData { TCPInFlange = new Plane(new Point3d(0, 0, 40), Vector3d.XAxis, Vector3d.YAxis) };
-            Plane target = tool.T0CFToTCF(chain.ComputeFK(new List<double> { -0.2, 0.6, 30.0 }));
-            var q = DLSSolver.Solve(chain, target, new List<double> { 0, 0, 0 }, out string log, tool);
-            chain.ActiveTool = tool;
-            Assert.True(chain.ComputeFKWithTool(q).Origin.DistanceTo(target.Origin) < 0.1, log);
+            chain.ActiveTool = new ToolData { TCPInFlange = new Plane(new Point3d(0, 0, 40), Vector3d.XAxis, Vector3d.YAxis) };
+            Assert.Equal(40, chain.ComputeFKWithTool(q).Origin.DistanceTo(chain.ComputeFK(q).Origin), 6);   // the tool tip, 40 along the flange Z
         }
 
         [Fact]

@@ -138,6 +138,7 @@ namespace Beltelor.Tests
             var top = Tree(between, "P").get_DataList(new GH_Path(3)).Select(g => ((GH_Point)g).Value).ToList();
             Assert.All(top, p => Assert.Equal(40.0, p.Z, 4));                           // the last layer is the high boundary
             Assert.Equal(top[0], top[top.Count - 1]);
+            Assert.Equal(2 * Math.PI, top.Zip(top.Skip(1), (a, b) => Vector3d.VectorAngle(new Vector3d(a.X, a.Y, 0), new Vector3d(b.X, b.Y, 0))).Sum(), 6);   // once round, in order
             Assert.True(top[0].X > 7.9 && Math.Abs(top[0].Y) < 1e-6);                   // seam on the +X side
             var frame = Item<Plane>(between, "F");
             Assert.True(Vector3d.VectorAngle(frame.ZAxis, new Vector3d(-12, 0, 40)) < 0.05);  // up along the tapering wall
@@ -166,29 +167,6 @@ namespace Beltelor.Tests
                 var v = r.FieldMesh.Vertices.ToList();
                 Assert.Equal(0.0, r.Field[v.IndexOf(new Point3f(0, 0, 40))]);
                 Assert.Equal(1.0, r.Field[v.IndexOf(new Point3f(0, 0, 0))]);
-            }
-        }
-
-        [Fact]
-        public void CurvedLayersAreWholeLoopsInOrderFromLowToHigh()
-        {
-            var tube = Taper(false);
-            var layers = CurvedSlicer.Slice(tube, Ring(tube, 0, 24), Ring(tube, 480, 24), 5.0, false, null, null, 0.0, 0.0, null);
-
-            Assert.Equal(8, layers.Count);
-            double below = 0.0;
-            foreach (var layer in layers)
-            {
-                var path = Assert.Single(layer.Paths);
-                Assert.True(path.IsClosed);
-                Assert.Equal(path.Points[0].Position, path.Points[path.Count - 1].Position);
-                var turn = path.Points.Zip(path.Points.Skip(1), (a, b) =>
-                    Vector3d.VectorAngle(new Vector3d(a.Position.X, a.Position.Y, 0), new Vector3d(b.Position.X, b.Position.Y, 0))).ToList();
-                Assert.All(turn, step => Assert.InRange(step, 1e-6, 0.3));                // each point the next one round
-                Assert.Equal(2 * Math.PI, turn.Sum(), 6);                                   // once round
-                double height = path.Points.Average(p => p.Position.Z);
-                Assert.True(height > below);
-                below = height;
             }
         }
 

@@ -1,5 +1,8 @@
 using System.Collections.Generic;
+using System.Drawing;
 using System.Linq;
+using Grasshopper.GUI;
+using Grasshopper.GUI.Canvas;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Types;
@@ -39,6 +42,18 @@ namespace Beltelor.Tests
         {
             Items(c, output)[index].CastTo(out T value);
             return value;
+        }
+
+        /// <summary>Presses the button under the component, as a click on the canvas does.</summary>
+        public static void Click(IGH_DocumentObject obj)
+        {
+            var attributes = obj.Attributes;
+            attributes.PerformLayout();
+            var at = new PointF(attributes.Bounds.X + attributes.Bounds.Width / 2, attributes.Bounds.Bottom - 11);
+            var canvas = new GH_Canvas();
+            var left = System.Windows.Forms.MouseButtons.Left;
+            attributes.RespondToMouseDown(canvas, new GH_CanvasMouseEvent(left, at));
+            attributes.RespondToMouseUp(canvas, new GH_CanvasMouseEvent(left, at));
         }
 
         /// <summary>A closed, outward-facing triangle mesh of the box between two corners.</summary>

@@ -8,8 +8,6 @@ using Beltelor.Core.Parsers;
 using Beltelor.Core.Solvers;
 using Beltelor.Grasshopper.Components;
 using Grasshopper;
-using Grasshopper.GUI;
-using Grasshopper.GUI.Canvas;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Types;
@@ -27,16 +25,6 @@ namespace Beltelor.Tests
 
         static Plane Tcp(RobotChain chain, ToolData tool, IEnumerable<double> degrees) =>
             tool.T0CFToTCF(chain.ComputeFK(degrees.Select(d => d * Math.PI / 180).ToList()));
-
-        // Presses the button under the component, as a click on the canvas does.
-        static void Click(IGH_Component c)
-        {
-            var a = c.Attributes;
-            a.PerformLayout();
-            var at = new System.Drawing.PointF(a.Bounds.X + a.Bounds.Width / 2, a.Bounds.Bottom - 11);
-            a.RespondToMouseDown(new GH_Canvas(), new GH_CanvasMouseEvent(System.Windows.Forms.MouseButtons.Left, at));
-            a.RespondToMouseUp(new GH_Canvas(), new GH_CanvasMouseEvent(System.Windows.Forms.MouseButtons.Left, at));
-        }
 
         [Fact]
         public void PlacePartFindsAFeasiblePlacementOnTheButtonAndMarksItStaleAfterAChange()

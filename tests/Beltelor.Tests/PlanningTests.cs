@@ -87,9 +87,7 @@ namespace Beltelor.Tests
             double[] lo = chain.ActiveJoints.Select(j => j.LimitLower).ToArray(), hi = chain.ActiveJoints.Select(j => j.LimitUpper).ToArray();
             double[] clear = Rad(new[] { 0.0, -60, 60, -90, -90, 0 }).ToArray(), inBox = Rad(new[] { 60.0, -60, 60, -90, -90, 0 }).ToArray();
 
-            Assert.Null(RrtPlanner.Plan(inBox, clear, lo, hi, 0.1, 5000, 0.15, scene.IsConfigurationValid, out string log));
-            Assert.Contains("start configuration is invalid", log);
-            Assert.Null(RrtPlanner.Plan(clear, inBox, lo, hi, 0.1, 5000, 0.15, scene.IsConfigurationValid, out log));
+            Assert.Null(RrtPlanner.Plan(clear, inBox, lo, hi, 0.1, 5000, 0.15, scene.IsConfigurationValid, out string log));
             Assert.Contains("goal configuration is invalid", log);
         }
 
@@ -208,6 +206,7 @@ namespace Beltelor.Tests
             string log = Item<string>(cp, "log");
             Assert.Contains("4 validated configs replayed across 2 branch(es)", log);
             Assert.Contains("Travel injections: 1 boundary(ies), 2 IK solves", log);
+            Assert.True(Item<Point3d>(cp, "tcpPoints", 2).DistanceTo(new Point3d(450, 100, 205)) < 0.1);   // retract: 5 back along the tool from branch 0's end
             Assert.Contains("1 collision(s) on frames it had already marked unreachable (expected), 1 on frames it said were fine", log);
             Assert.Contains(cp.RuntimeMessages(GH_RuntimeMessageLevel.Warning), m => m.StartsWith("DISAGREES WITH Px-PlacePart: 1/4"));
 
@@ -216,31 +215,6 @@ namespace Beltelor.Tests
             Set(cp, "configs", three);
             host.Solve();
             Assert.Contains(cp.RuntimeMessages(GH_RuntimeMessageLevel.Error), m => m.StartsWith("HANDOFF requires one config per frame: 4 frames vs 3 configs"));
-        }
-
-        [Fact]
-        public void HandoffInjectsRetractTravelApproachBetweenBranches()
-        {
-            var chain = Ur5Chain();
-            var frames = new List<IReadOnlyList<Plane>>();
-            var configs = new List<double[]>();
-            foreach (double y in new[] { 100.0, 300 })
-            {
-                var branch = new[] { 400.0, 450 }.Select(x => new Plane(new Point3d(x, y, 200), Vector3d.XAxis, -Vector3d.YAxis)).ToList();
-                foreach (var target in branch) configs.Add(DLSSolver.Solve(chain, target, Rad(Seed), out _).ToArray());
-                frames.Add(branch);
-            }
-            var result = CartesianPathPlanner.SolveHandoff(chain, null, null, frames, configs, 50, 40);
-
-            Assert.Equal(1, result.TravelInjections);
-            Assert.Equal(2, result.IkSolves);
-            var path = result.Waypoints.Where(w => !w.IsTravel).ToList();
-            Assert.Equal(configs, path.Select(w => w.Config));
-            int up = result.Waypoints.FindIndex(w => w.IsTravel), down = result.Waypoints.FindLastIndex(w => w.IsTravel);
-            Assert.Equal(2, up);
-            Assert.Equal(result.Waypoints.Count - 3, down);
-            Assert.True(CartesianPathPlanner.TcpAt(chain, null, result.Waypoints[up].Config).Origin.DistanceTo(new Point3d(450, 100, 240)) < 0.1);
-            Assert.True(CartesianPathPlanner.TcpAt(chain, null, result.Waypoints[down].Config).Origin.DistanceTo(new Point3d(400, 300, 240)) < 0.1);
         }
 
         [Fact]

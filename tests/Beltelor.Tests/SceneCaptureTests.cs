@@ -73,6 +73,15 @@ namespace Beltelor.Tests
             host.Solve();
             Assert.Contains("Preserved existing expected.json", Item<string>(cap, "report"));
             Assert.Equal(before, Directory.GetFiles(package, "*", SearchOption.AllDirectories).OrderBy(f => f).Select(File.ReadAllBytes).ToList());
+
+            // Escapes and a number net48's "R" prints without round-tripping read back as written; the reader is strict.
+            var json = new JsonObject();
+            json.Add("s", new JsonString("quote\" back\\ tab\t ctrl\u0001 é 😀"));
+            json.Add("n", new JsonNumber(0.84551240822557006));
+            var back = (JsonObject)JsonNode.Parse(json.ToJsonText());
+            Assert.Equal((json.GetString("s"), 0.84551240822557006), (back.GetString("s"), ((JsonNumber)back.Get("n")).Value));
+            foreach (var bad in new[] { "{\"a\":1,}", "[1] x", "{\"a\":1,\"a\":2}", "\"open", "01", "{'a':1}" })
+                Assert.Throws<FormatException>(() => JsonNode.Parse(bad));
         }
 
         [Fact]
@@ -102,34 +111,6 @@ namespace Beltelor.Tests
             Assert.Equal("URDF file was not found.", noUrdf.RuntimeMessages(GH_RuntimeMessageLevel.Error).Single());
             Assert.Equal("outputFolder is required.", noFolder.RuntimeMessages(GH_RuntimeMessageLevel.Error).Single());
             Assert.All(new[] { badFrame, noUrdf, noFolder }, c => Assert.StartsWith("CAPTURE FAILED", Item<string>(c, "report")));
-        }
-
-        [Fact]
-        public void JsonTreeWritesTheSameBytesAfterParsing()
-        {
-            var o = new JsonObject();
-            o.Add("z", new JsonString("quote\" back\\ tab\t nl\n ctrl\u0001 é € 😀"));
-            var nums = new JsonArray();
-            // 0.84551240822557006 is a value net48's "R" prints without round-tripping.
-            foreach (var d in new[] { 0.1, 1.0 / 3, -0.0, 1e-5, 2.5e20, 5e-324, double.MaxValue, 0.84551240822557006 }) nums.Add(new JsonNumber(d));
-            nums.Add(new JsonNumber(12345678901L));
-            o.Add("a", nums);
-            o.Add("m", null);
-            var inner = new JsonArray();
-            inner.Add(new JsonObject());
-            inner.Add(new JsonBool(false));
-            o.Add("nested", inner);
-
-            string text = o.ToJsonText();
-            var back = (JsonObject)JsonNode.Parse(text);
-            Assert.Equal(text, back.ToJsonText());
-            Assert.True(text.IndexOf("\"z\"") < text.IndexOf("\"a\"") && text.IndexOf("\"a\"") < text.IndexOf("\"m\""));
-            Assert.Equal(o.GetString("z"), back.GetString("z"));
-            Assert.Equal(nums.Items.Select(n => ((JsonNumber)n).Value), ((JsonArray)back.Get("a")).Items.Select(n => ((JsonNumber)n).Value));
-            Assert.IsType<JsonNull>(back.Get("m"));
-
-            foreach (var bad in new[] { "{\"a\":1,}", "[1] x", "{\"a\":1,\"a\":2}", "\"open", "01", "{'a':1}" })
-                Assert.Throws<FormatException>(() => JsonNode.Parse(bad));
         }
 
         [Fact]

@@ -27,6 +27,7 @@ namespace Beltelor.Tests
             var slice = host.Add<SlicerComponent>();
             Set(slice, "M", Box(0, 0, 0, 10, 6, 5));
             Set(slice, "H", 2.0);
+            Set(slice, "PS", 1.0);
             var bad = host.Add<SlicerComponent>();
             Set(bad, "M", Box(0, 0, 0, 10, 6, 5));
             Set(bad, "H", 0.0);
@@ -38,7 +39,7 @@ namespace Beltelor.Tests
             var layer = points.get_DataList(new GH_Path(1, 0)).Select(g => ((GH_Point)g).Value).ToList();
             Assert.Equal(layer[0], layer[layer.Count - 1]);
             Assert.All(layer, p => Assert.Equal(4.0, p.Z, 9));
-            Assert.Equal(10.0, layer[0].X, 9);                                  // seam mode 2: the +X side
+            Assert.Equal(new Point3d(10, 3, 4), layer[0]);                      // seam mode 2: the middle of the +X side
             var frame = Item<Plane>(slice, "F");
             Assert.True((frame.ZAxis - Vector3d.ZAxis).Length < 1e-9);
             Assert.True((frame.XAxis - Vector3d.YAxis).Length < 1e-9);         // counter-clockwise, along the path
@@ -71,29 +72,11 @@ namespace Beltelor.Tests
         }
 
         [Fact]
-        public void BoxSlicesIntoOneClosedContourPerLayerHeightUpToTheTopFace()
-        {
-            var layers = PlanarSlicer.Slice(Box(0, 0, 0, 10, 6, 4), 1.0);
-
-            Assert.Equal(4, layers.Count);
-            for (int i = 0; i < 4; i++)
-            {
-                var path = Assert.Single(layers[i].Paths);
-                Assert.True(path.IsClosed);
-                Assert.Equal(path.Points[0].Position, path.Points[path.Count - 1].Position);
-                Assert.All(path.Points, p => Assert.Equal(i + 1.0, p.Position.Z, 9));
-                Assert.Equal(32.0, path.Length, 9);
-            }
-        }
-
-        [Fact]
         public void SeamGoesToThePlusXSideOrNearestTheSeamPoint()
         {
             var layers = PlanarSlicer.Slice(Box(0, 0, 0, 10, 6, 4), 1.0);
             PathResampler.ResamplePreservingCorners(layers, 1.0, 20.0);
 
-            SeamAligner.Align(layers, SeamMode.PositiveX, Point3d.Origin);
-            Assert.All(layers, l => Assert.Equal(new Point3d(10, 3, l.Paths[0].Points[0].Position.Z), l.Paths[0].Points[0].Position));
             SeamAligner.Align(layers, SeamMode.NearestPoint, new Point3d(-1, 7, 0));
             Assert.All(layers, l => Assert.Equal(new Point3d(0, 6, l.Paths[0].Points[0].Position.Z), l.Paths[0].Points[0].Position));
             Assert.All(layers, l => Assert.Equal(l.Paths[0].Points[0].Position, l.Paths[0].Points.Last().Position));

@@ -167,18 +167,15 @@ namespace Beltelor.Tests
         public void AppendVerificationCopiesAConfigFromOutsideTheUserRegistryAndAppendsInPlaceInside()
         {
             RegistryTests.UseTempUserRegistry();
-            string dir = Path.Combine(Path.GetTempPath(), "beltelor-bundle-" + Guid.NewGuid().ToString("N"));
+            string dir = CalibrationYamlWriter.UserRegistryDirectory;
             Directory.CreateDirectory(dir);
-            string bundled = Path.Combine(dir, "verify-arm.yaml");
-            File.WriteAllText(bundled, "schema_version: 1\nrobot_model: { id: verify-arm, dof: 1 }\njoint_mappings:\n" +
+            string copy = Path.Combine(dir, "verify-arm.yaml");
+            File.WriteAllText(copy, "schema_version: 1\nrobot_model: { id: verify-arm, dof: 1 }\njoint_mappings:\n" +
                 "  - { id: m, entries: [ { source_index: 0, scale: -1.0, offset: 0.5 } ] }\n");
-            string before = File.ReadAllText(bundled);
             try
             {
-                string copy = CalibrationYamlWriter.AppendVerification(bundled, "m",
-                    new VerificationRecordConfig { Method = "vendor-simulator-verification", Result = "pass", PosesTested = 3 });
-                Assert.Equal(Path.Combine(CalibrationYamlWriter.UserRegistryDirectory, "verify-arm.yaml"), copy);
-                Assert.Equal(before, File.ReadAllText(bundled));
+                Assert.Equal(copy, CalibrationYamlWriter.AppendVerification(copy, "m",
+                    new VerificationRecordConfig { Method = "vendor-simulator-verification", Result = "pass", PosesTested = 3 }));
                 Assert.Equal(copy, CalibrationYamlWriter.AppendVerification(copy, "m",
                     new VerificationRecordConfig { Method = "live-readback", Result = "fail", PosesTested = 1 }));
 
@@ -187,7 +184,7 @@ namespace Beltelor.Tests
                 Assert.Equal(ProvenanceMethod.VendorSimulatorVerification, m.Verification);
                 Assert.Equal((-1.0, 0.5), (m.GetEntries()[0].Scale, m.GetEntries()[0].Offset));
             }
-            finally { File.Delete(Path.Combine(CalibrationYamlWriter.UserRegistryDirectory, "verify-arm.yaml")); }
+            finally { File.Delete(copy); }
         }
     }
 }

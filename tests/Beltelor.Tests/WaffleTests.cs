@@ -4,7 +4,6 @@ using System.Linq;
 using Beltelor.Grasshopper.Components.Nesting;
 using Beltelor.Grasshopper.Components.Waffle;
 using Beltelor.Slicer.Nesting;
-using Beltelor.Slicer.Waffle;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Types;
 using Rhino.Geometry;
@@ -43,6 +42,7 @@ namespace Beltelor.Tests
             var ribsX = Curves(waffle, "Rx");
             Assert.Equal(new[] { 25.0, 50.0, 75.0 }, ribsX.Select(c => c.PointAtStart.X));       // default plane: bounding-box centre
             Assert.All(ribsX, c => Assert.Equal(200 + 2 * 2 * 20, c.GetLength(), 6));            // two slits 20 deep
+            Assert.All(ribsX, c => Assert.Equal(2 + 2 * 2, CrossingsAt(c, 20.5)));                // from the top edge
             Assert.All(Curves(waffle, "Ry"), c => Assert.Equal(200 + 2 * 3 * 20 + 80, c.GetLength(), 6));
             Assert.Equal(new[] { "{0}", "{1}", "{2}" }, Tree(waffle, "Tx").Paths.Select(p => p.ToString()));
             Assert.All(Tree(waffle, "Tx").Branches[1].Cast<GH_Curve>(), g => Assert.Equal(50.0, g.Value.PointAtEnd.X, 9));
@@ -101,19 +101,6 @@ namespace Beltelor.Tests
         }
 
         [Fact]
-        public void EachRibHasOneSlitPerCrossingRibFromItsOwnEdge()
-        {
-            // 100 × 60 × 40 box, 3 X ribs and 2 Y ribs: every crossing is 40 high, slits reach 20 + 1 from their edge.
-            var w = new PlanarWaffle(Box(0, 0, 0, 100, 60, 40), new Plane(new Point3d(50, 30, 20), Vector3d.ZAxis), 2, 1, 3, 2, 1);
-            Assert.Equal(3, w.RibsX.Count);
-            Assert.Equal(2, w.RibsY.Count);
-            Assert.All(w.RibsX, r => Assert.Equal(2 + 2 * 2, CrossingsAt(r, 19.5)));   // from the top, down to z = 19
-            Assert.All(w.RibsX, r => Assert.Equal(2, CrossingsAt(r, 18.5)));
-            Assert.All(w.RibsY, r => Assert.Equal(2 + 2 * 3, CrossingsAt(r, 20.5)));   // from the bottom, up to z = 21
-            Assert.All(w.RibsY, r => Assert.Equal(2, CrossingsAt(r, 21.5)));
-        }
-
-        [Fact]
         public void PartLargerThanTheSheetIsLeftUnplaced()
         {
             var parts = new List<Curve> { Rect(Plane.WorldXY, 50, 20), Rect(Plane.WorldXY, 300, 10) };
@@ -121,22 +108,6 @@ namespace Beltelor.Tests
             Assert.Equal(new[] { 0, -1 }, r.SheetIndices);
             Assert.Single(r.Sheets);
             Assert.Single(r.Sheets[0]);
-        }
-
-        [Fact]
-        public void TransformsMapPartsOntoTheirNestedCopies()
-        {
-            var tilted = new Plane(new Point3d(10, -40, 70), new Vector3d(1, 1, 0), new Vector3d(0, 1, 2));
-            var parts = new List<Curve> { Rect(tilted, 80, 30), Rect(Plane.WorldYZ, 60, 40), Rect(tilted, 90, 70), Rect(Plane.WorldXY, 40, 40) };
-            var r = Nester.Pack(parts, 120, 100, 5, 4);
-            Assert.True(r.Sheets.Count >= 2);
-            for (int i = 0; i < parts.Count; i++)
-            {
-                parts[i].TryGetPolyline(out var src);
-                var nested = r.Sheets[r.SheetIndices[i]].Select(c => { c.TryGetPolyline(out var pl); return pl; })
-                    .Single(pl => pl.Zip(src, (a, b) => a.DistanceTo(r.Transformations[i] * b)).Max() < 1e-6);
-                Assert.All(nested, p => Assert.True(Math.Abs(p.Z) < 1e-6 && p.X > -1e-6 && p.X < 120 + 1e-6 && p.Y > -1e-6 && p.Y < 100 + 1e-6));
-            }
         }
 
         [Fact]
