@@ -1,4 +1,4 @@
-// Does Grasshopper's part for the plug-in (see HOST.md): loads the built plug-in, places, wires and solves
+// Does Grasshopper's part for the plug-in (see README.md, "The host example"): loads the built plug-in, places, wires and solves
 // the components a small definition names, and prints what they give back.
 using System.Collections.Concurrent;
 using System.Globalization;
@@ -278,7 +278,7 @@ namespace GhHost
             foreach (var obj in objects) obj.DocumentContextChanged(_doc, GH_DocumentContext.Loaded);
         }
 
-        /// <summary>The values of HOST.md: numbers, text, geometry, lists and trees.</summary>
+        /// <summary>The values of README.md's host section: numbers, text, geometry, lists and trees.</summary>
         private sealed class ValueParser
         {
             private readonly string _s;
