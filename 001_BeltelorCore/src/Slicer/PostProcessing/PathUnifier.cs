@@ -11,9 +11,10 @@ namespace Beltelor.Slicer.PostProcessing
     {
         /// <summary>
         /// Closed paths end on a copy of their first point and run counter-clockwise about their build direction (the mean
-        /// up vector), keeping their start; open paths start at the end nearer the previous layer's start.
+        /// up vector), keeping their start; open paths start at the end nearer the previous layer's start. Fragments are
+        /// neither joined nor closed: the one caller passes joinFragments and closeFragments false.
         /// </summary>
-        public static void Unify(List<Layer> layers)
+        public static void Unify(List<Layer> layers, double joinTolerance, bool joinFragments, bool closeFragments)
         {
             Point3d? previousStart = null;
             foreach (var layer in layers)

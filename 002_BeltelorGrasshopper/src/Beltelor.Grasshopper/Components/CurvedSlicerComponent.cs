@@ -241,7 +241,8 @@ namespace Beltelor.Grasshopper.Components
                 }
 
                 // Post-processing pipeline: unify → seam align → simplify → seam smooth → spiralize
-                PathUnifier.Unify(layers);
+                double seamTol = joinTolerance > 0 ? joinTolerance : layerHeight * 2.0;
+                PathUnifier.Unify(layers, seamTol, false, false);
 
                 if (seamModeInt >= 0 && seamModeInt <= 4)
                 {
