@@ -6,25 +6,12 @@ namespace Eto.Forms
 {
     public abstract class Control
     {
-        private bool _visible = true;
-
         internal Control(WF.Control native)
         {
             Native = native;
         }
 
         internal WF.Control Native { get; }
-
-        // Kept apart from the native flag, which reads false until the window is on screen.
-        public bool Visible
-        {
-            get => _visible;
-            set
-            {
-                _visible = value;
-                Native.Visible = value;
-            }
-        }
 
         public bool Enabled
         {

@@ -50,8 +50,6 @@ namespace Eto.Drawing
     {
         public Padding(int all) : this(all, all, all, all) { }
 
-        public Padding(int horizontal, int vertical) : this(horizontal, vertical, horizontal, vertical) { }
-
         public Padding(int left, int top, int right, int bottom)
         {
             Left = left;

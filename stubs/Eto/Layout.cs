@@ -1,6 +1,5 @@
 // Stand-in for Eto.Forms/Eto.Drawing, drawn with Windows Forms: StackLayout as a one-row or one-column TableLayoutPanel.
 using System.Collections.ObjectModel;
-using Eto.Drawing;
 using WF = System.Windows.Forms;
 
 namespace Eto.Forms
@@ -48,12 +47,6 @@ namespace Eto.Forms
             set { _spacing = value; Arrange(); }
         }
 
-        public Padding Padding
-        {
-            get => Padding.FromNative(Native.Padding);
-            set => Native.Padding = value.ToNative();
-        }
-
         public Collection<StackLayoutItem> Items { get; }
 
         // Rebuilds the table: expanded items take the spare room, the rest keep their own size.
@@ -98,10 +91,6 @@ namespace Eto.Forms
             public ItemCollection(StackLayout owner) { _owner = owner; }
 
             protected override void InsertItem(int index, StackLayoutItem item) { base.InsertItem(index, item); _owner.Arrange(); }
-
-            protected override void SetItem(int index, StackLayoutItem item) { base.SetItem(index, item); _owner.Arrange(); }
-
-            protected override void RemoveItem(int index) { base.RemoveItem(index); _owner.Arrange(); }
 
             protected override void ClearItems() { base.ClearItems(); _owner.Arrange(); }
         }

@@ -47,12 +47,6 @@ namespace Eto.Forms
             set => Form.ClientSize = value.ToNative();
         }
 
-        public Size MinimumSize
-        {
-            get => Size.FromNative(Form.MinimumSize);
-            set => Form.MinimumSize = value.ToNative();
-        }
-
         public bool Resizable
         {
             get => Form.FormBorderStyle == WF.FormBorderStyle.Sizable;
@@ -85,8 +79,6 @@ namespace Eto.Forms
         {
             get { lock (Open) return Open.ToArray(); }
         }
-
-        public void ShowModal() => ShowModal(null);
 
         public void ShowModal(Control owner)
         {

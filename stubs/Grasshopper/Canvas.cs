@@ -6,9 +6,9 @@ using Grasshopper.GUI.Canvas;
 
 namespace Grasshopper.GUI.Canvas
 {
-    public enum GH_CanvasChannel { Wires, Objects, Overlay }
-    public enum GH_ObjectResponse { Ignore, Capture, Release, Handled }
-    public enum GH_Palette { Normal, Grey, Black, White, Hidden, Warning, Error }
+    public enum GH_CanvasChannel { Objects }
+    public enum GH_ObjectResponse { Ignore, Capture, Release }
+    public enum GH_Palette { Grey, Black }
 
     /// <summary>The canvas is a plain Windows Forms control here; nothing is drawn on it but what attributes render.</summary>
     public class GH_Canvas : Control { }

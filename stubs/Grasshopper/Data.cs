@@ -13,8 +13,6 @@ namespace Grasshopper.Kernel.Data
         public int[] Indices { get; }
         public int Length => Indices.Length;
 
-        public GH_Path AppendElement(int index) => new GH_Path(Indices.Concat(new[] { index }).ToArray());
-
         public int CompareTo(GH_Path other)
         {
             for (int i = 0; i < Math.Min(Length, other.Length); i++)

@@ -13,10 +13,10 @@ namespace Grasshopper.Kernel
 {
     public enum GH_ParamAccess { item, list, tree }
     public enum GH_RuntimeMessageLevel { Blank, Remark, Warning, Error }
-    public enum GH_DocumentContext { Unknown, Open, Loaded, Close, Unloaded }
+    public enum GH_DocumentContext { Open, Loaded, Close }
 
     [Flags]
-    public enum GH_Exposure { hidden = -1, primary = 2, secondary = 4, tertiary = 8 }
+    public enum GH_Exposure { hidden = -1, primary = 2, secondary = 4 }
 
     public delegate void GH_ScheduleDelegate(GH_Document doc);
 
@@ -46,7 +46,6 @@ namespace Grasshopper.Kernel
         int SourceCount { get; }
         IList<IGH_Param> Sources { get; }
         void AddSource(IGH_Param source);
-        void RemoveAllSources();
         GH_Structure<IGH_Goo> VolatileData { get; }
         GH_Structure<IGH_Goo> PersistentData { get; }
         void SetPersistentData(params object[] values);
@@ -169,7 +168,6 @@ namespace Grasshopper.Kernel
         public override GH_Document OnPingDocument() => Owner == this ? Document : Owner.OnPingDocument();
 
         public void AddSource(IGH_Param source) { Sources.Add(source); Owner.ExpireSolution(false); }
-        public void RemoveAllSources() { Sources.Clear(); Owner.ExpireSolution(false); }
 
         /// <summary>Values (plain or goo) as persistent data: a single tree keeps its paths, anything else goes to {0}.</summary>
         public void SetPersistentData(params object[] values)
@@ -384,7 +382,6 @@ namespace Grasshopper.Kernel
             private readonly GH_Component _c;
             public DataAccess(GH_Component component) { _c = component; }
 
-            private int In(string name) => _c.Params.Input.FindIndex(p => p.Name == name || p.NickName == name);
             private int Out(string name) => _c.Params.Output.FindIndex(p => p.Name == name || p.NickName == name);
 
             private bool Get<T>(IGH_Goo goo, out T value)
@@ -410,8 +407,6 @@ namespace Grasshopper.Kernel
                 return true;
             }
 
-            public bool GetData<T>(string name, ref T destination) => GetData(In(name), ref destination);
-
             public bool GetDataList<T>(int index, List<T> list)
             {
                 var data = _c.Params.Input[index].VolatileData;
@@ -419,8 +414,6 @@ namespace Grasshopper.Kernel
                     if (Get(goo, out T value)) list.Add(value);
                 return !data.IsEmpty;
             }
-
-            public bool GetDataList<T>(string name, List<T> list) => GetDataList(In(name), list);
 
             public bool GetDataTree<T>(int index, out GH_Structure<T> tree) where T : IGH_Goo
             {
@@ -434,8 +427,6 @@ namespace Grasshopper.Kernel
                 }
                 return true;
             }
-
-            public bool GetDataTree<T>(string name, out GH_Structure<T> tree) where T : IGH_Goo => GetDataTree(In(name), out tree);
 
             private void Put(int index, object value, GH_Path path)
             {
@@ -480,11 +471,8 @@ namespace Grasshopper.Kernel
     public interface IGH_DataAccess
     {
         bool GetData<T>(int index, ref T destination);
-        bool GetData<T>(string name, ref T destination);
         bool GetDataList<T>(int index, List<T> list);
-        bool GetDataList<T>(string name, List<T> list);
         bool GetDataTree<T>(int index, out GH_Structure<T> tree) where T : IGH_Goo;
-        bool GetDataTree<T>(string name, out GH_Structure<T> tree) where T : IGH_Goo;
         bool SetData(int index, object data);
         bool SetData(string name, object data);
         bool SetDataList(int index, IEnumerable data);

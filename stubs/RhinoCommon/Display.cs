@@ -9,12 +9,7 @@ namespace Rhino.Display
 {
     public enum PointStyle
     {
-        Simple,
-        ControlPoint,
-        RoundControlPoint,
-        ActivePoint,
         RoundActivePoint,
-        X,
         RoundSimple,
     }
 
@@ -54,9 +49,6 @@ namespace Rhino.Display
         public void DrawMeshShaded(Mesh mesh, DisplayMaterial material) =>
             Record($"DrawMeshShaded mesh V={mesh.Vertices.Count} F={mesh.Faces.Count} colour={C(material.Diffuse)} transparency={F(material.Transparency)}");
 
-        public void DrawMeshWires(Mesh mesh, Color color) =>
-            Record($"DrawMeshWires mesh V={mesh.Vertices.Count} F={mesh.Faces.Count} colour={C(color)}");
-
         public void DrawPoint(Point3d point, PointStyle style, int radius, Color color) =>
             Record($"DrawPoint {P(point)} style={style} radius={radius} colour={C(color)}");
 
@@ -75,12 +67,6 @@ namespace Rhino.Display
             double length = 0;
             for (int i = 1; i < pts.Count; i++) length += pts[i - 1].DistanceTo(pts[i]);
             Record($"DrawPolyline points={pts.Count} length={F(length)} colour={C(color)} thickness={thickness}");
-        }
-
-        public void DrawCurve(Curve curve, Color color, int thickness)
-        {
-            curve.TryGetPolyline(out var pl);
-            Record($"DrawCurve points={pl?.Count ?? 0} length={F(curve.GetLength())} closed={curve.IsClosed} colour={C(color)} thickness={thickness}");
         }
     }
 
@@ -128,14 +114,11 @@ namespace Rhino.Display
         }
 
         protected virtual void CalculateBoundingBox(CalculateBoundingBoxEventArgs e) { }
-        protected virtual void PreDrawObjects(DrawEventArgs e) { }
         protected virtual void PostDrawObjects(DrawEventArgs e) { }
-        protected virtual void DrawForeground(DrawEventArgs e) { }
-        protected virtual void DrawOverlay(DrawEventArgs e) { }
 
         /// <summary>
         /// Runs every enabled conduit, in the order they were enabled, through the bounding-box pass and the
-        /// draw passes (pre-draw, post-draw, foreground, overlay) into the pipeline; returns the box they reported.
+        /// post-draw pass into the pipeline; returns the box they reported.
         /// </summary>
         public static BoundingBox DrawEnabled(DisplayPipeline pipeline)
         {
@@ -143,10 +126,7 @@ namespace Rhino.Display
             var box = new CalculateBoundingBoxEventArgs(pipeline);
             foreach (var c in conduits) c.CalculateBoundingBox(box);
             var e = new DrawEventArgs(pipeline);
-            foreach (var c in conduits) c.PreDrawObjects(e);
             foreach (var c in conduits) c.PostDrawObjects(e);
-            foreach (var c in conduits) c.DrawForeground(e);
-            foreach (var c in conduits) c.DrawOverlay(e);
             return box.BoundingBox;
         }
     }

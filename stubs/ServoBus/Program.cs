@@ -133,7 +133,7 @@ sealed class Servo
     }
 }
 
-/// <summary>Feetech STS packets: FF FF id len inst params.. checksum; answers PING and READ with status packets.</summary>
+/// <summary>Feetech STS packets: FF FF id len inst params.. checksum; answers READ with status packets.</summary>
 sealed class FeetechBus
 {
     readonly Dictionary<byte, Servo> _servos = new();
@@ -168,10 +168,6 @@ sealed class FeetechBus
         _servos.TryGetValue(id, out Servo servo);
         switch (inst)
         {
-            case 0x01:
-                Program.Log("PING id " + id + (servo == null ? " (no such servo)" : ""));
-                if (servo != null) Reply(id, new byte[0]);
-                break;
             case 0x02 when p.Length == 2:
                 if (servo == null) { Program.Log("READ id " + id + " (no such servo)"); break; }
                 servo.Update();

@@ -12,27 +12,9 @@ public partial struct Interval
 
     public static Interval Unset => new Interval(RhinoMath.UnsetValue, RhinoMath.UnsetValue);
 
-    public double Length => T1 - T0;
     public double Min => T0 <= T1 ? T0 : T1;
     public double Max => T0 <= T1 ? T1 : T0;
     public bool IsValid => RhinoMath.IsValidDouble(T0) && RhinoMath.IsValidDouble(T1);
-
-    /// <summary>Parameter at a normalised position (0 = T0, 1 = T1).</summary>
-    public double ParameterAt(double normalizedParameter) =>
-        RhinoMath.IsValidDouble(normalizedParameter) ? (1.0 - normalizedParameter) * T0 + normalizedParameter * T1 : RhinoMath.UnsetValue;
-
-    public double NormalizedParameterAt(double intervalParameter)
-    {
-        if (!RhinoMath.IsValidDouble(intervalParameter)) return RhinoMath.UnsetValue;
-        if (intervalParameter == T0) return 0.0;
-        if (intervalParameter == T1) return 1.0;
-        return T0 == T1 ? 0.0 : (intervalParameter - T0) / (T1 - T0);
-    }
-
-    public bool IncludesParameter(double t) => IncludesParameter(t, false);
-
-    public bool IncludesParameter(double t, bool strict) =>
-        IsValid && (strict ? Min < t && t < Max : Min <= t && t <= Max);
 
     public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0},{1}", T0, T1);
 }
@@ -85,10 +67,6 @@ public partial struct BoundingBox
         Min = new Point3d(Min.X - amount, Min.Y - amount, Min.Z - amount);
         Max = new Point3d(Max.X + amount, Max.Y + amount, Max.Z + amount);
     }
-
-    public bool Contains(Point3d point) =>
-        IsValid && point.IsValid
-        && Min.X <= point.X && point.X <= Max.X && Min.Y <= point.Y && point.Y <= Max.Y && Min.Z <= point.Z && point.Z <= Max.Z;
 
     /// <summary>The 8 corners: bottom (min Z) counter-clockwise from Min, then top in the same order; null if invalid.</summary>
     public Point3d[] GetCorners()

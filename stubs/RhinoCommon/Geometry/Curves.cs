@@ -51,22 +51,13 @@ public partial struct Line
 
     public double DistanceTo(Point3d testPoint, bool limitToFiniteSegment) =>
         ClosestPoint(testPoint, limitToFiniteSegment).DistanceTo(testPoint);
-
-    public bool Transform(Transform xform)
-    {
-        From = xform * From;
-        To = xform * To;
-        return true;
-    }
 }
 
 public partial class Polyline : List<Point3d>
 {
-    public Polyline() { }
     public Polyline(IEnumerable<Point3d> collection) : base(collection) { }
 
     public bool IsClosed => Curve.IsClosedPolyline(this, false);
-    public int SegmentCount => Math.Max(Count - 1, 0);
 
     public double Length
     {
@@ -120,17 +111,7 @@ public abstract partial class Curve : GeometryBase
         else for (int i = 0; i < Pts.Count; i++) Ts.Add(i);
     }
 
-    public Interval Domain
-    {
-        get => Pts.Count == 0 ? Interval.Unset : new Interval(Ts[0], Ts[Ts.Count - 1]);
-        set
-        {
-            if (Pts.Count < 2 || !(value.T0 < value.T1)) return;
-            double t0 = Ts[0], t1 = Ts[Ts.Count - 1];
-            for (int i = 0; i < Ts.Count; i++)
-                Ts[i] = i == 0 ? value.T0 : i == Ts.Count - 1 ? value.T1 : value.ParameterAt((Ts[i] - t0) / (t1 - t0));
-        }
-    }
+    public Interval Domain => Pts.Count == 0 ? Interval.Unset : new Interval(Ts[0], Ts[Ts.Count - 1]);
 
     public override bool IsValid
     {
@@ -174,16 +155,6 @@ public abstract partial class Curve : GeometryBase
         double s = t == t1 ? 1.0 : (t - t0) / (t1 - t0);
         Point3d a = Pts[i], b = Pts[i + 1];
         return new Point3d((1.0 - s) * a.X + s * b.X, (1.0 - s) * a.Y + s * b.Y, (1.0 - s) * a.Z + s * b.Z);
-    }
-
-    /// <summary>Unit direction of the segment at t.</summary>
-    public Vector3d TangentAt(double t)
-    {
-        if (Pts.Count < 2) return Vector3d.Zero;
-        int i = SegmentIndex(t);
-        var d = Pts[i + 1] - Pts[i];
-        d.Unitize();
-        return d;
     }
 
     public double GetLength()
@@ -271,15 +242,6 @@ public abstract partial class Curve : GeometryBase
         return polyline != null;
     }
 
-    /// <summary>Reverses the direction; the domain becomes [-T1, -T0].</summary>
-    public bool Reverse()
-    {
-        Pts.Reverse();
-        Ts.Reverse();
-        for (int i = 0; i < Ts.Count; i++) Ts[i] = -Ts[i];
-        return true;
-    }
-
     public override bool Transform(Transform xform)
     {
         for (int i = 0; i < Pts.Count; i++) Pts[i] = xform * Pts[i];
@@ -297,8 +259,6 @@ public abstract partial class Curve : GeometryBase
     }
 
     public Curve DuplicateCurve() => (Curve)Duplicate();
-
-    public NurbsCurve ToNurbsCurve() => Pts.Count < 2 ? null : new NurbsCurve(Pts, Ts);
 
     internal static bool ConsecutiveDistinct(IList<Point3d> points)
     {
@@ -333,11 +293,7 @@ public abstract partial class Curve : GeometryBase
 
 public partial class PolylineCurve : Curve
 {
-    public PolylineCurve() { }
     public PolylineCurve(IEnumerable<Point3d> points) : base(points, null) { }
-
-    public int PointCount => Pts.Count;
-    public Point3d Point(int index) => Pts[index];
 
     /// <summary>Consecutive points must differ, as for Rhino polyline curves.</summary>
     public override bool IsValid => base.IsValid && ConsecutiveDistinct(Pts) && !(Pts.Count < 4 && Pts[0] == Pts[Pts.Count - 1]);
@@ -347,28 +303,5 @@ public partial class NurbsCurve : Curve
 {
     internal NurbsCurve(IEnumerable<Point3d> points, IEnumerable<double> parameters) : base(points, parameters) { }
 
-    public int Degree => 1;
-    public NurbsCurvePointList Points => new NurbsCurvePointList(this);
-
     public override bool IsClosed => IsClosedPolyline(Pts, true);
-}
-
-public partial struct ControlPoint
-{
-    public ControlPoint(Point3d location) { Location = location; Weight = 1.0; }
-
-    public Point3d Location { get; set; }
-    public double Weight { get; set; }
-}
-
-public partial class NurbsCurvePointList : IEnumerable<ControlPoint>
-{
-    private readonly NurbsCurve _curve;
-    internal NurbsCurvePointList(NurbsCurve curve) { _curve = curve; }
-
-    public int Count => _curve.Pts.Count;
-    public ControlPoint this[int index] => new ControlPoint(_curve.Pts[index]);
-
-    public IEnumerator<ControlPoint> GetEnumerator() => _curve.Pts.Select(p => new ControlPoint(p)).GetEnumerator();
-    System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 }

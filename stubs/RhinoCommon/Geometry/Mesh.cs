@@ -51,18 +51,6 @@ public partial class Mesh : GeometryBase
         }
     }
 
-    /// <summary>True when the mesh has faces and every topological edge borders two or more faces.</summary>
-    public bool IsClosed
-    {
-        get
-        {
-            var t = Topology();
-            if (F.Count == 0 || t.EdgeFaces.Count == 0) return false;
-            foreach (var faces in t.EdgeFaces) if (faces.Count < 2) return false;
-            return true;
-        }
-    }
-
     public Mesh DuplicateMesh() => (Mesh)Duplicate();
 
     public override GeometryBase Duplicate()
@@ -232,8 +220,6 @@ public partial class Mesh : GeometryBase
         return best;
     }
 
-    public Point3d ClosestPoint(Point3d testPoint) => ClosestMeshPoint(testPoint, 0.0)?.Point ?? Point3d.Unset;
-
     public Vector3d NormalAt(MeshPoint meshPoint) =>
         NormalAt(meshPoint.FaceIndex, meshPoint.T[0], meshPoint.T[1], meshPoint.T[2], meshPoint.T[3]);
 
@@ -326,7 +312,6 @@ public partial struct MeshFace
     public int C { get; set; }
     public int D { get; set; }
 
-    public bool IsTriangle => C == D;
     public bool IsQuad => C != D;
 
     public bool IsValid(int vertexCount) =>
@@ -376,15 +361,6 @@ public partial class MeshVertexList : IEnumerable<Point3f>
     /// <summary>Stored in single precision, as mesh vertices are.</summary>
     public int Add(double x, double y, double z) => Add((float)x, (float)y, (float)z);
     public int Add(Point3d vertex) => Add(vertex.X, vertex.Y, vertex.Z);
-
-    public bool SetVertex(int index, double x, double y, double z)
-    {
-        if (index < 0 || index >= Items.Count) return false;
-        this[index] = new Point3f((float)x, (float)y, (float)z);
-        return true;
-    }
-
-    public bool SetVertex(int index, Point3d vertex) => SetVertex(index, vertex.X, vertex.Y, vertex.Z);
 
     public Point3d[] ToPoint3dArray() => Items.Select(p => (Point3d)p).ToArray();
 
@@ -453,7 +429,6 @@ public partial class MeshFaceList : IEnumerable<MeshFace>
     }
 
     public int AddFace(int vertex1, int vertex2, int vertex3) => AddFace(new MeshFace(vertex1, vertex2, vertex3));
-    public int AddFace(int vertex1, int vertex2, int vertex3, int vertex4) => AddFace(new MeshFace(vertex1, vertex2, vertex3, vertex4));
 
     /// <summary>
     /// Faces with repeated corners (same index or same position) are reduced to their distinct corners;
@@ -524,16 +499,6 @@ public partial class MeshVertexNormalList
     internal readonly List<Vector3f> Items = new List<Vector3f>();
     internal MeshVertexNormalList(Mesh mesh) { _mesh = mesh; }
 
-    public int Count => Items.Count;
-
-    public Vector3f this[int index]
-    {
-        get => Items[index];
-        set => Items[index] = value;
-    }
-
-    public void Clear() => Items.Clear();
-
     /// <summary>
     /// Per vertex: the unit normals of the faces using it, summed (last face first) and unitised; when they
     /// cancel, the first non-zero one of them. Not weighted by face area.
@@ -574,8 +539,6 @@ public partial class MeshFaceNormalList
     internal MeshFaceNormalList(Mesh mesh) { _mesh = mesh; }
 
     public int Count => Items.Count;
-    public Vector3f this[int index] => Items[index];
-    public void Clear() => Items.Clear();
 
     /// <summary>Unit normal of each face from the cross product of its diagonals (zero when degenerate).</summary>
     public bool ComputeFaceNormals()
@@ -602,16 +565,11 @@ public partial class MeshVertexColorList
     internal readonly List<Color> Items = new List<Color>();
     internal MeshVertexColorList(Mesh mesh) { _mesh = mesh; }
 
-    public int Count => Items.Count;
-
     public Color this[int index]
     {
         get => Items[index];
         set => Items[index] = value;
     }
-
-    public int Add(Color color) { Items.Add(color); return Items.Count - 1; }
-    public void Clear() => Items.Clear();
 
     /// <summary>One colour per vertex; false when the count does not match the vertex count.</summary>
     public bool SetColors(Color[] colors)
@@ -619,13 +577,6 @@ public partial class MeshVertexColorList
         if (colors == null || colors.Length != _mesh.V.Count) return false;
         Items.Clear();
         Items.AddRange(colors);
-        return true;
-    }
-
-    public bool CreateMonotoneMesh(Color baseColor)
-    {
-        Items.Clear();
-        Items.AddRange(Enumerable.Repeat(baseColor, _mesh.V.Count));
         return true;
     }
 }
@@ -636,10 +587,8 @@ internal sealed class MeshTopology
     internal readonly int Version;
     internal readonly List<Point3f> Positions = new List<Point3f>();
     internal readonly int[] VertexToTopo;
-    internal readonly List<List<int>> TopoToVertices = new List<List<int>>();
     internal readonly List<IndexPair> Edges = new List<IndexPair>();
     internal readonly List<List<int>> EdgeFaces = new List<List<int>>();
-    internal readonly List<int[]> FaceEdges = new List<int[]>();
 
     internal MeshTopology(Mesh mesh)
     {
@@ -654,16 +603,13 @@ internal sealed class MeshTopology
             {
                 byPosition[key] = t = Positions.Count;
                 Positions.Add(v[i]);
-                TopoToVertices.Add(new List<int>());
             }
             VertexToTopo[i] = t;
-            TopoToVertices[t].Add(i);
         }
         var edgeIndex = new Dictionary<(int, int), int>();
         for (int f = 0; f < mesh.F.Count; f++)
         {
             var face = mesh.F[f];
-            var faceEdges = new List<int>();
             if (face.IsValid(v.Count))
             {
                 var c = face.Corners();
@@ -679,10 +625,8 @@ internal sealed class MeshTopology
                         EdgeFaces.Add(new List<int>());
                     }
                     EdgeFaces[e].Add(f);
-                    faceEdges.Add(e);
                 }
             }
-            FaceEdges.Add(faceEdges.ToArray());
         }
     }
 }
@@ -695,20 +639,6 @@ public partial class MeshTopologyVertexList
     public int Count => _t.Positions.Count;
     public Point3f this[int topologyVertexIndex] => _t.Positions[topologyVertexIndex];
     public int TopologyVertexIndex(int vertexIndex) => _t.VertexToTopo[vertexIndex];
-    public int[] MeshVertexIndices(int topologyVertexIndex) => _t.TopoToVertices[topologyVertexIndex].ToArray();
-
-    public int[] ConnectedTopologyVertices(int topologyVertexIndex) =>
-        _t.Edges.Where(e => e.I == topologyVertexIndex || e.J == topologyVertexIndex)
-                .Select(e => e.I == topologyVertexIndex ? e.J : e.I).ToArray();
-
-    public int[] ConnectedFaces(int topologyVertexIndex)
-    {
-        var faces = new SortedSet<int>();
-        for (int e = 0; e < _t.Edges.Count; e++)
-            if (_t.Edges[e].I == topologyVertexIndex || _t.Edges[e].J == topologyVertexIndex)
-                faces.UnionWith(_t.EdgeFaces[e]);
-        return faces.ToArray();
-    }
 }
 
 public partial class MeshTopologyEdgeList
@@ -717,13 +647,5 @@ public partial class MeshTopologyEdgeList
     internal MeshTopologyEdgeList(MeshTopology topology) { _t = topology; }
 
     public int Count => _t.Edges.Count;
-    public IndexPair GetTopologyVertices(int topologyEdgeIndex) => _t.Edges[topologyEdgeIndex];
     public int[] GetConnectedFaces(int topologyEdgeIndex) => _t.EdgeFaces[topologyEdgeIndex].ToArray();
-    public int[] GetEdgesForFace(int faceIndex) => _t.FaceEdges[faceIndex];
-
-    public Line EdgeLine(int topologyEdgeIndex)
-    {
-        var e = _t.Edges[topologyEdgeIndex];
-        return new Line(_t.Positions[e.I], _t.Positions[e.J]);
-    }
 }

@@ -36,7 +36,6 @@ public partial struct Plane
     public Vector3d XAxis { get; set; }
     public Vector3d YAxis { get; set; }
     public Vector3d ZAxis { get; set; }
-    public Vector3d Normal => ZAxis;
 
     public double OriginX { get => Origin.X; set => Origin = new Point3d(value, Origin.Y, Origin.Z); }
     public double OriginY { get => Origin.Y; set => Origin = new Point3d(Origin.X, value, Origin.Z); }
@@ -44,7 +43,6 @@ public partial struct Plane
 
     public static Plane WorldXY => new Plane(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis, Vector3d.ZAxis);
     public static Plane WorldYZ => new Plane(Point3d.Origin, Vector3d.YAxis, Vector3d.ZAxis, Vector3d.XAxis);
-    public static Plane WorldZX => new Plane(Point3d.Origin, Vector3d.ZAxis, Vector3d.XAxis, Vector3d.YAxis);
     public static Plane Unset => new Plane(Point3d.Unset, Vector3d.Unset, Vector3d.Unset, Vector3d.Unset);
 
     private bool CreateFromFrame(Point3d origin, Vector3d xDirection, Vector3d yDirection)
@@ -113,13 +111,6 @@ public partial struct Plane
         return CreateFromFrame(o, x, y);
     }
 
-    public bool Translate(Vector3d delta)
-    {
-        if (!delta.IsValid) return false;
-        Origin += delta;
-        return true;
-    }
-
     /// <summary>Rotates about an axis through the plane origin.</summary>
     public bool Rotate(double angle, Vector3d axis) => Rotate(Math.Sin(angle), Math.Cos(angle), axis);
 
@@ -137,9 +128,6 @@ public partial struct Plane
         Origin = origin;
         return rc;
     }
-
-    public bool Rotate(double angle, Vector3d axis, Point3d centerOfRotation) =>
-        Rotate(Math.Sin(angle), Math.Cos(angle), axis, centerOfRotation);
 
     public bool Rotate(double sinAngle, double cosAngle, Vector3d axis, Point3d centerOfRotation)
     {
@@ -178,15 +166,6 @@ public partial struct Plane
         ClosestParameter(ptSample, out double s, out double t);
         ptPlane = new Point3d(s, t, DistanceTo(ptSample));
         return true;
-    }
-
-    /// <summary>Swaps X and Y and reverses Z.</summary>
-    public void Flip()
-    {
-        var x = XAxis;
-        XAxis = YAxis;
-        YAxis = x;
-        ZAxis = -ZAxis;
     }
 
     public override string ToString() =>

@@ -7,7 +7,6 @@ public partial struct Point3d : IEquatable<Point3d>
 {
     public Point3d(double x, double y, double z) { X = x; Y = y; Z = z; }
     public Point3d(Point3f point) : this(point.X, point.Y, point.Z) { }
-    public Point3d(Vector3d vector) : this(vector.X, vector.Y, vector.Z) { }
 
     public double X { get; set; }
     public double Y { get; set; }
@@ -39,16 +38,12 @@ public partial struct Point3d : IEquatable<Point3d>
 
     public static Point3d operator +(Point3d a, Point3d b) => new Point3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
     public static Point3d operator +(Point3d p, Vector3d v) => new Point3d(p.X + v.X, p.Y + v.Y, p.Z + v.Z);
-    public static Point3d operator +(Vector3d v, Point3d p) => new Point3d(p.X + v.X, p.Y + v.Y, p.Z + v.Z);
-    public static Point3d operator -(Point3d p, Vector3d v) => new Point3d(p.X - v.X, p.Y - v.Y, p.Z - v.Z);
     public static Vector3d operator -(Point3d a, Point3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
-    public static Point3d operator *(Point3d p, double t) => new Point3d(p.X * t, p.Y * t, p.Z * t);
     public static Point3d operator *(double t, Point3d p) => new Point3d(p.X * t, p.Y * t, p.Z * t);
     public static Point3d operator /(Point3d p, double t) => new Point3d(p.X / t, p.Y / t, p.Z / t);
     public static bool operator ==(Point3d a, Point3d b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
     public static bool operator !=(Point3d a, Point3d b) => !(a == b);
     public static implicit operator Point3d(Point3f p) => new Point3d(p.X, p.Y, p.Z);
-    public static explicit operator Point3d(Vector3d v) => new Point3d(v.X, v.Y, v.Z);
 
     public bool Equals(Point3d other) => this == other;
     public override bool Equals(object obj) => obj is Point3d p && this == p;
@@ -60,7 +55,6 @@ public partial struct Vector3d : IEquatable<Vector3d>
 {
     public Vector3d(double x, double y, double z) { X = x; Y = y; Z = z; }
     public Vector3d(Point3d point) : this(point.X, point.Y, point.Z) { }
-    public Vector3d(Vector3f vector) : this(vector.X, vector.Y, vector.Z) { }
 
     public double X { get; set; }
     public double Y { get; set; }
@@ -81,8 +75,6 @@ public partial struct Vector3d : IEquatable<Vector3d>
     public bool IsValid => RhinoMath.IsValidDouble(X) && RhinoMath.IsValidDouble(Y) && RhinoMath.IsValidDouble(Z);
     public double Length => GetLengthHelper(X, Y, Z);
     public double SquareLength => X * X + Y * Y + Z * Z;
-    public bool IsTiny() => IsTiny(RhinoMath.ZeroTolerance);
-    public bool IsTiny(double tolerance) => Math.Abs(X) <= tolerance && Math.Abs(Y) <= tolerance && Math.Abs(Z) <= tolerance;
 
     // Length without overflow: the largest component is factored out first.
     internal static double GetLengthHelper(double dx, double dy, double dz)
@@ -125,13 +117,6 @@ public partial struct Vector3d : IEquatable<Vector3d>
             }
         }
         return false;
-    }
-
-    public bool Reverse()
-    {
-        if (!IsValid) return false;
-        X = -X; Y = -Y; Z = -Z;
-        return true;
     }
 
     /// <summary>Sets this vector perpendicular to <paramref name="other"/> (largest two components swapped, one negated).</summary>

@@ -61,15 +61,6 @@ public partial struct Transform
         }
     }
 
-    public bool IsValid
-    {
-        get
-        {
-            for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) if (!RhinoMath.IsValidDouble(this[r, c])) return false;
-            return true;
-        }
-    }
-
     public bool IsIdentity
     {
         get
@@ -137,16 +128,6 @@ public partial struct Transform
             if (Math.Abs(m.M23) < zeroTol) m.M23 = 0.0;
         }
         return m;
-    }
-
-    public static Transform Scale(Point3d anchor, double scaleFactor)
-    {
-        var t = Identity;
-        t.M00 = t.M11 = t.M22 = scaleFactor;
-        t.M03 = (1.0 - scaleFactor) * anchor.X;
-        t.M13 = (1.0 - scaleFactor) * anchor.Y;
-        t.M23 = (1.0 - scaleFactor) * anchor.Z;
-        return t;
     }
 
     /// <summary>Non-uniform scale along the plane's axes about its origin.</summary>
@@ -220,15 +201,6 @@ public partial struct Transform
         for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) inverseTransform[r, c] = a[r, 4 + c];
         return true;
     }
-
-    public Transform Transpose()
-    {
-        var t = new Transform();
-        for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) t[c, r] = this[r, c];
-        return t;
-    }
-
-    public static Transform Multiply(Transform a, Transform b) => a * b;
 
     public static Transform operator *(Transform a, Transform b)
     {
