@@ -78,7 +78,7 @@ namespace Beltelor.Tests
         }
 
         [Fact]
-        public void RrtRefusesACollidingStartOrGoal()
+        public void RrtRefusesACollidingGoal()
         {
             var chain = Ur5Chain();
             var scene = new CollisionScene(chain, null);

@@ -72,7 +72,7 @@ namespace Beltelor.Tests
         }
 
         [Fact]
-        public void SeamGoesToThePlusXSideOrNearestTheSeamPoint()
+        public void SeamGoesNearestTheSeamPoint()
         {
             var layers = PlanarSlicer.Slice(Box(0, 0, 0, 10, 6, 4), 1.0);
             PathResampler.ResamplePreservingCorners(layers, 1.0, 20.0);

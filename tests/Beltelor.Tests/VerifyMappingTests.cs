@@ -164,7 +164,7 @@ namespace Beltelor.Tests
         }
 
         [Fact]
-        public void AppendVerificationCopiesAConfigFromOutsideTheUserRegistryAndAppendsInPlaceInside()
+        public void AppendVerificationAppendsInPlaceInsideTheUserRegistry()
         {
             RegistryTests.UseTempUserRegistry();
             string dir = CalibrationYamlWriter.UserRegistryDirectory;
