@@ -127,8 +127,9 @@ namespace Beltelor.Tests
             var points = Items(map, "points");
             Assert.True(points.Count > 100);
             Assert.Equal(points.Count, Items(map, "colors").Count);
-            int nearest = Enumerable.Range(0, points.Count).OrderBy(i => Item<Point3d>(map, "points", i).DistanceTo(Point3d.Origin)).First();
-            Assert.Equal((0, 255), (Item<System.Drawing.Color>(map, "colors", nearest).R, Item<System.Drawing.Color>(map, "colors", nearest).B));   // blue nearest the base
+            var distances = points.Select(g => { g.CastTo(out Point3d p); return p.DistanceTo(Point3d.Origin); }).ToList();
+            var nearest = Item<System.Drawing.Color>(map, "colors", distances.IndexOf(distances.Min()));
+            Assert.Equal((0, 255), (nearest.R, nearest.B));   // blue nearest the base
             var outline = Item<Curve>(map, "boundary");
             Assert.True(outline.IsClosed);
         }
