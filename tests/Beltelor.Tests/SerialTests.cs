@@ -82,14 +82,20 @@ namespace Beltelor.Tests
             Assert.True(double.IsNaN(raw[3]));
             Assert.Contains("Joint 3: FAILED (servo did not respond)", Item<string>(calibrate, "log"));
 
-            // A mapping of a subset of joints drives each servo from its own source joint: servo 2 from joint 2 (90° → 3071).
+            // A mapping of a subset of joints drives each servo from its own source joint: servo 2 from joint 2,
+            // in position (90° → 3071) and in speed (45° in 500 ms → 1024 steps/s).
             Set(send, "jointMap", new JointMapping("pan+elbow", new[] { new JointMapEntry(0, 1, 0), new JointMapEntry(2, 1, 0) }));
+            Set(send, "delayMs", 500);
             Set(send, "send", false);
             host.Solve();
             Set(send, "send", true);
             host.Solve();
             WaitForLog(send, "Port closed.");
-            Assert.Contains("  id 2: 3071 ", bus.Log.Last(l => l.StartsWith("SYNC WRITE")));
+            Func<string, bool> mappedWrite = l => l.StartsWith("SYNC WRITE 0x2A  id 1: ") && !l.Contains("id 3: ");
+            var mapped = bus.WaitFor(log => log.Count(mappedWrite) >= 3).Where(mappedWrite).ToArray();
+            Assert.Equal(3, mapped.Length);
+            Assert.EndsWith("  id 2: 2048 1024", mapped[0]);
+            Assert.Contains("  id 2: 3071 ", mapped[2]);
         }
 
         [Fact]

@@ -364,6 +364,12 @@ namespace Beltelor.Grasshopper.Components
                         }
                     }
 
+                    // Each servo's speed comes from its own commanded value, mapped as its position is.
+                    double[] fromAngles = rawAngles;
+                    double[] nextAngles = wp < trajectory.Count - 1 ? trajectory[wp + 1] : null;
+                    if (nextAngles != null && jointMap != null && jointMap.Name != "Identity")
+                    { fromAngles = angles; nextAngles = jointMap.ToFirmware(nextAngles); }
+
                     int n = Math.Min(angles.Length, servoIds.Length);
                     byte[] ids = new byte[n];
                     ushort[] positions = new ushort[n];
@@ -377,9 +383,8 @@ namespace Beltelor.Grasshopper.Components
                         // Auto-compute speed: servo moves the angular distance in delayMs milliseconds
                         if (useSpeedCtrl && wp < trajectory.Count - 1)
                         {
-                            double[] nextAngles = trajectory[wp + 1];
-                            double deltaRad = k < nextAngles.Length && k < rawAngles.Length
-                                ? Math.Abs(nextAngles[k] - rawAngles[k])
+                            double deltaRad = k < nextAngles.Length && k < fromAngles.Length
+                                ? Math.Abs(nextAngles[k] - fromAngles[k])
                                 : 0.0;
                             speeds[k] = FeetechPacket.ComputeServoSpeed(deltaRad, delayMs);
                         }
