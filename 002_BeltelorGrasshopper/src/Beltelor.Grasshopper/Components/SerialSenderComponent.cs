@@ -366,7 +366,7 @@ namespace Beltelor.Grasshopper.Components
 
                     // Each servo's speed comes from its own commanded value, mapped as its position is.
                     double[] fromAngles = rawAngles;
-                    double[] nextAngles = wp < trajectory.Count - 1 ? trajectory[wp + 1] : null;
+                    double[] nextAngles = useSpeedCtrl && wp < trajectory.Count - 1 ? trajectory[wp + 1] : null;
                     if (nextAngles != null && jointMap != null && jointMap.Name != "Identity")
                     { fromAngles = angles; nextAngles = jointMap.ToFirmware(nextAngles); }
 
