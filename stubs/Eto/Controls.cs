@@ -4,7 +4,7 @@ using WF = System.Windows.Forms;
 
 namespace Eto.Forms
 {
-    public abstract class Control
+    public abstract class Control : IDisposable
     {
         internal Control(WF.Control native)
         {
@@ -12,6 +12,8 @@ namespace Eto.Forms
         }
 
         internal WF.Control Native { get; }
+
+        public void Dispose() => Native.Dispose();
 
         public bool Enabled
         {

@@ -410,8 +410,9 @@ namespace Grasshopper.Kernel
             public bool GetDataList<T>(int index, List<T> list)
             {
                 var data = _c.Params.Input[index].VolatileData;
-                foreach (var goo in data.AllData(true))
-                    if (Get(goo, out T value)) list.Add(value);
+                foreach (var goo in data.AllData(false))
+                    if (goo == null) list.Add(default);   // an empty item stays in the list, as in Grasshopper
+                    else if (Get(goo, out T value)) list.Add(value);
                 return !data.IsEmpty;
             }
 

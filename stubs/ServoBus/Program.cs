@@ -94,7 +94,7 @@ static class Program
 /// <summary>One STS servo: a register table, with the present position driven toward the goal.</summary>
 sealed class Servo
 {
-    const int Torque = 0x28, Goal = 0x2A, Speed = 0x2C, Present = 0x38;
+    const int Torque = 0x28, Goal = 0x2A, Speed = 0x2E, Present = 0x38;
     const double TopSpeed = 4000; // steps/s when the goal speed is 0
     static readonly Stopwatch Clock = Stopwatch.StartNew();
 

@@ -14,7 +14,7 @@ namespace Beltelor.Tests
     {
         // Spheres (mm): base r60 at the origin, arm r60 at (0,0,100), hand r60 200 mm out along the
         // hand from (200,0,100); j2 = 2.6 swings the hand into the base. tool0 300 mm out from the hand frame.
-        const string Urdf = @"<robot name='c'>
+        internal const string Urdf = @"<robot name='c'>
   <link name='base'><collision><geometry><sphere radius='0.06'/></geometry></collision></link>
   <link name='arm'><collision><geometry><sphere radius='0.06'/></geometry></collision></link>
   <link name='hand'><collision><origin xyz='0.2 0 0'/><geometry><sphere radius='0.06'/></geometry></collision></link>
@@ -46,6 +46,12 @@ namespace Beltelor.Tests
             Assert.Equal(new[] { "forearm_link vs on_forearm" }, Pairs(scene, new double[6]));
             Assert.Empty(Pairs(scene, new double[] { 0, -0.6, 0, 0, 0, 0 }));      // shoulder lifts the arm clear of both
             Assert.Equal(9, scene.Names.Count);
+
+            // A rod across the forearm, its points listed from the middle: its hull keeps both ends.
+            var rod = new Mesh();
+            foreach (double y in new[] { 200.0, 700, -100, 500, 300 }) rod.Vertices.Add(620, y, 89);
+            scene.AddObstacle("rod", rod);
+            Assert.Equal(new[] { "forearm_link vs on_forearm", "forearm_link vs rod" }, Pairs(scene, new double[6]));
         }
 
         [Fact]

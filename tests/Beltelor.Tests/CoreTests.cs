@@ -99,7 +99,7 @@ namespace Beltelor.Tests
             Assert.Equal(Math.PI, FeetechPacket.ServoPositionToRadians(4095), 12);
 
             var sync = FeetechPacket.BuildSyncWritePositionAndSpeed(new byte[] { 1, 2 }, new ushort[] { 0x0102, 4095 }, new ushort[] { 300, 0 });
-            Assert.Equal(new byte[] { 0xFF, 0xFF, 0xFE, 14, 0x83, 0x2A, 4, 1, 0x02, 0x01, 0x2C, 0x01, 2, 0xFF, 0x0F, 0, 0 }, sync.Take(sync.Length - 1).ToArray());
+            Assert.Equal(new byte[] { 0xFF, 0xFF, 0xFE, 18, 0x83, 0x2A, 6, 1, 0x02, 0x01, 0, 0, 0x2C, 0x01, 2, 0xFF, 0x0F, 0, 0, 0, 0 }, sync.Take(sync.Length - 1).ToArray());
             int sum = 0;
             for (int i = 2; i < sync.Length - 1; i++) sum += sync[i];
             Assert.Equal((byte)(~sum & 0xFF), sync[sync.Length - 1]);
@@ -119,7 +119,7 @@ namespace Beltelor.Tests
             string bin = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".stl");
             using (var w = new BinaryWriter(File.Create(bin)))
             {
-                w.Write(new byte[80]);
+                w.Write(System.Text.Encoding.ASCII.GetBytes("solid part, binary".PadRight(80)));
                 w.Write(2u);
                 float[][] tris = { new float[] { 0, 0, 0, 10, 0, 0, 10, 10, 0 }, new float[] { 0, 0, 0, 10, 10, 0, 0, 10, 0 } };
                 foreach (var t in tris)

@@ -149,6 +149,22 @@ namespace Beltelor.Tests
             Assert.Contains("link_4 vs obstacle_0", pairs.get_DataList(new GH_Path(0)).Select(g => g.ToString()));
             Assert.Equal("OK", pairs.get_DataList(new GH_Path(1)).Single().ToString());
             Assert.False(Item<bool>(cc, "allValid"));
+
+            // The cached scene follows a moved box, and another robot of the same size (its hand raised clear of the base).
+            Set(cc, "obstacles", Box(700, -100, 1300, 800, 100, 1500));
+            host.Solve();
+            Assert.True(Item<bool>(cc, "allValid"));
+            string low = Path.Combine(Path.GetTempPath(), "beltelor-" + System.Guid.NewGuid().ToString("N") + ".urdf"), high = low + ".urdf";
+            File.WriteAllText(low, CollisionTests.Urdf);
+            File.WriteAllText(high, CollisionTests.Urdf.Replace("<child link='hand'/><origin xyz='0.2 0 0'/>", "<child link='hand'/><origin xyz='0.2 0 0.3'/>"));
+            var cc2 = host.Add<CollisionCheckComponent>();
+            Set(cc2, "jointAngles", Configs(new double[] { 0, 149 }));
+            foreach (var (file, valid) in new[] { (low, false), (high, true) })
+            {
+                Set(cc2, "urdfPath", file);
+                host.Solve();
+                Assert.Equal(valid, Item<bool>(cc2, "allValid"));
+            }
         }
 
         [Fact]

@@ -77,6 +77,12 @@ namespace Beltelor.Tests
                 Assert.True(tip.ZAxis * f.ZAxis < -0.99);                 // the tool approaches along -frame Z
             }
 
+            Set(place, "obs", Box(350, -300, 0, 450, -200, 300));     // moved, with the same vertex count
+            host.Solve();
+            Assert.Empty(Items(place, "T"));
+            Set(place, "obs", Box(350, -200, 0, 450, -100, 300));
+            host.Solve();
+            Assert.NotEmpty(Items(place, "T"));
             Set(place, "tol", 2.0);
             host.Solve();
             Assert.Empty(Items(place, "T"));

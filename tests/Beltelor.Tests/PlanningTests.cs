@@ -136,6 +136,7 @@ namespace Beltelor.Tests
             Assert.Equal("OK", pairs.get_DataList(new GH_Path(0)).Single().ToString());
             Assert.Equal("__tool__ vs obstacle_0", pairs.get_DataList(new GH_Path(traj.PathCount - 1)).Single().ToString());
             Assert.Contains("Collisions: 6/", Item<string>(cp, "log"));
+            Assert.Contains($"Avg TCP error: {Enumerable.Range(0, 12).Average(i => tips[i < 6 ? i : traj.PathCount - 12 + i].DistanceTo(frames[i].Origin)):F3} mm", Item<string>(cp, "log"));   // over the 12 path waypoints only
         }
 
         [Fact]

@@ -176,7 +176,7 @@ namespace Beltelor.Tests
         {
             var host = new GhTestHost();
             var pose = host.Add<ListToPoseComponent>();
-            Set(pose, "numbers", "0", " -45 ", ", ", "90,", "", "12.5");
+            Set(pose, "numbers", "0", " -45 ", ", ", null, "90,", "", "12.5");
             host.Solve();
 
             Assert.Equal("0,-45,90,12.5", Item<string>(pose, "pose"));

@@ -144,6 +144,11 @@ convention_profile:
             Assert.Equal("identity · Hand-authored estimate", reopened[1].Message);
             Assert.Equal("Identity", reopened[2].Message);
             Assert.Contains(reopened[2].RuntimeMessages(GH_RuntimeMessageLevel.Warning), w => w.StartsWith("No robot config named 'roarm-m9/identity'"));
+            var resaved = new GH_Chunk("Data");
+            reopened[2].Write(resaved);
+            string key = null;
+            Assert.True(resaved.TryGetString("JointMappingKey", ref key));
+            Assert.Equal("roarm-m9/identity", key);                                  // the missing choice is kept
         }
     }
 }

@@ -94,7 +94,7 @@ namespace Beltelor.Tests
             Func<string, bool> mappedWrite = l => l.StartsWith("SYNC WRITE 0x2A  id 1: ") && !l.Contains("id 3: ");
             var mapped = bus.WaitFor(log => log.Count(mappedWrite) >= 3).Where(mappedWrite).ToArray();
             Assert.Equal(3, mapped.Length);
-            Assert.EndsWith("  id 2: 2048 1024", mapped[0]);
+            Assert.EndsWith("  id 2: 2048 0 1024", mapped[0]);
             Assert.Contains("  id 2: 3071 ", mapped[2]);
         }
 
@@ -144,6 +144,15 @@ namespace Beltelor.Tests
         public void SerialReportsAHeldOrMissingPort()
         {
             string port = Path.Combine(Path.GetTempPath(), "beltelor-no-arm-" + Guid.NewGuid().ToString("N"));
+            // Two shared senders on one port: the claim holds until the last of them releases it.
+            var first = SerialPortArbiter.TryAcquire(port, "Px-Serial send", false, out _);
+            var second = SerialPortArbiter.TryAcquire(port, "Px-Serial send", false, out _);
+            first.Dispose();
+            Assert.Null(SerialPortArbiter.TryAcquire(port, "Px-VerifyMapping wizard", true, out string holder));
+            Assert.Equal("Px-Serial send", holder);
+            second.Dispose();
+            using (var wizard = SerialPortArbiter.TryAcquire(port, "Px-VerifyMapping wizard", true, out _)) Assert.NotNull(wizard);
+
             var host = new GhTestHost();
             var send = host.Add<SerialSenderComponent>();
             Set(send, "trajectory", Trajectory(new[] { 1.0, 2.0 }));
@@ -157,7 +166,7 @@ namespace Beltelor.Tests
             host.Solve();
             Set(send, "send", true);
             host.Solve();
-            Assert.Contains("Error: ", WaitForLog(send, "Port kept alive"));
+            Assert.DoesNotContain("Port kept alive", WaitForLog(send, "Error: "));   // a port that never opened is not kept
         }
 
         [Fact]

@@ -167,7 +167,9 @@ namespace Beltelor.Collision
             double eps = 1e-9 * Math.Max(box.Diagonal.Length, 1e-9);
 
             int i0 = 0, i1 = -1, i2 = -1, i3 = -1;
-            for (int i = 1; i < n; i++) if (pts[i].X < pts[i0].X) i0 = i;
+            // Lowest X, ties by Y then Z: always a hull vertex (an end of a collinear set).
+            for (int i = 1; i < n; i++)
+                if (pts[i].X < pts[i0].X || pts[i].X == pts[i0].X && (pts[i].Y < pts[i0].Y || pts[i].Y == pts[i0].Y && pts[i].Z < pts[i0].Z)) i0 = i;
             double best = eps;
             for (int i = 0; i < n; i++) { double v = pts[i].DistanceTo(pts[i0]); if (v > best) { best = v; i1 = i; } }
             if (i1 < 0) return new[] { pts[i0] };

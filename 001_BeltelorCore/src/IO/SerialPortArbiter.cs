@@ -25,6 +25,7 @@ namespace Beltelor.Core.IO
         {
             public string Owner;
             public bool Exclusive;
+            public int Holders = 1;
         }
 
         private sealed class Token : IDisposable
@@ -66,20 +67,20 @@ namespace Beltelor.Core.IO
                         heldBy = existing.Owner;
                         return null;
                     }
-                    // Shared + shared: no ownership change, nothing to release.
-                    return new Token(release: null);
+                    // Shared + shared: no ownership change; the claim lasts until its last holder releases it.
+                    existing.Holders++;
                 }
 
-                var claim = new Claim { Owner = owner, Exclusive = exclusive };
+                var claim = existing ?? new Claim { Owner = owner, Exclusive = exclusive };
                 _claims[portName] = claim;
                 return new Token(release: () =>
                 {
                     lock (_lock)
                     {
                         // Only release if the claim is still ours (defensive against a
-                        // double-dispose clearing a later claim).
+                        // double-dispose clearing a later claim) and no other holder shares it.
                         if (_claims.TryGetValue(portName, out Claim current)
-                            && ReferenceEquals(current, claim))
+                            && ReferenceEquals(current, claim) && --claim.Holders == 0)
                         {
                             _claims.Remove(portName);
                         }

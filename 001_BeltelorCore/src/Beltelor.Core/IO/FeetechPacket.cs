@@ -22,8 +22,8 @@ namespace Beltelor.Core.IO
         // Memory registers
         public const byte REG_GOAL_POSITION_L = 0x2A;
         public const byte REG_GOAL_POSITION_H = 0x2B;
-        public const byte REG_GOAL_SPEED_L = 0x2C;
-        public const byte REG_GOAL_SPEED_H = 0x2D;
+        public const byte REG_GOAL_SPEED_L = 0x2E;
+        public const byte REG_GOAL_SPEED_H = 0x2F;
         public const byte REG_TORQUE_ENABLE = 0x28;
         public const byte REG_PRESENT_POSITION_L = 0x38;
         public const byte REG_PRESENT_POSITION_H = 0x39;
@@ -86,7 +86,7 @@ namespace Beltelor.Core.IO
 
         /// <summary>
         /// SYNC WRITE that sets goal position and speed for each servo.
-        /// Data layout per servo: Goal_Position_L, H, Goal_Speed_L, H = 4 bytes.
+        /// Data layout per servo: Goal_Position_L, H, Goal_Time_L, H (0), Goal_Speed_L, H = 6 bytes.
         /// </summary>
         public static byte[] BuildSyncWritePositionAndSpeed(byte[] ids, ushort[] positions, ushort[] speeds)
         {
@@ -94,7 +94,7 @@ namespace Beltelor.Core.IO
                 throw new ArgumentException("IDs, positions, and speeds must have the same non-zero length.");
 
             byte startAddr = REG_GOAL_POSITION_L; // 0x2A = 42 (Goal_Position_L)
-            byte dataPerServo = 4; // 4 bytes: posL, posH, speedL, speedH
+            byte dataPerServo = 6; // 6 bytes: posL, posH, timeL, timeH, speedL, speedH
             byte length = (byte)(2 + ids.Length * (1 + dataPerServo) + 2);
 
             var packet = new List<byte> { 0xFF, 0xFF, 0xFE, length };
@@ -107,6 +107,8 @@ namespace Beltelor.Core.IO
                 packet.Add(ids[i]);
                 packet.Add((byte)(positions[i] & 0xFF));
                 packet.Add((byte)((positions[i] >> 8) & 0xFF));
+                packet.Add(0);
+                packet.Add(0);
                 packet.Add((byte)(speeds[i] & 0xFF));
                 packet.Add((byte)((speeds[i] >> 8) & 0xFF));
             }

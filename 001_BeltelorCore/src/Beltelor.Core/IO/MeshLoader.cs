@@ -33,10 +33,11 @@ namespace Beltelor.Core.IO
                     bool isAscii = false;
                     using (var fs = File.OpenRead(path))
                     {
-                        byte[] header = new byte[80];
-                        int bytesRead = fs.Read(header, 0, 80);
-                        string hStr = Encoding.ASCII.GetString(header, 0, bytesRead).Trim().ToLower();
-                        if (hStr.StartsWith("solid"))
+                        byte[] header = new byte[84];
+                        int bytesRead = fs.Read(header, 0, 84);
+                        string hStr = Encoding.ASCII.GetString(header, 0, Math.Min(bytesRead, 80)).Trim().ToLower();
+                        // A binary header may start with "solid" too: its size then matches its triangle count.
+                        if (hStr.StartsWith("solid") && !(bytesRead == 84 && fs.Length == 84 + 50L * BitConverter.ToUInt32(header, 80)))
                             isAscii = true;
                     }
 

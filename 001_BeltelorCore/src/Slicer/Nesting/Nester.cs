@@ -89,7 +89,7 @@ namespace Beltelor.Slicer.Nesting
 
         static List<Point3d> Points(Curve curve)
         {
-            if (curve.TryGetPolyline(out Polyline pl)) return pl;
+            if (curve.TryGetPolyline(out Polyline pl)) return pl.ToList();
             return curve.DivideByCount(64, true).Select(curve.PointAt).ToList();
         }
 

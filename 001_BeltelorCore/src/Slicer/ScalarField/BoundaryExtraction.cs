@@ -201,7 +201,7 @@ namespace Beltelor.Slicer.ScalarField
             {
                 var c = Longest(m, field, level);
                 if (c == null) continue;
-                var pts = c.IsClosed ? c.Take(c.Count - 1).ToList() : c;
+                var pts = c.IsClosed ? c.Take(c.Count - 1).ToList() : c.ToList();
                 var sum = Point3d.Origin;
                 foreach (var p in pts) sum += p;
                 centres.Add(sum / pts.Count);

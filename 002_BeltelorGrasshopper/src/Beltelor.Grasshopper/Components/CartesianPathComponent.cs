@@ -229,7 +229,7 @@ namespace Beltelor.Grasshopper.Components
 
             // What was actually wired — reported below, because the toolAxis-default-
             // wins-silently failure was nearly invisible (curves + unwired toolAxis = every Z up).
-            int curveItems = 0, planeItems = 0, pointItems = 0;
+            int curveItems = 0, planeItems = 0, pointItems = 0, sampleItems = 0;
             for (int b = 0; b < pathTree.Branches.Count; b++)
             {
                 var branch = pathTree.Branches[b];
@@ -253,7 +253,7 @@ namespace Beltelor.Grasshopper.Components
                             foreach (var t in ts)
                             {
                                 var p = crv.PointAt(t);
-                                branchPlanes.Add(new Plane(p, ToolAxisFor(p))); pointItems++;
+                                branchPlanes.Add(new Plane(p, ToolAxisFor(p))); sampleItems++;
                             }
                         }
                     }
@@ -334,7 +334,7 @@ namespace Beltelor.Grasshopper.Components
                 string axisInfo = refMesh is null ? $"toolAxis=({toolAxis.X:F2},{toolAxis.Y:F2},{toolAxis.Z:F2})" : $"surface-following refMesh ({refMesh.Faces.Count} faces)";
                 var provenance = new List<string>();
                 if (planeItems   > 0) provenance.Add($"{planeItems} plane(s) read as toolpath frames (tool along −Z, as Px-ProcFrames and Px-PlacePart write them)");
-                if (curveItems   > 0) provenance.Add($"{curveItems} curve(s) → {pointItems} samples ({axisInfo})");
+                if (curveItems   > 0) provenance.Add($"{curveItems} curve(s) → {sampleItems} samples ({axisInfo})");
                 if (pointItems   > 0) provenance.Add($"{pointItems} point(s) rebuilt ({axisInfo})");
                 sb.AppendLine("Frame provenance: " + string.Join("; ", provenance));
                 // refMesh and toolAxis are Pt/Curve-path controls — Planes carry their own
@@ -495,7 +495,7 @@ namespace Beltelor.Grasshopper.Components
                     DA.SetDataList(3, trajectory[trajectory.Count - 1].Select(v => useDegrees ? v * 180.0 / Math.PI : v).ToList());
                 }
 
-                double avgErr = trajectory.Count > 0 ? totalErr / trajectory.Count : 0;
+                double avgErr = solvedTargets.Count > 0 ? totalErr / solvedTargets.Count : 0;   // over the path's own waypoints, not the travel
                 sb.AppendLine($"Solved: {trajectory.Count} waypoints");
                 sb.AppendLine($"Avg TCP error: {avgErr:F3} mm");
                 if (warnings > 0) sb.AppendLine($"⚠ {warnings} points with >5mm error");

@@ -44,7 +44,7 @@ namespace Beltelor.Grasshopper.Components
             }
 
             var cleaned = data
-                .Select(n => n.Trim(' ', '\r', '\n', ','))
+                .Select(n => n?.Trim(' ', '\r', '\n', ','))
                 .Where(n => !string.IsNullOrWhiteSpace(n));
 
             string res = string.Join(",", cleaned);

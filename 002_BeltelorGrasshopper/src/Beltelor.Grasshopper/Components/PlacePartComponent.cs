@@ -46,6 +46,7 @@ namespace Beltelor.Grasshopper.Components
         private volatile bool _showTrials;
         private Transform _previewBest = Transform.Identity;
         private bool _previewBestValid;
+        private readonly object _previewLock = new();   // the worker writes _previewBest while the UI draws it
         private Point3d[]? _partBoxCorners;
         private long _lastRedrawTicks;
 
@@ -656,8 +657,8 @@ namespace Beltelor.Grasshopper.Components
                     // Display only — never recompute, resample, or call back into Rhino.
                     if (progress.BestX != null && snap.ShowTrials)
                     {
-                        _previewBest = PlacementFitnessEvaluator.BuildPlacementTransform(progress.BestX, pivot);
-                        _previewBestValid = true;
+                        var best = PlacementFitnessEvaluator.BuildPlacementTransform(progress.BestX, pivot);
+                        lock (_previewLock) { _previewBest = best; _previewBestValid = true; }
                     }
                     UpdateMessageFromWorker(progress.Stage == "grid"
                         ? $"grid {progress.TotalEvaluations} evals, best ff={progress.BestScore.FeasibleFraction:P0}"
@@ -867,7 +868,8 @@ namespace Beltelor.Grasshopper.Components
                 if (_running && _showTrials && _partBoxCorners != null)
                 {
                     var g1 = _latestTrial?.T;
-                    var g2 = _previewBestValid ? (Transform?)_previewBest : null;
+                    Transform? g2;
+                    lock (_previewLock) g2 = _previewBestValid ? (Transform?)_previewBest : null;
                     foreach (var gOpt in new[] { g1, g2 })
                     {
                         if (!(gOpt is Transform g)) continue;
@@ -891,8 +893,10 @@ namespace Beltelor.Grasshopper.Components
                     : Color.FromArgb(220, (int)(255 * (1.0 - ff) * 2.0), 255, 40); // yellow → green
                 DrawBox(args, trial.T, c, 2);
             }
-            if (_previewBestValid)
-                DrawBox(args, _previewBest, Color.FromArgb(255, 0, 220, 80), 3);
+            Transform? best;
+            lock (_previewLock) best = _previewBestValid ? (Transform?)_previewBest : null;
+            if (best is Transform bestT)
+                DrawBox(args, bestT, Color.FromArgb(255, 0, 220, 80), 3);
         }
 
         private void DrawBox(IGH_PreviewArgs args, Transform t, Color color, int thickness)
@@ -956,9 +960,11 @@ namespace Beltelor.Grasshopper.Components
                 var last = s.Frames[s.Frames.Count - 1].Origin;
                 sb.Append($"|{first.X:F2},{first.Y:F2},{first.Z:F2}|{last.X:F2},{last.Y:F2},{last.Z:F2}");
             }
-            sb.Append('|').Append(s.PartMesh?.Vertices.Count ?? 0);
+            foreach (var f in s.Frames)   // every frame, with its orientation
+                sb.Append($"|{f.Origin.X:F2},{f.Origin.Y:F2},{f.Origin.Z:F2};{f.XAxis.X:F4},{f.XAxis.Y:F4},{f.XAxis.Z:F4};{f.YAxis.X:F4},{f.YAxis.Y:F4},{f.YAxis.Z:F4}");
+            sb.Append('|').Append(s.PartMesh?.Vertices.Count ?? 0).Append('#').Append(s.PartMesh == null ? 0 : Helpers.CollisionHelper.VertexHash(s.PartMesh));
             sb.Append('|').Append(s.Obstacles.Count);
-            foreach (var m in s.Obstacles) sb.Append(',').Append(m?.Vertices.Count ?? 0);
+            foreach (var m in s.Obstacles) sb.Append(',').Append(m?.Vertices.Count ?? 0).Append('#').Append(m == null ? 0 : Helpers.CollisionHelper.VertexHash(m));
             sb.Append('|').Append(s.Tool?.ToString() ?? "notool");
             sb.Append($"|{s.PosTol}|{s.SpinFree}|{s.Stride}|{s.GridDivs}|{s.Population}|{s.Generations}|{s.Seed}");
             sb.Append('|').Append(string.Join(";", s.LockJoints));

@@ -337,8 +337,8 @@ namespace Beltelor.Grasshopper.Components
                         ReadTimeout = 500, WriteTimeout = 500,
                         DtrEnable = true, RtsEnable = true,
                     };
+                    ownsPort = true;   // ours even when the open below fails: released in finally
                     port.Open();
-                    ownsPort = true;
                 }
 
                 log.AppendLine($"Port opened. Sending {trajectory.Count} waypoints...");
@@ -454,6 +454,7 @@ namespace Beltelor.Grasshopper.Components
                     port.Dispose();
                     log.AppendLine("Port closed.");
                 }
+                else if (ownsPort) port?.Dispose();
                 else if (!ownsPort)
                 {
                     log.AppendLine("Port kept alive (persistent JSON connection).");

@@ -408,7 +408,7 @@ namespace Beltelor.Grasshopper.Components
 
             try
             {
-                var dlg = new Dialogs.VerificationWizardDialog(
+                using var dlg = new Dialogs.VerificationWizardDialog(
                     mode, makeTransport, mapping, chain,
                     _configPath, mappingId, _operator,
                     lower, upper, names,

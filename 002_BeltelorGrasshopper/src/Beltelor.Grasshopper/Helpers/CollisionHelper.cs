@@ -107,9 +107,9 @@ namespace Beltelor.Grasshopper.Helpers
 
         /// <summary>
         /// Encode everything that affects the scene's bodies into a
-        /// deterministic string. Obstacles are encoded only by vertex and face
-        /// count, so moving an obstacle without changing its topology reuses
-        /// the stale scene.
+        /// deterministic string. The chain by its joints (names, links and
+        /// origins), obstacles by vertex and face count and their vertex
+        /// positions, so a moved or reshaped obstacle rebuilds the scene.
         /// </summary>
         private static string ComputeSceneFingerprint(
             RobotChain chain, ToolData tool, List<Mesh> obstacles,
@@ -118,6 +118,8 @@ namespace Beltelor.Grasshopper.Helpers
         {
             var sb = new StringBuilder();
             sb.Append($"dof={chain.DOF}|links={chain.Links.Count}|target={chain.TargetLinkName}");
+            foreach (var j in chain.AllJoints)
+                sb.Append($"|{j.Name}:{j.ParentLinkName}>{j.ChildLinkName}@{j.Origin.M03:F3},{j.Origin.M13:F3},{j.Origin.M23:F3}");
             // Hull link names are trimmed and sorted so the input order does not matter.
             if (hullLinks != null && hullLinks.Count > 0)
             {
@@ -138,7 +140,7 @@ namespace Beltelor.Grasshopper.Helpers
                 for (int i = 0; i < obstacles.Count; i++)
                 {
                     if (obstacles[i] != null)
-                        sb.Append($"|o{i}v={obstacles[i].Vertices.Count}f={obstacles[i].Faces.Count}");
+                        sb.Append($"|o{i}v={obstacles[i].Vertices.Count}f={obstacles[i].Faces.Count}#{VertexHash(obstacles[i])}");
                 }
             }
             else sb.Append("|obs=0");
@@ -153,6 +155,15 @@ namespace Beltelor.Grasshopper.Helpers
             else sb.Append("|wp=none");
             sb.Append($"|toolContact={allowToolWorkpieceContact}");
             return sb.ToString();
+        }
+
+        /// <summary>Hash of a mesh's vertex positions (to 0.001), so a moved or reshaped mesh reads as changed.</summary>
+        internal static long VertexHash(Mesh mesh)
+        {
+            long hash = 17;
+            foreach (var v in mesh.Vertices)
+                hash = unchecked(((hash * 31 + (long)Math.Round(v.X * 1000)) * 31 + (long)Math.Round(v.Y * 1000)) * 31 + (long)Math.Round(v.Z * 1000));
+            return hash;
         }
 
         /// <summary>
@@ -225,7 +236,7 @@ namespace Beltelor.Grasshopper.Helpers
             if (scene == null)
                 return "Collision: OFF";
             int total = scene.Names.Count;
-            int obs = obstacles?.Count ?? 0;
+            int obs = obstacles?.Count(o => o != null && o.Vertices.Count > 0) ?? 0;   // as GetOrBuildScene adds them
             bool hasWp = workpiece != null && workpiece.Vertices.Count > 0;
             int robot = total - obs - (hasWp ? 1 : 0);
             return $"Collision: ON | {total} bodies ({robot} robot + {obs} obstacles" +

@@ -286,7 +286,7 @@ namespace Beltelor.Grasshopper.Components
                 Func<double[], bool> isValid = BuildCollisionPredicate(chain, urdfDof, out IDisposable sceneToken);
                 using (sceneToken)
                 {
-                    var dlg = new CalibrationWizardDialog(factory, plan, urdfDof, chain, identity, settings,
+                    using var dlg = new CalibrationWizardDialog(factory, plan, urdfDof, chain, identity, settings,
                         new HashSet<int>(ghostlessJoints), _tool, isValid);
                     dlg.ShowModal(RhinoEtoApp.MainWindow);
 
@@ -309,9 +309,10 @@ namespace Beltelor.Grasshopper.Components
         {
             sceneToken = null;
             if (_obstacles == null || _obstacles.Count == 0) return null;
+            CollisionScene scene = null;
             try
             {
-                var scene = new CollisionScene(chain, _tool, null, 0f);
+                scene = new CollisionScene(chain, _tool, null, 0f);
                 scene.Build();
                 int added = 0;
                 for (int i = 0; i < _obstacles.Count; i++)
@@ -339,6 +340,8 @@ namespace Beltelor.Grasshopper.Components
             }
             catch (Exception ex)
             {
+                scene?.Dispose();
+                sceneToken = null;
                 RhinoApp.WriteLine($"Px-CalibrateMapping: collision scene unavailable ({ex.Message}) — " +
                                    $"calibrating without collision checking (stall detection still active).");
                 return null;
@@ -540,9 +543,13 @@ namespace Beltelor.Grasshopper.Components
         private void EnsureRegistryLoaded()
         {
             if (_registryLoaded) return;
-            try { _registry = RobotConfigLoader.LoadAll(GetGhaDirectory()); }
-            catch { _registry = new Dictionary<string, LoadedRobotConfig>(); }
-            _registryLoaded = true;
+            try { _registry = RobotConfigLoader.LoadAll(GetGhaDirectory()); _registryLoaded = true; }
+            catch (Exception ex)
+            {
+                // Said, and tried again on the next use rather than left empty for good.
+                _registry = new Dictionary<string, LoadedRobotConfig>();
+                RhinoApp.WriteLine($"Px-CalibrateMapping: robot config registry failed to load ({ex.Message}).");
+            }
         }
 
         public override bool Write(GH_IWriter writer)

@@ -29,6 +29,7 @@ namespace Beltelor.Grasshopper.Components
         private const string IdentityKey = "identity";
         private System.Collections.Generic.Dictionary<string, LoadedRobotConfig>? _registry;
         private bool _registryLoaded;
+        private string? _registryError;
         private static Bitmap? _cachedIcon;
 
         // The current selection, e.g. "identity", "roarm-m2/vendor-urdf-to-esp32",
@@ -148,8 +149,7 @@ namespace Beltelor.Grasshopper.Components
             if (mapping == null)
             {
                 var requested = _selectionKey;
-                mapping = JointMapping.Identity6;
-                _selectionKey = IdentityKey;
+                mapping = JointMapping.Identity6;   // the selection is kept, so a save keeps the user's choice
                 var availableKeys = new System.Collections.Generic.List<string> { IdentityKey };
                 if (_registry != null)
                 {
@@ -186,6 +186,7 @@ namespace Beltelor.Grasshopper.Components
             DA.SetData(0, mapping);
 
             // Surface registry-load warnings as runtime messages on this component.
+            if (_registryError != null) AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, _registryError);
             foreach (var warning in RobotConfigLoader.LastLoadWarnings)
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, warning);
@@ -242,13 +243,14 @@ namespace Beltelor.Grasshopper.Components
 
             try
             {
+                _registryError = null;
                 var ghaDir = GetGhaDirectory();
                 _registry = RobotConfigLoader.LoadAll(ghaDir);
             }
             catch (Exception ex)
             {
-                AddRuntimeMessage(GH_RuntimeMessageLevel.Warning,
-                    $"Failed to load robot config registry: {ex.Message}");
+                // Kept and shown by every solve: a load outside a solve (placement, menu) is not lost.
+                _registryError = $"Failed to load robot config registry: {ex.Message}";
                 _registry = new System.Collections.Generic.Dictionary<string, LoadedRobotConfig>();
             }
 

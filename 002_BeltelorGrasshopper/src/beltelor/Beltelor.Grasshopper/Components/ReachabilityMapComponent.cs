@@ -162,15 +162,14 @@ namespace Beltelor.Grasshopper.Components
             });
             
             // --- UNIFORM 3D GRID DOWNSAMPLE ---
-            var seen = new HashSet<long>();
+            var seen = new HashSet<(long, long, long)>();   // the cell itself: no two cells share a key
             var unique = new List<Point3d>();
             foreach (var p in pointBag)
             {
                 long gx = (long)Math.Round(p.X / gridCell);
                 long gy = (long)Math.Round(p.Y / gridCell);
                 long gz = (long)Math.Round(p.Z / gridCell);
-                long key = gx * 1000000007L ^ gy * 1000000009L ^ gz;
-                if (seen.Add(key)) unique.Add(p);
+                if (seen.Add((gx, gy, gz))) unique.Add(p);
             }
             
             if (unique.Count == 0)

@@ -118,7 +118,7 @@ namespace Beltelor.Core.Parsers
 
                 chain.Links[ld.Name] = ld;
             }
-            var jointElements = doc.Descendants().Where(x => x.Name.LocalName == "joint");
+            var jointElements = doc.Descendants().Where(x => x.Name.LocalName == "joint" && x.Parent?.Name.LocalName != "transmission");
             foreach (var jEl in jointElements)
             {
                 var jd = new JointData();

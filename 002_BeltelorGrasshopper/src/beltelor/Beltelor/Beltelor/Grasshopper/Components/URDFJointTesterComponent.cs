@@ -262,8 +262,10 @@ namespace Beltelor.Grasshopper.Components
                     sb.AppendLine();
                     sb.AppendLine($"=== SELECTED JOINT [{si}]: {j.Name} ===");
                     sb.AppendLine($"  Position in range: {pct:F1}%");
-                    sb.AppendLine($"  Distance to lower limit: {cur - j.LimitLower:F3}");
-                    sb.AppendLine($"  Distance to upper limit: {j.LimitUpper - cur:F3}");
+                    double toUnit = useDegrees ? 180.0 / Math.PI : 1.0;   // the report's unit, as in the joint list
+                    string unit = useDegrees ? "deg" : "rad";
+                    sb.AppendLine($"  Distance to lower limit: {(cur - j.LimitLower) * toUnit:F3}{unit}");
+                    sb.AppendLine($"  Distance to upper limit: {(j.LimitUpper - cur) * toUnit:F3}{unit}");
                 }
 
                 // --- #5 Collision detection: only when toggle is ON ---
