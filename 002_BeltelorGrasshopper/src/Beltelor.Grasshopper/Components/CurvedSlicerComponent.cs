@@ -351,7 +351,7 @@ namespace Beltelor.Grasshopper.Components
             {
                 if (_cachedIcon == null)
                 {
-                    var bmp = new System.Drawing.Bitmap(24, 24);
+                    using var bmp = new System.Drawing.Bitmap(24, 24);
                     try
                     {
                         using (var g = System.Drawing.Graphics.FromImage(bmp))
@@ -372,7 +372,7 @@ namespace Beltelor.Grasshopper.Components
                     catch
                     {
                         byte[] b = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAABgAAAAYCAYAAADgdz34AAAAdUlEQVR4nGP8//8/Ay0BE01NZ2BgYCGkwPikMUEvnjU/y4hLjhFbEBFjKLGWYViAbjg+1xGjB8UCZIXEGIzPIph+uAUwSXSDyYkDZLOwRjKpcYDP56NxgNUxo3FAlEWjcUC0ntE4wOlyGBgBcUAOQDaL5q0KAN9y26+T7hsZAAAAAElFTkSuQmCC");
-                        using (var ms = new System.IO.MemoryStream(b)) { _cachedIcon = new System.Drawing.Bitmap(ms); }
+                        var ms = new System.IO.MemoryStream(b); _cachedIcon = new System.Drawing.Bitmap(ms);
                     }
                 }
                 return _cachedIcon;

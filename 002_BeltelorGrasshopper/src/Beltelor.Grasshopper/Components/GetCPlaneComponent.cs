@@ -150,6 +150,7 @@ namespace Beltelor.Grasshopper.Components
                             }
                             _cachedIcon = (System.Drawing.Bitmap)bmp.Clone();
                         }
+                        bmp.Dispose();
                     }
                     catch
                     {

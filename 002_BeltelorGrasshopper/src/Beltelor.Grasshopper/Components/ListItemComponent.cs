@@ -93,7 +93,7 @@ namespace Beltelor.Grasshopper.Components
         {
             get
             {
-                using var ms = new System.IO.MemoryStream(Convert.FromBase64String(
+                var ms = new System.IO.MemoryStream(Convert.FromBase64String(
                     "iVBORw0KGgoAAAANSUhEUgAAABgAAAAYCAYAAADgdz34AAAAtUlEQVR4nO2U0QnDIBiE77pPfO4YZhbXMLPEMfKcDHR9MEL+0pIWTRtoD0T8he/UUykJR+pyKP0rBsMwTIcZFHhTE0mmxRin+1pN48dv0W9kgNnr6RygjK3IgEufSd1IUyeF2eeBS5DEqgy49CpmBg4AswdJmR1s4SGE63a1u3IJxmCtmR0UaOlflbqRkgiXDFwSm2YArEcFQBKBinfwCF7ABQ4AuxlU6/8XvWVwmr/o3Bm01g2f44bBwMlgGwAAAABJRU5ErkJggg=="));
                 return new SysDrawing.Bitmap(ms);
             }

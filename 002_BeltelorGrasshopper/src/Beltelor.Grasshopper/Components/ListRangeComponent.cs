@@ -107,7 +107,7 @@ namespace Beltelor.Grasshopper.Components
         {
             get
             {
-                using var ms = new System.IO.MemoryStream(Convert.FromBase64String(
+                var ms = new System.IO.MemoryStream(Convert.FromBase64String(
                     "iVBORw0KGgoAAAANSUhEUgAAABgAAAAYCAYAAADgdz34AAAAkklEQVR4nO1UUQ7AEAzVxXl2FsfhVjuGbxd6+5phtSFEJGvSpHj6Uq9KAMRI24Zmn0JgjLE9Ywo1CAHdDEDkWmvbM34QfLlwCjX44SLL3AEReXEAUCuOrSC8xK1rcL6Lckla7apGppuvRE7d8X4UEa0/KoZrEI0Kz8qQcS1YgmOfKAXl/kEJjq2gp63fRT/BfIIT02jaqhycb3sAAAAASUVORK5CYII="));
                 return new SysDrawing.Bitmap(ms);
             }

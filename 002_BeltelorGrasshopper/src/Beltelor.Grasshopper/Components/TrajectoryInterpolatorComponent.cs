@@ -98,7 +98,7 @@ namespace Beltelor.Grasshopper.Components
             {
                 if (_cachedIcon == null)
                 {
-                    var bmp = new System.Drawing.Bitmap(24, 24);
+                    using var bmp = new System.Drawing.Bitmap(24, 24);
                     try
                     {
                         using (var g = System.Drawing.Graphics.FromImage(bmp))
@@ -137,10 +137,8 @@ namespace Beltelor.Grasshopper.Components
                     catch
                     {
                         var icoB64 = "iVBORw0KGgoAAAANSUhEUgAAABgAAAAYCAIAAABvFaqvAAADEElEQVR4nK2UW0hUURTHz3njaOM4fuF3ERohhDEbCdJaBFGtpG0QgejKLAksF5UuWgQRQhsLKoSC1JRqEYla+NGgJolBDDb5kZbpmPkxo77R93HvifveOI6pIdKfy/Duvef93v/cOeciEcH/kLTrNwmIEQtNcXeOCAgBd+qICHROocHXvsiJI+Cc4rvjfizrKyZ3WxDjhAgREoaGhMBJUCSU/OpSQUdp4/fWVaYQiC9EbEexSLiq88aBmc5h/7KqOTMc53JTDibZAKRlPVDQVaqR3n6qNi7SYaa5xRnpnCIkfDM4V/TUo3A4eiA2OTqm78SDmUnX0m6X7Dn7VTa+POk6/SQpKsE0aB7FBOuNE9LBnCorfVbwakRWdiL7KbiJW1z99r336Yn9VYtOxIf+4COZi19QGkM4FpcUzB0VvH/VMmYtffOO2+iPXBqqJ6P5orbXO2TL1nog0tk7ZAOKcGCffimYvd115OUJEis50znSu3/r8wFafW9hd6WjIu+upufT8Z033RMj+3yBztaRpKO1GD+NcY5yLv5ybo7DnOj47fKKtSCel7MWoo8IVUEUCRg5hIBPtXVTgcmfDpxnDeTCEkXjwqUvHWy90Tn8kIllVo6+6qjsmwsOCIHNe2TyWerOXcc6El3VxY+ZXlzgJp0RU8fpbetUHYXotLliQFkQCqO37VZyXJiFyovD6R0ACirXGIIiyJICS/HTvgtI7vogoii7YIuI1BLdXnlxQzucmi9UNbbTOMraQCDIT9+TstdcN/Db6A0Ig8dQ8OJ8eH3Uo1U5GNGwSrnWpyAagICexzbNgZhMEmfsdI768TAca/bGZEi40xsns+LF5ZVbWEEV7SwRgMTJxewP5WbGwA0mGBWeGHYDcXtn0KAkagG9Fn5U1Z7o9ZPBfQvGTHBOZZLcOTgfMYxKOAGDSryga358QJcK2OqBwoXGsCJDqsHpmBAhEagbJv6KnxkUmx1h35AhE9QFAdootoHGTHbxGVEayyuJtETuhhLSsMiJwRFl2f2dv1vpVuwsgrVUjAPwBGoZu4akockMAAAAASUVORK5CYII=";
-                        using (var ms = new System.IO.MemoryStream(Convert.FromBase64String(icoB64)))
-                        {
-                            _cachedIcon = new System.Drawing.Bitmap(ms);
-                        }
+                        var ms = new System.IO.MemoryStream(Convert.FromBase64String(icoB64));
+                        _cachedIcon = new System.Drawing.Bitmap(ms);
                     }
                 }
                 return _cachedIcon;

@@ -220,7 +220,7 @@ namespace Beltelor.Grasshopper.Components
             {
                 if (_cachedIcon is null)
                 {
-                    var bmp = new System.Drawing.Bitmap(24,24);
+                    using var bmp = new System.Drawing.Bitmap(24,24);
                     try
                     {
                         using (var g = System.Drawing.Graphics.FromImage(bmp))
@@ -251,10 +251,8 @@ namespace Beltelor.Grasshopper.Components
                     catch
                     {
                         const string base64 = "iVBORw0KGgoAAAANSUhEUgAAABgAAAAYCAIAAABvFaqvAAAE50lEQVR4nJ1VWXBTVRg+5zb7njRNU7ukQFKWbgilHVIcS2Eo+gA6Tkd8EvXFF57UGccZHRwfGR/EYTrKDMooBZXtAZqyyJZQEdqGFtpCSpM2gSxNmqZZ78299/zObUqQyvDg/3Bn7n/O//37dzAAoP8lAAQIUCUUQhghhJcBASCMX2gG+IUHT4Va9o8xIgQK6P/2gTFeVAuaVDoHgHLhcb/rCGIWCo6eAyIAs/E0RWGMcTEEAMjk8udujLMs77j54OPpW+F4BmN06vRJyyeekPusYMiTZ0AEgMJ4aDxw5sq9UHQBY+yZiQpRIKSUS5RyyZ0x/0xwvrxUbasxRuYzlLz8xIcqg9Uu5EVhwWFBeJ7MJ7MA8OUhx1QgNhOMD4z4zl69BwD+UDydZT7/7vz+nguTM9FwLHnoN1ea5ou2AIupFTJ3Dnv391zwBeNd9tWXbnniydzmptpAOBGIJK4NeZVySUfLyo6WVZXl2j7XxJ6u9b5AxOX2LVoL5qJCIQFg47oqs1H97ZGrm5pr6yxl3scxtUJCCIx6gnKpKBBJpLJMo63iwM/XTAZVn3MiFEvVWcoAlhotKnYFAGVy+T1vvjo+FXnom+UB7WzXsDx5OB2NxNP1q8w6lTyZYcr0yi57nVIuNRlUgfD8UoGK7QcCaqV0YGRar1V2ttkarWaTQZXOMnOJbDyZW1trIgSmQwnnoJfJc75gPEezc4msWikrDoioUCKM0e37/pVVpTKpKBBOGPXKG3enS7Uyjuf3dW9RKaQHjl6tNGp0WkWe51Np5sTFkWyGbmuydLZZZRJxYbIJASGig8ede3dt6nNNdLRYex3uRDKn08jtzbVNNvPx/rvb2mxquSS2kPXMRDmebG+z3Z8Kb1m/4vnJBgQIVZm0X/9wyaBV8Dxpbaju3tFkqdA3Ws3H+obf2dY4l8jkOV6rkr21taGtsabXMWxvqs3SbHH6BSCKwizHd9nXVJm0UrH4zlhgbCpcYdTkWf6SbHH6BSCKwizHd9nXVJm0UrH4zlhgbCpcYdTkWf6XElO+IZOTD5T09fGmHyXHwhc9wxTDOsoAUQCgYAIw9nfjpy+MlcmuN5juM5vsCrz6Rwe5EtmRfql5P/84Qv7GDhwn+Zf9kzsQQkfIEgXPLSl+Jl8g8F+RAq2IvVgQAAAABJRU5ErkJggg==";
-                        using (var stream = new System.IO.MemoryStream(System.Convert.FromBase64String(base64)))
-                        {
-                            _cachedIcon = new System.Drawing.Bitmap(stream);
-                        }
+                        var stream = new System.IO.MemoryStream(System.Convert.FromBase64String(base64));
+                        _cachedIcon = new System.Drawing.Bitmap(stream);
                     }
                 }
                 return _cachedIcon;

@@ -205,7 +205,7 @@ namespace Beltelor.Grasshopper.Components
             {
                 if (_cachedIcon == null)
                 {
-                    var bmp = new System.Drawing.Bitmap(24, 24);
+                    using var bmp = new System.Drawing.Bitmap(24, 24);
                     try
                     {
                         using (var gfx = System.Drawing.Graphics.FromImage(bmp))
@@ -225,9 +225,9 @@ namespace Beltelor.Grasshopper.Components
                     }
                     catch
                     {
-                        using (var ms = new System.IO.MemoryStream(Convert.FromBase64String(
-                            "iVBORw0KGgoAAAANSUhEUgAAABgAAAAYCAYAAADgdz34AAAAXElEQVR42mNkYGD4z0AAMDAwMAAxI5AnAnEiAy6AJEYvRshisAnEmAgphixID8YvRhbEpxidT3F8iqPrKRE+pST7lNIiRT/FyE7pTyGyU/pTiKyU/hQiK6X/mYGYAQA0ByFReH0YQgAAAABJRU5ErkJggg==")))
-                        { _cachedIcon = new System.Drawing.Bitmap(ms); }
+                        var ms = new System.IO.MemoryStream(Convert.FromBase64String(
+                            "iVBORw0KGgoAAAANSUhEUgAAABgAAAAYCAYAAADgdz34AAAAXElEQVR42mNkYGD4z0AAMDAwMAAxI5AnAnEiAy6AJEYvRshisAnEmAgphixID8YvRhbEpxidT3F8iqPrKRE+pST7lNIiRT/FyE7pTyGyU/pTiKyU/hQiK6X/mYGYAQA0ByFReH0YQgAAAABJRU5ErkJggg=="));
+                        _cachedIcon = new System.Drawing.Bitmap(ms);
                     }
                 }
                 return _cachedIcon;

@@ -172,7 +172,7 @@ namespace Beltelor.Grasshopper.Components
             {
                 if (_cachedIcon == null)
                 {
-                    var bmp = new System.Drawing.Bitmap(24, 24);
+                    using var bmp = new System.Drawing.Bitmap(24, 24);
                     try
                     {
                         using (var gfx = System.Drawing.Graphics.FromImage(bmp))
@@ -192,9 +192,9 @@ namespace Beltelor.Grasshopper.Components
                     }
                     catch
                     {
-                        using (var ms = new System.IO.MemoryStream(Convert.FromBase64String(
-                            "iVBORw0KGgoAAAANSUhEUgAAABgAAAAYCAYAAADgdz34AAAAj0lEQVR4nN1UwRGAIAxrPddxGCd1GAeKL3ggJfEU76BP2rQkoTgA6xlL1+5TDFiVInevGgXAGZYyiJqzXK6JXlEJLm/L8imoRBEwnTMWVYkSSNGYDcoS+bl/unHYDjf74ZneTH4ij4Ibf5MnNDknRLNZHd3kqIHyD5k1GKiNGEPqQauBsiuUwdsYf9G6D7gAdUpcFwPgUYEAAAAASUVORK5CYII=")))
-                        { _cachedIcon = new System.Drawing.Bitmap(ms); }
+                        var ms = new System.IO.MemoryStream(Convert.FromBase64String(
+                            "iVBORw0KGgoAAAANSUhEUgAAABgAAAAYCAYAAADgdz34AAAAj0lEQVR4nN1UwRGAIAxrPddxGCd1GAeKL3ggJfEU76BP2rQkoTgA6xlL1+5TDFiVInevGgXAGZYyiJqzXK6JXlEJLm/L8imoRBEwnTMWVYkSSNGYDcoS+bl/unHYDjf74ZneTH4ij4Ibf5MnNDknRLNZHd3kqIHyD5k1GKiNGEPqQauBsiuUwdsYf9G6D7gAdUpcFwPgUYEAAAAASUVORK5CYII="));
+                        _cachedIcon = new System.Drawing.Bitmap(ms);
                     }
                 }
                 return _cachedIcon;

@@ -388,7 +388,7 @@ namespace Beltelor.Grasshopper.Components
             {
                 if (_cachedIcon != null) return _cachedIcon;
 
-                var surface = new Bitmap(24, 24);
+                using var surface = new Bitmap(24, 24);
                 try
                 {
                     using (var g = System.Drawing.Graphics.FromImage(surface))
@@ -419,10 +419,8 @@ namespace Beltelor.Grasshopper.Components
                 catch
                 {
                     // Last-ditch: use the embedded fallback.
-                    using (var ms = new MemoryStream(Convert.FromBase64String(FallbackIconPngBase64)))
-                    {
-                        _cachedIcon = new Bitmap(ms);
-                    }
+                    var ms = new MemoryStream(Convert.FromBase64String(FallbackIconPngBase64));
+                    _cachedIcon = new Bitmap(ms);
                 }
 
                 return _cachedIcon;

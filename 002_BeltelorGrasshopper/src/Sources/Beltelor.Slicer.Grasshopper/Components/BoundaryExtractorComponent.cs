@@ -188,7 +188,7 @@ public class BoundaryExtractorComponent : GH_Component
         {
             if (_cachedIcon is null)
             {
-                var bmp = new Bitmap(24, 24);
+                using var bmp = new Bitmap(24, 24);
                 try
                 {
                     using (Graphics g = Graphics.FromImage(bmp))
@@ -210,7 +210,7 @@ public class BoundaryExtractorComponent : GH_Component
                     byte[] logoDataSmall = Convert.FromBase64String(
                         "iVBORw0KGgoAAAANSUhEUgAAABgAAAAYCAIAAABvFaqvAAADR0lEQVR4nK2UW0hUQRjHv2/mnLNetl2tVlczQyMoStEuD0JB99KsHqIeowihInoKfCh8qd6CHgJ77gKREHQRy+gGBgWJCBYlimV5W7Xa3dx195wz88XsWWs3XYxoOC9nLr/5/jP/+SMRwf9o2jzjJMHZCRGQ/RNIIUAwxlH9CQAuJSBkwuEc0kgSgWSMA8BED7xqUZ01h8BXIQAYSUWehUsHkSRAiagQo51me/PDtkf3hwwC2Fdi1tbVunafAP/6OXGpIAJVOsCXjkjb1db2p3dH3OOLKgr9fgAIjI0VfH27v/jH3l3bcutOwtKNaUt+g4gIEYa7R1suPHz2sn3S821xRVFhgdcAIQQBcM7DJowFd+5TDFiVInevGgXAGZYyiJqzXK6JXlEJLm/L8imoRBEwnTMWVYkSSNGYDcoS+bl/unHYDjf74ZneTH4ij4Ibf5MnNDknRLNZHd3kqIHyD5k1GKiNGEPqQauBsiuUwdsYf9G6D7gAdUpcFwPgUYEAAAAASUVORK5CYII=");
 
-                    using var ms = new MemoryStream(logoDataSmall);
+                    var ms = new MemoryStream(logoDataSmall);
                     _cachedIcon = new Bitmap(ms);
                 }
             }

@@ -411,7 +411,7 @@ namespace Beltelor.Grasshopper.Components
             {
                 if (_cachedIcon != null) return _cachedIcon;
                 
-                var bmp = new Bitmap(24, 24);
+                using var bmp = new Bitmap(24, 24);
                 try
                 {
                     using (var g = Graphics.FromImage(bmp))
@@ -441,10 +441,8 @@ namespace Beltelor.Grasshopper.Components
                 {
                     string b64 = "iVBORw0KGgoAAAANSUhEUgAAABgAAAAYCAIAAABvFaqvAAADk0lEQVR4nM2UX0xTVxzHf+f2D70VaoFioLQWijoYjIrzT4z7RzBTosYsW+bDsrg9zJftZdvDEvfo05Il6LZkEVATIcbE4VBI1GQbSlTAB6RdoczVe6W9FoZYWlq5pb33/JZ7b60o4JLFB383N+fc8/v+Pufcc87vRxARXoTpn+ND1QC0mYhmK4nJsiuiiAyhALolHpkiwyyHWwaESAlhAODvUHpy+q4oTiOAmV1TVlK13mVcLHgeCFEmRDc8NusfbyvOP7e26I7VnACEmFgQim54mPywruazTTXWpaynQJRShmEu/j4EqUNN9b5VBgARIKPukhGAhUcS/DbiAfb4/qZtmngZkObo7btlhT1veGYgohNmKn3xBiHtBACnMVS/eqTcxoGdXveumYXefY1bFrOyIKrsIfiDcT7w5r4d/jTH9gnNx0Of9vMND4U8oLR4beZt9+1DzlON5ZeMVeLFG/Xu6mt161dTCgxDnhw/IZRSndff/v4mP0b0fwjN34x+6+t3589xu2slawHbM5g5P7Yj+JbjO4Bd7IV3Pb6u4RM1VV8zRNYOV1kYIhKiuzeZtrFnTQYSeVDRFjro6698p8AX+KX0UvvWLz7WT/Q6dhaN+forWsOfRB5UmAzEZj47MZkmRKf9UxYEAPeneEfRHRDxzznPVb7BMst1/rjObrf/0HHz+7Zblwcip1sqrXH+KtfgndsIIjoK/7o/xeXCta1SevPilIVNQBrCC66oYNxaK5WX2X/quDHknfj154Nmk6HEVrK9Xp4VjOEFF6WPw9OX7JuC14OlsrtDRXC8iOzqbr94feZz7sG/9OmYOE3nMPVW1CDCUHbaIzKJWiogEMFHrtjbGbz0Zd4iGX2Xi0ZVVkQrDsmdL8srwy/TMbEvUFQAiCik/9oFk6+WJSUS/0taUMENAcv/2jmsDIwAwODrV2eKn4xkdDlH3lua1kSpbKUtEa93iug7i2IecQrTc/F5ABE9zfdxNxN2B5xMfC6XNbQkACBOJyOFtm7RfOKClEvUmGvrfpJM1McOsABQqPzvHfwMHd3efPHdbKaqpXhG0JSFitROKVVYiIhGpxcuAuLVuzdSnQklrJwB9akE3+l23OrayrbF2XV3MErHiGsNW2QD4opGndRgxGY2mcnl7+dvQ2uGeX/AAIFIRth2PP9yQwmwH8F9uSGb2m0KpX1mMHDh21pavkfJN9lMrv/r/Lf/PNqpqJibWDuEAAAAASUVORK5CYII=";
                     byte[] bytes = Convert.FromBase64String(b64);
-                    using (var ms = new MemoryStream(bytes))
-                    {
-                        _cachedIcon = new Bitmap(ms);
-                    }
+                    var ms = new MemoryStream(bytes);
+                    _cachedIcon = new Bitmap(ms);
                 }
                 return _cachedIcon;
             }
