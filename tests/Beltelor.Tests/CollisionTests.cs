@@ -27,8 +27,8 @@ namespace Beltelor.Tests
         internal static string RobotFile(string id)
         {
             var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (dir != null && !Directory.Exists(Path.Combine(dir.FullName, "002_BeltelorGrasshopper", "Robots"))) dir = dir.Parent;
-            return Path.Combine(dir.FullName, "002_BeltelorGrasshopper", "Robots", id + ".urdf");
+            while (dir != null && !Directory.Exists(Path.Combine(dir.FullName, "src", "Beltelor.Grasshopper", "Robots"))) dir = dir.Parent;
+            return Path.Combine(dir.FullName, "src", "Beltelor.Grasshopper", "Robots", id + ".urdf");
         }
 
         static List<string> Pairs(CollisionScene scene, double[] q) =>
