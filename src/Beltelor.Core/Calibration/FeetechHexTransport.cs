@@ -63,8 +63,8 @@ namespace Beltelor.Core.Calibration
                 try
                 {
                     _port.DiscardInBuffer();
-                    // 0x38: present-position register, 2 bytes.
-                    byte[] packet = FeetechPacket.BuildReadPacket(_servoIds[i], 0x38, 2);
+                    // Present-position register, 2 bytes.
+                    byte[] packet = FeetechPacket.BuildReadPacket(_servoIds[i], FeetechPacket.REG_PRESENT_POSITION_L, 2);
                     _port.Write(packet, 0, packet.Length);
 
                     byte[] response = new byte[32];
@@ -100,7 +100,7 @@ namespace Beltelor.Core.Calibration
             byte value = enable ? (byte)1 : (byte)0;
             foreach (byte id in _servoIds)
             {
-                byte[] packet = FeetechPacket.BuildWritePacket(id, 0x03, new byte[] { 0x28, value });
+                byte[] packet = FeetechPacket.BuildWritePacket(id, FeetechPacket.INST_WRITE, new byte[] { FeetechPacket.REG_TORQUE_ENABLE, value });
                 _port.Write(packet, 0, packet.Length);
                 Thread.Sleep(5);
             }

@@ -71,7 +71,7 @@ namespace Beltelor.Core.SceneCapture
                 // mesh from, so this REFUSES to write a scene for a tool body that cannot reach
                 // its own TCP.
                 ToolReachMeasurement tr = ToolMeshReach.Measure(input.Tool.MeshInFlange, input.Tool.TcpInFlange);
-                if (tr.Exceeds(5d))
+                if (tr.Exceeds(ToolMeshReach.DefaultToleranceMm))
                 {
                     throw new ArgumentException(
                         ToolMeshReach.ShortfallMessage(tr)
@@ -79,8 +79,8 @@ namespace Beltelor.Core.SceneCapture
                         + "tool/tool.stl IS the __tool__ collision body every re-run from "
                         + "this package will use, and a body that stops short collides LESS "
                         + "— the package would certify a tool that is not the one on the "
-                        + "robot, and no feasibility number in it could ever reveal that "
-                        + "(F20a). Wire a mesh of the WHOLE assembly past the flange, mount "
+                        + "robot, and no feasibility number in it could ever reveal that. "
+                        + "Wire a mesh of the WHOLE assembly past the flange, mount "
                         + "included.");
                 }
             }
@@ -396,16 +396,16 @@ namespace Beltelor.Core.SceneCapture
             }
 
             // The exporter's own record.
-            JsonObject captureSettings = new JsonObject();
-            captureSettings.Add("producer", new JsonString("Px-CaptureScene"));
-            captureSettings.Add("schema", new JsonString("beltelor.provenance.capture.v1"));
-            captureSettings.Add("writerVersion", new JsonString("1"));
-            captureSettings.Add("scene", new JsonString(sceneName));
+            JsonObject captureRecord = new JsonObject();
+            captureRecord.Add("producer", new JsonString("Px-CaptureScene"));
+            captureRecord.Add("schema", new JsonString("beltelor.provenance.capture.v1"));
+            captureRecord.Add("writerVersion", new JsonString(WriterVersion));
+            captureRecord.Add("scene", new JsonString(sceneName));
 
-            JsonObject captureSnapshot = new JsonObject();
-            captureSnapshot.Add("originalUrdfPath", new JsonString(NormalizePathText(input.UrdfPath)));
-            captureSnapshot.Add("tcpSourceMode", new JsonString(input.Tool.SourceTcpMode));
-            captureSnapshot.Add(
+            JsonObject captureSettings = new JsonObject();
+            captureSettings.Add("originalUrdfPath", new JsonString(NormalizePathText(input.UrdfPath)));
+            captureSettings.Add("tcpSourceMode", new JsonString(input.Tool.SourceTcpMode));
+            captureSettings.Add(
                 "meshing",
                 new JsonString("Rhino MeshingParameters.Default (Brep/Extrusion/SubD inputs); meshes passed through verbatim"));
 
@@ -415,14 +415,14 @@ namespace Beltelor.Core.SceneCapture
                 unresolvedArray.Add(new JsonString(reference));
             }
 
-            captureSnapshot.Add("unresolvedUrdfReferences", unresolvedArray);
-            captureSettings.Add("settings", captureSnapshot);
+            captureSettings.Add("unresolvedUrdfReferences", unresolvedArray);
+            captureRecord.Add("settings", captureSettings);
 
             doc.Records.Add(new ProvenanceRecordDto
             {
                 Producer = "Px-CaptureScene",
                 RecordSchema = "beltelor.provenance.capture.v1",
-                Data = captureSettings
+                Data = captureRecord
             });
 
             // The validator treats duplicate producers as an ERROR, so say it here, while the

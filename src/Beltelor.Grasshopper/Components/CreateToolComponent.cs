@@ -110,7 +110,7 @@ namespace Beltelor.Grasshopper.Components
                 double tcpReachMm  = reach.Measured ? reach.TcpAlongAxisMm  : double.NaN;
 
                 // ── Warn when the visual mesh stops short of the TCP ─────────
-                if (reach.Exceeds(5.0))
+                if (reach.Exceeds(ToolMeshReach.DefaultToleranceMm))
                     AddRuntimeMessage(
                         GH_RuntimeMessageLevel.Warning,
                         ToolMeshReach.ShortfallMessage(reach) +
