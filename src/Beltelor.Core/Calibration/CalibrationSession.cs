@@ -66,7 +66,7 @@ namespace Beltelor.Core.Calibration
         public async Task<CalibrationResult> RunAsync(CancellationToken ct)
         {
             var result = new CalibrationResult { Date = DateTime.Now };
-            Action<string> log = delegate(string msg) { result.Log.Add(msg); };
+            Action<string> log = msg => result.Log.Add(msg);
 
             try
             {
@@ -168,7 +168,7 @@ namespace Beltelor.Core.Calibration
                 }
 
                 // ---- coupling check -------------------------------------------------
-                if (result.Joints.All(delegate(JointCalibrationResult x) { return x.Passed; }))
+                if (result.Joints.All(x => x.Passed))
                     await CompositeCheckAsync(result, qRefFw, qRef, log, ct);
                 else
                 {
@@ -181,7 +181,7 @@ namespace Beltelor.Core.Calibration
                     qRefFw, Enumerable.Range(0, _plan.Length).ToArray(),
                     fw => qRef, ct);
 
-                result.AllPassed = result.Joints.All(delegate(JointCalibrationResult x) { return x.Passed; })
+                result.AllPassed = result.Joints.All(x => x.Passed)
                                    && result.CompositePassed;
                 log(result.AllPassed
                     ? "All joints passed. Mapping is affine within tolerance."
@@ -261,7 +261,7 @@ namespace Beltelor.Core.Calibration
             // firmware motion, blended by the fraction of commanded travel actually
             // achieved (0 = stalled/negligible response → ghost stays at URDF zero,
             // i.e. at the start; 1 = full travel → ghost reaches the jogged pose).
-            Func<double[], double[]> progressGhost = delegate(double[] fw)
+            Func<double[], double[]> progressGhost = fw =>
             {
                 double[] q = (double[])qRef.Clone();
                 double f = 0;
@@ -365,11 +365,11 @@ namespace Beltelor.Core.Calibration
             for (int i = 0; i < n; i++)
             {
                 ct.ThrowIfCancellationRequested();
-                double srcDeg = center - half + (2.0 * half) * i / (n - 1);
-                double fCmd = _transport.ClampFirmware(j, scale * srcDeg + offset);
+                double urdfAngle = center - half + (2.0 * half) * i / (n - 1);
+                double fCmd = _transport.ClampFirmware(j, scale * urdfAngle + offset);
 
                 double[] qTest = (double[])qRef.Clone();
-                qTest[plan.SourceIndex] = srcDeg;
+                qTest[plan.SourceIndex] = urdfAngle;
 
                 // Only THIS joint moves in the sweep; skip a pose that would enter
                 // collision rather than commanding it.
@@ -613,7 +613,7 @@ namespace Beltelor.Core.Calibration
 
             // Ghost: every joint follows its REPORTED firmware position mapped back
             // through its calibrated scale/offset.
-            Func<double[], double[]> compositeGhost = delegate(double[] fw)
+            Func<double[], double[]> compositeGhost = fw =>
             {
                 double[] q = (double[])qRef.Clone();
                 for (int j2 = 0; j2 < _plan.Length; j2++)
@@ -636,7 +636,7 @@ namespace Beltelor.Core.Calibration
                 maxErr = Math.Max(maxErr, Math.Abs(got[jj] - fExpected[jj]));
             }
 
-            double singleBudget = scored.Select(delegate(int j) { return result.Joints[j].CrossTalkMax; }).DefaultIfEmpty(0).Max();
+            double singleBudget = scored.Select(j => result.Joints[j].CrossTalkMax).DefaultIfEmpty(0).Max();
             double allowed = singleBudget + _settings.CompositeThreshold;
 
             result.CompositeMaxError = maxErr;
@@ -678,7 +678,7 @@ namespace Beltelor.Core.Calibration
         private Func<double[], double[]> SingleJointGhost(
             int firmwareIndex, int sourceIndex, double scale, double offset, double[] qRef)
         {
-            return delegate(double[] fw)
+            return fw =>
             {
                 double[] q = (double[])qRef.Clone();
                 if (Math.Abs(scale) > 1e-12 && sourceIndex < q.Length &&
@@ -692,7 +692,7 @@ namespace Beltelor.Core.Calibration
 
         private static string Fmt(double[] v)
         {
-            return string.Join(", ", v.Select(delegate(double x) { return x.ToString("F4"); }));
+            return string.Join(", ", v.Select(x => x.ToString("F4")));
         }
     }
 }

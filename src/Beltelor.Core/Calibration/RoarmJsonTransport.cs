@@ -43,8 +43,7 @@ namespace Beltelor.Core.Calibration
 
         public double[] ReadPositions()
         {
-            var current = RoarmProtocol.ReadCurrentPositions(_comPort, _baudRate, 2000);
-            var angles = current.Item1;
+            var angles = RoarmProtocol.ReadCurrentPositions(_comPort, _baudRate, 2000).angles;
             if (angles.Length == Dof) return angles;
 
             // Hand back only what this DoF addresses; missing joints read as NaN.

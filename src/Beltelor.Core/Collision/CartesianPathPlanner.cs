@@ -56,7 +56,7 @@ namespace Beltelor.Collision
                                                  Plane target, List<double> seed, double rotWeight, double tolMm)
         {
             List<double> best = null, bestAny = null;
-            double bestKey = double.MaxValue, bestErr = double.MaxValue;
+            double bestDist = double.MaxValue, bestErr = double.MaxValue;
             bool bestFree = false;
             foreach (var s in DLSSolver.BuildMultiStartSeeds(chain, seed))
             {
@@ -72,9 +72,9 @@ namespace Beltelor.Collision
                     double d = q[j] - (j < seed.Count ? seed[j] : 0.0);
                     dist += d * d;
                 }
-                if (best == null || (free && !bestFree) || (free == bestFree && dist < bestKey))
+                if (best == null || (free && !bestFree) || (free == bestFree && dist < bestDist))
                 {
-                    best = q; bestKey = dist; bestFree = free;
+                    best = q; bestDist = dist; bestFree = free;
                 }
             }
             return best ?? bestAny;

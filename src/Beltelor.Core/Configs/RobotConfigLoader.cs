@@ -98,7 +98,7 @@ namespace Beltelor.Core.Configs
             if (entries == null || entries.Count == 0)
                 throw new InvalidDataException($"mapping '{m.Id}' has no entries.");
 
-            var result = entries.Select(e =>
+            var mapEntries = entries.Select(e =>
             {
                 var o = m.EntryOverrides?.LastOrDefault(x => x.SourceIndex == e.SourceIndex);
                 return new JointMapEntry(e.SourceIndex, o?.Scale ?? e.Scale, o?.Offset ?? e.Offset,
@@ -106,7 +106,7 @@ namespace Beltelor.Core.Configs
             }).ToArray();
 
             var verification = m.Verifications?.LastOrDefault(v => string.Equals(v.Result, "pass", StringComparison.OrdinalIgnoreCase));
-            return new JointMapping(m.Id, result, m.Tier > 0 ? m.Tier : (int?)null,
+            return new JointMapping(m.Id, mapEntries, m.Tier > 0 ? m.Tier : (int?)null,
                 ToProvenanceMethod(provenance?.Method), ToProvenanceMethod(verification?.Method), verification?.Date);
         }
 

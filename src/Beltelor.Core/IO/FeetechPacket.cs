@@ -57,7 +57,7 @@ namespace Beltelor.Core.IO
         public static byte[] BuildSyncWritePacket(byte[] ids, ushort[] positions)
         {
             if (ids.Length != positions.Length || ids.Length == 0)
-                throw new System.ArgumentException("IDs and positions must have the same non-zero length.");
+                throw new ArgumentException("IDs and positions must have the same non-zero length.");
 
             byte startAddr = REG_GOAL_POSITION_L; // 0x2A = 42
             byte dataPerServo = 2; // position goal only = 2 bytes (Goal_Position_L + H)

@@ -158,7 +158,7 @@ namespace Beltelor.Core.IO
                     return line;
                 }
                 if (sw.ElapsedMilliseconds >= ReadTimeout)
-                    throw new System.TimeoutException("PixoSerialPort.ReadLine timed out.");
+                    throw new TimeoutException("PixoSerialPort.ReadLine timed out.");
                 string chunk = ReadExisting();
                 if (chunk.Length > 0) _lineBuf.Append(chunk);
                 else Thread.Sleep(2);

@@ -201,7 +201,7 @@ namespace Beltelor.Core.Models
         /// </summary>
         public double[] FirmwareToUrdfPerJoint(double[] firmware)
         {
-            var fwNew = new double[firmware.Length];
+            var urdf = new double[firmware.Length];
             for (int i = 0; i < firmware.Length; i++)
             {
                 if (i < _entries.Length)
@@ -209,14 +209,14 @@ namespace Beltelor.Core.Models
                     var entry = _entries[i];
                     if (!entry.IsDiagonal)
                         throw new NotSupportedException(PerJointCoupledMessage(i));
-                    fwNew[i] = (firmware[i] - entry.Offset) / entry.Scale;
+                    urdf[i] = (firmware[i] - entry.Offset) / entry.Scale;
                 }
                 else
                 {
-                    fwNew[i] = firmware[i];
+                    urdf[i] = firmware[i];
                 }
             }
-            return fwNew;
+            return urdf;
         }
 
         /// <summary>

@@ -59,7 +59,7 @@ namespace Beltelor.Core.Models
                 FindPaths(BaseLink, currentPath, allPaths);
                 
                 // Debug: log all paths
-                var pathLog = new System.Text.StringBuilder();
+                var pathLog = new StringBuilder();
                 pathLog.AppendLine($"Found {allPaths.Count} paths from base:");
                 for (int p = 0; p < allPaths.Count; p++)
                 {

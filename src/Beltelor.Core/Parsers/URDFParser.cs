@@ -261,11 +261,11 @@ namespace Beltelor.Core.Parsers
                         currentDir = parentDir;
                     }
 
-                    var fallbackPath1 = System.IO.Path.Combine(urdfDir, "..", relativePath);
-                    if (System.IO.File.Exists(fallbackPath1)) return System.IO.Path.GetFullPath(fallbackPath1);
+                    var parentDirPath = System.IO.Path.Combine(urdfDir, "..", relativePath);
+                    if (System.IO.File.Exists(parentDirPath)) return System.IO.Path.GetFullPath(parentDirPath);
 
-                    var fallbackPath2 = System.IO.Path.Combine(urdfDir, relativePath);
-                    if (System.IO.File.Exists(fallbackPath2)) return System.IO.Path.GetFullPath(fallbackPath2);
+                    var urdfDirPath = System.IO.Path.Combine(urdfDir, relativePath);
+                    if (System.IO.File.Exists(urdfDirPath)) return System.IO.Path.GetFullPath(urdfDirPath);
                 }
             }
             return null;

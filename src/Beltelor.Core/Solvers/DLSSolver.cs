@@ -111,10 +111,10 @@ namespace Beltelor.Core.Solvers
                 double lo = chain.ActiveJoints[i].LimitLower;
                 double hi = chain.ActiveJoints[i].LimitUpper;
                 midpoints[i] = 0.5 * (lo + hi);
-                double oriRange = 0.25 * (hi - lo);
-                if (chain.ActiveJoints[i].Type != "prismatic" && oriRange > Math.PI / 2)
-                    oriRange = Math.PI / 2;
-                ranges[i] = oriRange;
+                double quarterRange = 0.25 * (hi - lo);
+                if (chain.ActiveJoints[i].Type != "prismatic" && quarterRange > Math.PI / 2)
+                    quarterRange = Math.PI / 2;
+                ranges[i] = quarterRange;
             }
 
             // Midpoint seed; when the translational Jacobian is singular there,
@@ -208,8 +208,6 @@ namespace Beltelor.Core.Solvers
             int rows = posOnly ? 3 : 6;
             int maxIters = 300;
 
-            double posTol = posTolMm;
-            double rotTol = rotTolRad;
             double nullSpaceGain = 0.05;
 
             for (int iter = 0; iter < maxIters; iter++)
@@ -267,11 +265,11 @@ namespace Beltelor.Core.Solvers
 
                 if (posOnly)
                 {
-                    if (posErrNorm < posTol) { debugLog += $"Converged (PosOnly) in {iter} iterations.\n"; break; }
+                    if (posErrNorm < posTolMm) { debugLog += $"Converged (PosOnly) in {iter} iterations.\n"; break; }
                 }
                 else
                 {
-                    if (posErrNorm < posTol && rotErrNorm < rotTol)
+                    if (posErrNorm < posTolMm && rotErrNorm < rotTolRad)
                     {
                         debugLog += $"Converged (Full6D) in {iter} iterations.\n"; break;
                     }
@@ -306,32 +304,32 @@ namespace Beltelor.Core.Solvers
                     double jointVal = q[c];
                     double rawDesired = jTe[c, 0];
 
-                    bool hitMaxAndPushingPast = false;
+                    bool atLimitAndPushingPast = false;
                     double eps = 0.001;
-                    if (jointVal <= limLo + eps && rawDesired < 0) hitMaxAndPushingPast = true;
-                    if (jointVal >= limHi - eps && rawDesired > 0) hitMaxAndPushingPast = true;
+                    if (jointVal <= limLo + eps && rawDesired < 0) atLimitAndPushingPast = true;
+                    if (jointVal >= limHi - eps && rawDesired > 0) atLimitAndPushingPast = true;
 
-                    if (hitMaxAndPushingPast)
+                    if (atLimitAndPushingPast)
                     {
                         for (int r = 0; r < rows; r++) j[r, c] = 0;
                     }
                 }
 
                 Matrix<double> jT = j.Transpose();
-                Matrix<double> jTj = j * jT;
+                Matrix<double> jjT = j * jT;
 
                 // Damped Least Squares: add lambda^2 * I.
-                for (int r = 0; r < rows; r++) jTj[r, r] += lambda * lambda;
+                for (int r = 0; r < rows; r++) jjT[r, r] += lambda * lambda;
 
-                Matrix<double> invJTj = jTj.Inverse();
+                Matrix<double> invJjT = jjT.Inverse();
                 // NaN guard: if any entry is NaN or ±Inf, the matrix is
                 // degenerate — break out and return the last valid q.
-                if (invJTj.Exists(v => double.IsNaN(v) || double.IsInfinity(v), Zeros.AllowSkip))
+                if (invJjT.Exists(v => double.IsNaN(v) || double.IsInfinity(v), Zeros.AllowSkip))
                 {
                     break;
                 }
 
-                Matrix<double> jPinv = jT * invJTj;
+                Matrix<double> jPinv = jT * invJjT;
                 Matrix<double> dTheta = jPinv * e;
 
                 // Secondary task: per-joint pull toward mid-limit plus an
@@ -347,29 +345,29 @@ namespace Beltelor.Core.Solvers
 
                     double desiredMoveToCenter = (mid - qi) * nullSpaceGain;
 
-                    double evasiveJudgment = 0.0;
+                    double evasivePush = 0.0;
                     double safeZone = range * 0.1;
                     if (qi < ll + safeZone)
                     {
                         double distToLimit = qi - ll;
                         double urgency = 1.0 - (distToLimit / safeZone);
-                        evasiveJudgment = urgency * 0.1;
+                        evasivePush = urgency * 0.1;
                     }
                     else if (qi > ul - safeZone)
                     {
                         double distToLimit = ul - qi;
                         double urgency = 1.0 - (distToLimit / safeZone);
-                        evasiveJudgment = -urgency * 0.1;
+                        evasivePush = -urgency * 0.1;
                     }
 
-                    w[i, 0] = desiredMoveToCenter + evasiveJudgment;
+                    w[i, 0] = desiredMoveToCenter + evasivePush;
                 }
 
                 // Null-space projection: (I - J^+ J) w pulls joints toward
                 // limit-center without disturbing the TCF position error.
                 Matrix<double> identity = Matrix<double>.Build.DenseIdentity(n);
-                Matrix<double> columnSpaceProject = jPinv * j;
-                Matrix<double> nullSpace = identity - columnSpaceProject;
+                Matrix<double> rowSpaceProjector = jPinv * j;
+                Matrix<double> nullSpace = identity - rowSpaceProjector;
                 Matrix<double> pullBack = nullSpace * w;
 
                 // Cap the null-space step magnitude and each joint delta to 0.1 rad.
@@ -452,14 +450,14 @@ namespace Beltelor.Core.Solvers
 
             for (int i = 0; i < n; i++)
             {
-                var q_eps = new List<double>(q);
-                q_eps[i] += eps;
+                var qEps = new List<double>(q);
+                qEps[i] += eps;
 
-                Plane fkBaseEps = chain.ComputeFK(q_eps);
+                Plane fkBaseEps = chain.ComputeFK(qEps);
                 Plane fkEps = tool != null ? tool.T0CFToTCF(fkBaseEps) : fkBaseEps;
-                Vector3d p_delta = new Vector3d(fkEps.Origin);
+                Vector3d pEps = new Vector3d(fkEps.Origin);
 
-                Vector3d linDiff = p_delta - p0; linDiff /= eps;
+                Vector3d linDiff = pEps - p0; linDiff /= eps;
                 j[0, i] = linDiff.X;
                 j[1, i] = linDiff.Y;
                 j[2, i] = linDiff.Z;

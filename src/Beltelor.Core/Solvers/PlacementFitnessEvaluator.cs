@@ -197,18 +197,18 @@ namespace Beltelor.Core.Solvers
                 samples++;
             }
 
-            double ff = samples > 0 ? (double)r.FeasibleCount / samples : 0;
+            double feasibleFraction = samples > 0 ? (double)r.FeasibleCount / samples : 0;
             bool feasible = samples > 0 && r.FeasibleCount == samples;
             double pathT = path / Math.PI, dexT = dexterity / Math.Max(1, samples), limT = limits / Math.Max(1, samples),
                    spinT = r.CumulativeSpinRad / (2 * Math.PI);
             r.Score = new PlacementScore
             {
                 Feasible = feasible,
-                FeasibleFraction = ff,
+                FeasibleFraction = feasibleFraction,
                 Score = feasible
                     ? _options.WPathLength * pathT + _options.WManipulability * dexT
                       + _options.WJointLimit * limT + _options.WWindup * spinT
-                    : InfeasiblePenalty * (2 - ff) + MeanErrorTerm(r.UnreachedCount > 0 ? unreachedErr / r.UnreachedCount : 0),
+                    : InfeasiblePenalty * (2 - feasibleFraction) + MeanErrorTerm(r.UnreachedCount > 0 ? unreachedErr / r.UnreachedCount : 0),
                 Info = feasible
                     ? $"{samples}/{samples} frames ok; path {pathT:F2}, dexterity {dexT:F2}, limits {limT:F2}, spin {spinT:F2}"
                     : $"{r.FeasibleCount}/{samples} frames ok, {r.UnreachedCount} unreached, {colliding} colliding"

@@ -142,7 +142,7 @@ namespace Beltelor.Slicer.ScalarField
                 else if (result.HighBoundary == null) fail = "No contour at the high end (the shape collapses before it).";
                 var levels = Levels(lowLevel, highLevel, contourCount);
                 foreach (var level in levels.Skip(1).Take(levels.Count - 2))
-                    result.AllContours.AddRange(MeshSection.IsoContours(m, field, level, Tolerance, null).Select(c => (Curve)c.ToPolylineCurve()));
+                    result.AllContours.AddRange(MeshSection.IsoContours(m, field, level, Tolerance, null).Select(c => c.ToPolylineCurve()));
                 if (spine != null) result.Spine = spine;
                 else if (result.Spine == null)
                 {

@@ -158,10 +158,10 @@ namespace Beltelor.Slicer.Slicers
                     polys[j].Clear();
                     j = -1;
                 }
-                var pi = polys[i];
-                if (pi.Count > 3 && pi[0].DistanceTo(pi[pi.Count - 1]) <= tolerance)
+                var poly = polys[i];
+                if (poly.Count > 3 && poly[0].DistanceTo(poly[poly.Count - 1]) <= tolerance)
                 {
-                    pi.RemoveAt(pi.Count - 1); norms[i].RemoveAt(norms[i].Count - 1);
+                    poly.RemoveAt(poly.Count - 1); norms[i].RemoveAt(norms[i].Count - 1);
                     closed[i] = true;
                 }
             }

@@ -38,7 +38,7 @@ namespace Beltelor.Slicer.Waffle
 
             // Crossings first, on the uncut outlines: in an X rib the Y rib stands at u = y, in a Y rib the X rib at u = x.
             var up = Vector3d.YAxis;
-            var slits = new List<(WaffleRib x, WaffleRib y, double xAt, double yAt, double lo, double hi)>();
+            var slits = new List<(WaffleRib xRib, WaffleRib yRib, double x, double y, double lo, double hi)>();
             foreach (var (x, rx) in ribsX)
                 foreach (var (y, ry) in ribsY)
                 {
@@ -51,8 +51,8 @@ namespace Beltelor.Slicer.Waffle
             foreach (var s in slits)
             {
                 double depth = (s.hi - s.lo) / 2 + extraSlitDepth;
-                s.x.Slit(new Point3d(s.yAt, 0, 0), up, thickness, true, s.hi - depth);
-                s.y.Slit(new Point3d(s.xAt, 0, 0), up, thickness, false, s.lo + depth);
+                s.xRib.Slit(new Point3d(s.y, 0, 0), up, thickness, true, s.hi - depth);
+                s.yRib.Slit(new Point3d(s.x, 0, 0), up, thickness, false, s.lo + depth);
             }
 
             for (int i = 0; i < ribsX.Count; i++)

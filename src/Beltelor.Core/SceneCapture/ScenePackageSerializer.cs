@@ -196,9 +196,9 @@ namespace Beltelor.Core.SceneCapture
             if (root.Has("centroidInFlange"))
                 doc.CentroidInFlange = ReadVec3(root.Get("centroidInFlange"), "tool.json centroidInFlange");
             JsonNode? approachNode = root.Get("approachAxisInFlange");
-            if (approachNode == null || !(approachNode is JsonArray))
+            if (!(approachNode is JsonArray))
                 throw new FormatException("tool.json: missing 'approachAxisInFlange' array.");
-            doc.ApproachAxisInFlange = ReadVec3(root.Get("approachAxisInFlange"), "tool.json approachAxisInFlange");
+            doc.ApproachAxisInFlange = ReadVec3(approachNode, "tool.json approachAxisInFlange");
             if (root.Has("sourceTcpWorld"))
                 doc.SourceTcpWorld = ReadPlane(root.Get("sourceTcpWorld"), "tool.json sourceTcpWorld");
             if (root.Has("flangeReferenceWorld"))
