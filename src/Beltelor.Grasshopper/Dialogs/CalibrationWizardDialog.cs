@@ -131,8 +131,8 @@ namespace Beltelor.Grasshopper.Dialogs
             _conduit.Enabled = true;
             _running = true;
             _stageLabel.Text = "Connecting...";
-            AppendLog(("Robot: " + (_identity.ModelId + (" (" + (_plan.Length + (" joints, URDF DOF " + (_urdfDof + ")")))))));
-            AppendLog((("Poses per joint: " + (_settings.PosesPerJoint + ", ")) + ("safe range fraction: " + (_settings.SafeRangeFraction.ToString("P0") + ""))));
+            AppendLog("Robot: " + _identity.ModelId + " (" + _plan.Length + " joints, URDF DOF " + _urdfDof + ")");
+            AppendLog("Poses per joint: " + _settings.PosesPerJoint + ", safe range fraction: " + _settings.SafeRangeFraction.ToString("P0"));
             _worker = Task.Run(async () =>
             {
                 ICalibrationTransport transport = null;
@@ -165,7 +165,7 @@ namespace Beltelor.Grasshopper.Dialogs
                             AppendLog(SummaryTable(result));
                             AppendLog("");
                             AppendLog("A failing fit residual means the joint relationship is empirically NOT affine (coupling or nonlinearity), or the servo is not tracking. Emitting a subtly wrong Tier-2 config would be worse than emitting none.");
-                            OutcomeSummary = ("Calibration FAILED: " + string.Join(" | ", result.Joints.Where((JointCalibrationResult j) => !j.Passed).Select((JointCalibrationResult j) => j.JointName + ": " + j.Note).DefaultIfEmpty((result.CompositePassed ? "see log" : "multi-joint composite check failed"))));
+                            OutcomeSummary = "Calibration FAILED: " + string.Join(" | ", result.Joints.Where(j => !j.Passed).Select(j => j.JointName + ": " + j.Note).DefaultIfEmpty(result.CompositePassed ? "see log" : "multi-joint composite check failed"));
                         }
                     });
                 }
@@ -184,19 +184,15 @@ namespace Beltelor.Grasshopper.Dialogs
                     {
                         _stageLabel.Text = "✘ Error — safe stop commanded, no config written.";
                         _stageLabel.TextColor = Colors.Red;
-                        AppendLog(("ERROR: " + ex.Message));
-                        OutcomeSummary = ("Calibration error: " + ex.Message);
+                        AppendLog("ERROR: " + ex.Message);
+                        OutcomeSummary = "Calibration error: " + ex.Message;
                     });
                 }
                 finally
                 {
                     try
                     {
-                        IDisposable disposable = transport as IDisposable;
-                        if ((disposable != null))
-                        {
-                            disposable.Dispose();
-                        }
+                        (transport as IDisposable)?.Dispose();
                     }
                     catch
                     {
@@ -230,37 +226,37 @@ namespace Beltelor.Grasshopper.Dialogs
         {
             try
             {
-                if (((_result == null) || !_result.AllPassed))
+                if (_result == null || !_result.AllPassed)
                 {
                     throw new InvalidOperationException("No passing calibration result.");
                 }
                 WrittenConfigPath = CalibrationYamlWriter.WriteCalibratedConfig(_identity, _result);
-                OutcomeSummary = ("Calibration passed; Tier-2 config written to " + WrittenConfigPath);
+                OutcomeSummary = "Calibration passed; Tier-2 config written to " + WrittenConfigPath;
                 Close();
             }
             catch (Exception ex)
             {
-                MessageBox.Show(this, ("Failed to write config: " + ex.Message), "Px-CalibrateMapping", MessageBoxType.Error);
+                MessageBox.Show(this, "Failed to write config: " + ex.Message, "Px-CalibrateMapping", MessageBoxType.Error);
             }
         }
         
         public Task<bool> ConfirmAsync(string title, string message, CancellationToken ct)
         {
-            return AskAsync((title + ("\n" + message)), new string[]
+            return AskAsync(title + "\n" + message, new string[]
                         {
                             "Confirm",
                             "Cancel"
-                        }, ct).ContinueWith((Task<int> t) => t.Result == 0, TaskContinuationOptions.OnlyOnRanToCompletion);
+                        }, ct).ContinueWith(t => t.Result == 0, TaskContinuationOptions.OnlyOnRanToCompletion);
         }
         
         public async Task<DirectionAnswer> AskDirectionAsync(int jointIndex, string jointName, CancellationToken ct)
         {
-            string detail = (_ghostlessJoints.Contains(jointIndex)
-                        ? ("This joint is NOT on the URDF's kinematic path to the TCP, so the ghost will NOT move — judge direction by the physical arm alone.\n"
-                           + "Did the PHYSICAL joint rotate the way the firmware command implies (positive firmware = the profile's stated positive direction)?")
-                        : ("The GREEN ghost in the Rhino viewport shows the expected motion.\n"
-                           + "Did the PHYSICAL joint move the same direction as the ghost?"));
-            string prompt = ((((("Joint " + (jointIndex + (" (" + (jointName + (") was jogged.\n" + detail))))) + "\n\nNot sure it moved? Press \"Repeat move\" to jog it again from rest."))));
+            string detail = _ghostlessJoints.Contains(jointIndex)
+                        ? "This joint is NOT on the URDF's kinematic path to the TCP, so the ghost will NOT move — judge direction by the physical arm alone.\n"
+                           + "Did the PHYSICAL joint rotate the way the firmware command implies (positive firmware = the profile's stated positive direction)?"
+                        : "The GREEN ghost in the Rhino viewport shows the expected motion.\n"
+                           + "Did the PHYSICAL joint move the same direction as the ghost?";
+            string prompt = "Joint " + jointIndex + " (" + jointName + ") was jogged.\n" + detail + "\n\nNot sure it moved? Press \"Repeat move\" to jog it again from rest.";
             int answer = await AskAsync(prompt, new string[]
                         {
                             "↻ Repeat move",
@@ -286,16 +282,16 @@ namespace Beltelor.Grasshopper.Dialogs
         
         public void ShowPose(double[] urdfAngles)
         {
-            if ((_chain == null))
+            if (_chain == null)
             {
                 return;
             }
             try
             {
-                System.Collections.Generic.List<double> active = JointOrder.MovableToActive(_chain, urdfAngles);
-                System.Collections.Generic.List<Rhino.Geometry.Mesh> meshes = ((_tool != null)
+                List<double> active = JointOrder.MovableToActive(_chain, urdfAngles);
+                List<Rhino.Geometry.Mesh> meshes = _tool != null
                             ? _chain.GetVisualsWithTool(active)
-                            : _chain.GetVisuals(active));
+                            : _chain.GetVisuals(active);
                 _conduit.SetMeshes(meshes);
                 RhinoApp.InvokeOnUiThread(new Action(() =>
                 {
@@ -312,14 +308,14 @@ namespace Beltelor.Grasshopper.Dialogs
             Application.Instance.AsyncInvoke(() =>
             {
                 _stageLabel.Text = message;
-                _progress.Value = Math.Max(0, Math.Min(1000, ((int)((fraction * 1000)))));
-                AppendLog(((("[" + (stage ?? "")) + "] ") + message));
+                _progress.Value = Math.Max(0, Math.Min(1000, (int)(fraction * 1000)));
+                AppendLog("[" + (stage ?? "") + "] " + message);
             });
         }
         
         public void LiveReadback(double[] firmwareAngles)
         {
-            Application.Instance.AsyncInvoke(() => _readbackLabel.Text = ("Firmware readback: [" + (string.Join(", ", firmwareAngles.Select((double a) => double.IsNaN(a) ? "  n/a " : a.ToString("F4"))) + "]")));
+            Application.Instance.AsyncInvoke(() => _readbackLabel.Text = "Firmware readback: [" + string.Join(", ", firmwareAngles.Select(a => double.IsNaN(a) ? "  n/a " : a.ToString("F4"))) + "]");
         }
         
         private Task<int> AskAsync(string message, string[] buttons, CancellationToken ct)
@@ -330,7 +326,7 @@ namespace Beltelor.Grasshopper.Dialogs
             {
                 _questionLabel.Text = message;
                 StackLayout layout = new StackLayout { Orientation = Orientation.Horizontal, Spacing = 8 };
-                for (int i = 0; (i < buttons.Length); i++)
+                for (int i = 0; i < buttons.Length; i++)
                 {
                     int idx = i;
                     Button b = new Button { Text = buttons[i] };
@@ -343,7 +339,7 @@ namespace Beltelor.Grasshopper.Dialogs
                 }
                 _answerPanel.Content = layout;
             });
-            return tcs.Task.ContinueWith((Task<int> t) =>
+            return tcs.Task.ContinueWith(t =>
             {
                 reg.Dispose();
                 return t.Result;
@@ -358,7 +354,7 @@ namespace Beltelor.Grasshopper.Dialogs
         
         private void AppendLog(string line)
         {
-            _log.Append((line + Environment.NewLine), true);
+            _log.Append(line + Environment.NewLine, true);
         }
         
         private static string SummaryTable(CalibrationResult r)
@@ -369,44 +365,44 @@ namespace Beltelor.Grasshopper.Dialogs
             sb.AppendLine("joint              sign  scale      offset     gain    rms      max      verdict");
             foreach (JointCalibrationResult j in r.Joints)
             {
-                string verdict = (j.Passed
-                            ? (j.LowConfidence
-                                ? ("PASS (low confidence) — " + j.Warning)
-                                : (string.IsNullOrEmpty(j.Warning)
+                string verdict = j.Passed
+                            ? j.LowConfidence
+                                ? "PASS (low confidence) — " + j.Warning
+                                : string.IsNullOrEmpty(j.Warning)
                                     ? "PASS"
-                                    : ("PASS (warn) — " + j.Warning)))
-                            : ("FAIL — " + j.Note));
-                sb.AppendLine((((("" + (j.JointName ?? ("joint" + (j.FirmwareIndex + "")))).PadRight(18) + (" " + (j.DirectionSign.ToString("+0;-0").PadLeft(4) + (" " + (j.Scale.ToString("F4").PadLeft(9) + (" " + (j.Offset.ToString("F6").PadLeft(10) + (" " + (j.FittedGain.ToString("F4").PadLeft(7) + (" " + (j.ResidualRms.ToString("F5").PadLeft(8) + (" " + (j.ResidualMax.ToString("F5").PadLeft(8) + ("  " + verdict)))))))))))))))));
+                                    : "PASS (warn) — " + j.Warning
+                            : "FAIL — " + j.Note;
+                sb.AppendLine((j.JointName ?? "joint" + j.FirmwareIndex).PadRight(18) + " " + j.DirectionSign.ToString("+0;-0").PadLeft(4) + " " + j.Scale.ToString("F4").PadLeft(9) + " " + j.Offset.ToString("F6").PadLeft(10) + " " + j.FittedGain.ToString("F4").PadLeft(7) + " " + j.ResidualRms.ToString("F5").PadLeft(8) + " " + j.ResidualMax.ToString("F5").PadLeft(8) + "  " + verdict);
             }
             if (!double.IsNaN(r.CompositeMaxError))
             {
-                sb.AppendLine((("composite multi-joint check: max error " + (r.CompositeMaxError.ToString("F5") + " rad → ")) + (r.CompositePassed ? "PASS" : "FAIL (coupling suspected)")));
+                sb.AppendLine("composite multi-joint check: max error " + r.CompositeMaxError.ToString("F5") + " rad → " + (r.CompositePassed ? "PASS" : "FAIL (coupling suspected)"));
             }
             return sb.ToString();
         }
 
-        private void OnStopClicked(object s, System.EventArgs e)
+        private void OnStopClicked(object s, EventArgs e)
         {
             AppendLog("STOP pressed — cancelling and commanding safe stop...");
             _cts.Cancel();
         }
 
-        private void OnWriteClicked(object s, System.EventArgs e)
+        private void OnWriteClicked(object s, EventArgs e)
         {
             WriteConfigAndClose();
         }
 
-        private void OnCloseClicked(object s, System.EventArgs e)
+        private void OnCloseClicked(object s, EventArgs e)
         {
             Close();
         }
 
-        private void OnDialogShown(object s, System.EventArgs e)
+        private void OnDialogShown(object s, EventArgs e)
         {
             StartWorker();
         }
 
-        private void OnDialogClosed(object s, System.EventArgs e)
+        private void OnDialogClosed(object s, EventArgs e)
         {
             _conduit.Enabled = false;
         }
