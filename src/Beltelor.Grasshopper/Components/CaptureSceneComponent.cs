@@ -209,8 +209,7 @@ public class CaptureSceneComponent : GH_Component
                 }
                 toolInput.MeshInFlange = local;
                 toolInput.FlangeReferenceWorld = flangeRef;
-                var localMesh = local;
-                messages.Add($"tool mesh: {localMesh.Vertices.Count} vertices (world at flangeRef → flange-local)");
+                messages.Add($"tool mesh: {local.Vertices.Count} vertices (world at flangeRef → flange-local)");
             }
 
             // --- URDF + provenance + reports ---

@@ -11,7 +11,6 @@ using Beltelor.Core.Parsers;
 using Beltelor.Core.Solvers;
 using Beltelor.Collision;
 using Beltelor.Grasshopper.Helpers;
-using GHParamAccess = Grasshopper.Kernel.GH_ParamAccess;
 
 namespace Beltelor.Grasshopper.Components
 {
@@ -57,23 +56,23 @@ namespace Beltelor.Grasshopper.Components
 
         protected override void RegisterInputParams(GH_InputParamManager pManager)
         {
-            pManager.AddTextParameter("urdfPath", "urdfPath", "Path to .urdf file", GHParamAccess.item);
-            pManager.AddGenericParameter("path", "path", "Cartesian path for the TCP to follow.\nAccepts a List or Tree of Curves, Planes, or Points.\nIf a Tree is provided, Retract-Travel-Approach moves are automatically injected between branches.\n\nPlanes are read as TOOLPATH frames, the way Px-ProcFrames, Px-PlacePart and the slicers write them: the tool points along −Z, so Z points away from the surface.", GHParamAccess.tree);
-            pManager.AddIntegerParameter("subdivisions", "subdivisions", "Number of sample points when input is a Curve (default 50).\nIgnored when input is already Planes/Points.", GHParamAccess.item, 50);
-            pManager.AddGenericParameter("tool", "tool", "ToolData from Px-TCP — defines the TCP offset from the flange", GHParamAccess.item);
-            pManager.AddNumberParameter("seedAngles", "seedAngles", "Starting joint configuration (radians or degrees).\nEach subsequent IK uses the previous solution as seed for continuity.", GHParamAccess.list);
-            pManager.AddBooleanParameter("useDegrees", "useDegrees", "True if seed / output angles are in degrees", GHParamAccess.item, true);
-            pManager.AddBooleanParameter("run", "run", "Toggle to run the path solver", GHParamAccess.item, false);
+            pManager.AddTextParameter("urdfPath", "urdfPath", "Path to .urdf file", GH_ParamAccess.item);
+            pManager.AddGenericParameter("path", "path", "Cartesian path for the TCP to follow.\nAccepts a List or Tree of Curves, Planes, or Points.\nIf a Tree is provided, Retract-Travel-Approach moves are automatically injected between branches.\n\nPlanes are read as TOOLPATH frames, the way Px-ProcFrames, Px-PlacePart and the slicers write them: the tool points along −Z, so Z points away from the surface.", GH_ParamAccess.tree);
+            pManager.AddIntegerParameter("subdivisions", "subdivisions", "Number of sample points when input is a Curve (default 50).\nIgnored when input is already Planes/Points.", GH_ParamAccess.item, 50);
+            pManager.AddGenericParameter("tool", "tool", "ToolData from Px-TCP — defines the TCP offset from the flange", GH_ParamAccess.item);
+            pManager.AddNumberParameter("seedAngles", "seedAngles", "Starting joint configuration (radians or degrees).\nEach subsequent IK uses the previous solution as seed for continuity.", GH_ParamAccess.list);
+            pManager.AddBooleanParameter("useDegrees", "useDegrees", "True if seed / output angles are in degrees", GH_ParamAccess.item, true);
+            pManager.AddBooleanParameter("run", "run", "Toggle to run the path solver", GH_ParamAccess.item, false);
             pManager[3].Optional = true;   // tool
             pManager[4].Optional = true;   // seedAngles
 
-            _obsIdx = pManager.AddMeshParameter("obstacles", "obstacles", "Environment obstacle meshes for collision checking (convex hull per mesh)", GHParamAccess.list);
-            _togIdx = pManager.AddBooleanParameter("collisionOn", "collisionOn", "Enable collision detection (default: off — no performance cost when disabled)", GHParamAccess.item, false);
+            _obsIdx = pManager.AddMeshParameter("obstacles", "obstacles", "Environment obstacle meshes for collision checking (convex hull per mesh)", GH_ParamAccess.list);
+            _togIdx = pManager.AddBooleanParameter("collisionOn", "collisionOn", "Enable collision detection (default: off — no performance cost when disabled)", GH_ParamAccess.item, false);
             pManager[_obsIdx].Optional = true;
             pManager[_togIdx].Optional = true;
 
-            _toolAxisIdx = pManager.AddVectorParameter("toolAxis", "toolAxis", "ONLY USED WHEN 'path' IS CURVES OR POINTS. Planes already carry their own direction: the tool points along their −Z.\n\nWhich way the tool points (default 0,0,-1 = straight down). To set direction properly, use Px-ProcFrames and feed planes in instead.", GHParamAccess.item, new Vector3d(0, 0, -1));
-            _refMeshIdx  = pManager.AddMeshParameter  ("refMesh",  "refMesh",  "ONLY USED WHEN 'path' IS CURVES OR POINTS. Planes keep their own direction (tool along −Z).\n\nOptional surface to follow: the tool is angled to meet this surface square-on at each point, overriding toolAxis. For conformal / non-planar printing.", GHParamAccess.item);
+            _toolAxisIdx = pManager.AddVectorParameter("toolAxis", "toolAxis", "ONLY USED WHEN 'path' IS CURVES OR POINTS. Planes already carry their own direction: the tool points along their −Z.\n\nWhich way the tool points (default 0,0,-1 = straight down). To set direction properly, use Px-ProcFrames and feed planes in instead.", GH_ParamAccess.item, new Vector3d(0, 0, -1));
+            _refMeshIdx  = pManager.AddMeshParameter  ("refMesh",  "refMesh",  "ONLY USED WHEN 'path' IS CURVES OR POINTS. Planes keep their own direction (tool along −Z).\n\nOptional surface to follow: the tool is angled to meet this surface square-on at each point, overriding toolAxis. For conformal / non-planar printing.", GH_ParamAccess.item);
             pManager[_toolAxisIdx].Optional = true;
             pManager[_refMeshIdx].Optional  = true;
 
@@ -83,38 +82,38 @@ namespace Beltelor.Grasshopper.Components
                 "Low (1–50) = position-priority (best for printing/milling).\n" +
                 "High (500) = full orientation matching (same as Px-IKSolve).\n" +
                 "For 3D printing, keep low — you care about nozzle position, not exact XY rotation.",
-                GHParamAccess.item, 50.0);
+                GH_ParamAccess.item, 50.0);
             pManager[_rotWeightIdx].Optional = true;
-            _retractDistIdx = pManager.AddNumberParameter("retractDist", "retractDist", "Distance (mm) to retract along tool axis between disconnected paths in a DataTree (default 5.0).", GHParamAccess.item, 5.0);
+            _retractDistIdx = pManager.AddNumberParameter("retractDist", "retractDist", "Distance (mm) to retract along tool axis between disconnected paths in a DataTree (default 5.0).", GH_ParamAccess.item, 5.0);
             pManager[_retractDistIdx].Optional = true;
             _configsIdx = pManager.AddNumberParameter("configs", "configs", "PX-PLACEPART HANDOFF ONLY — leave empty for an ordinary job.\n\n" +
                 "Px-PlacePart's joint trajectory, replayed instead of solved again. Wire its 'placedFrames' into path and 'trajectory' here; counts must match exactly.\n\n" +
-                "Wire the SAME tool Px-PlacePart used, or the tool outputs and travel moves are computed at the flange instead of the tip.", GHParamAccess.tree);
+                "Wire the SAME tool Px-PlacePart used, or the tool outputs and travel moves are computed at the flange instead of the tip.", GH_ParamAccess.tree);
             pManager[_configsIdx].Optional = true;
 
             // Parameters that only make sense for a Px-PlacePart handoff. Wiring them by hand for an
             // ordinary path job has caused more confusion than help, so they say so up front.
-            _workpieceIdx = pManager.AddMeshParameter("workpiece", "workpiece", "The part you are working on, in the position it will actually occupy.\n\nWire it HERE, not into 'obstacles' — only this input can be excused by 'toolContact'.\n\nReplaying Px-PlacePart? Apply its 'placement' transform to the mesh first.", GHParamAccess.item);
-            _toolContactIdx = pManager.AddBooleanParameter("toolContact", "toolContact", "Turn ON for layer-by-layer printing (default off).\n\nA printing path is checked against the FINISHED part, so below the top layer the tool sits in material that has not been printed yet — reported as a collision at nearly every waypoint. This excuses just the tool-against-workpiece pair.\n\n⚠ A genuine tool-into-part crash will NOT be reported.\nReplaying Px-PlacePart? Set this the same way in both.", GHParamAccess.item, false);
-            _frameOkIdx = pManager.AddIntegerParameter("frameOK", "frameOK", "PX-PLACEPART HANDOFF ONLY — leave empty for an ordinary job.\n\nPx-PlacePart's 'frameOK' output, so the two agree on which frames were reachable. Without it, a partly-reachable placement is reported here as a contradiction.", GHParamAccess.tree);
+            _workpieceIdx = pManager.AddMeshParameter("workpiece", "workpiece", "The part you are working on, in the position it will actually occupy.\n\nWire it HERE, not into 'obstacles' — only this input can be excused by 'toolContact'.\n\nReplaying Px-PlacePart? Apply its 'placement' transform to the mesh first.", GH_ParamAccess.item);
+            _toolContactIdx = pManager.AddBooleanParameter("toolContact", "toolContact", "Turn ON for layer-by-layer printing (default off).\n\nA printing path is checked against the FINISHED part, so below the top layer the tool sits in material that has not been printed yet — reported as a collision at nearly every waypoint. This excuses just the tool-against-workpiece pair.\n\n⚠ A genuine tool-into-part crash will NOT be reported.\nReplaying Px-PlacePart? Set this the same way in both.", GH_ParamAccess.item, false);
+            _frameOkIdx = pManager.AddIntegerParameter("frameOK", "frameOK", "PX-PLACEPART HANDOFF ONLY — leave empty for an ordinary job.\n\nPx-PlacePart's 'frameOK' output, so the two agree on which frames were reachable. Without it, a partly-reachable placement is reported here as a contradiction.", GH_ParamAccess.tree);
             pManager[_workpieceIdx].Optional = true;
             pManager[_toolContactIdx].Optional = true;
             pManager[_frameOkIdx].Optional = true;
-            _lockJointsIdx = pManager.AddTextParameter("lockJoints", "lockJoints", "Hold a joint at a fixed angle for this run: 'gripper=0' (degrees).\n\nUseful when the URDF puts a gripper on the arm chain and you do not want the solver swinging it around.\n\nReplaying Px-PlacePart? This MUST MATCH the lockJoints used there, or the wrong joints get driven.", GHParamAccess.list);
+            _lockJointsIdx = pManager.AddTextParameter("lockJoints", "lockJoints", "Hold a joint at a fixed angle for this run: 'gripper=0' (degrees).\n\nUseful when the URDF puts a gripper on the arm chain and you do not want the solver swinging it around.\n\nReplaying Px-PlacePart? This MUST MATCH the lockJoints used there, or the wrong joints get driven.", GH_ParamAccess.list);
             pManager[_lockJointsIdx].Optional = true;
-            _hullLinksIdx = pManager.AddTextParameter("hullLinks", "hullLinks", "Robot links to collide using their true shape instead of a fitted capsule.\n\nCapsules are fast but bulge around short links, reporting collisions that are not really there. True shapes are accurate but slower.\n\nReplaying Px-PlacePart? This MUST MATCH the hullLinks used there.", GHParamAccess.list);
+            _hullLinksIdx = pManager.AddTextParameter("hullLinks", "hullLinks", "Robot links to collide using their true shape instead of a fitted capsule.\n\nCapsules are fast but bulge around short links, reporting collisions that are not really there. True shapes are accurate but slower.\n\nReplaying Px-PlacePart? This MUST MATCH the hullLinks used there.", GH_ParamAccess.list);
             pManager[_hullLinksIdx].Optional = true;
         }
 
         protected override void RegisterOutputParams(GH_OutputParamManager pManager)
         {
-            pManager.AddNumberParameter("trajectory", "trajectory", "Dense joint trajectory — each branch is one waypoint", GHParamAccess.tree);
-            pManager.AddPointParameter("tcpPoints", "tcpPoints", "Actual TCP positions achieved by the IK solutions", GHParamAccess.list);
-            pManager.AddNumberParameter("firstConfig", "firstConfig", "Joint config at the first path point — wire to Px-RRT goal for approach", GHParamAccess.list);
-            pManager.AddNumberParameter("lastConfig", "lastConfig", "Joint config at the last path point — wire to Px-RRT start for retract", GHParamAccess.list);
-            pManager.AddTextParameter("log", "log", "Solver statistics and diagnostics", GHParamAccess.item);
-            pManager.AddTextParameter("collisionPairs", "collisionPairs", "Collision pair names per waypoint (DataTree — one branch per waypoint).\nEmpty branch = collision-free. Shows which links/obstacles collide.", GHParamAccess.tree);
-            pManager.AddPlaneParameter("frames", "frames", "The frames the solver worked to, one per path waypoint, as TOOLPATH frames (tool along −Z) whatever was wired in — the same convention as Px-ProcFrames, so they can go straight into Px-ExportJSON or Px-PlacePart.", GHParamAccess.list);
+            pManager.AddNumberParameter("trajectory", "trajectory", "Dense joint trajectory — each branch is one waypoint", GH_ParamAccess.tree);
+            pManager.AddPointParameter("tcpPoints", "tcpPoints", "Actual TCP positions achieved by the IK solutions", GH_ParamAccess.list);
+            pManager.AddNumberParameter("firstConfig", "firstConfig", "Joint config at the first path point — wire to Px-RRT goal for approach", GH_ParamAccess.list);
+            pManager.AddNumberParameter("lastConfig", "lastConfig", "Joint config at the last path point — wire to Px-RRT start for retract", GH_ParamAccess.list);
+            pManager.AddTextParameter("log", "log", "Solver statistics and diagnostics", GH_ParamAccess.item);
+            pManager.AddTextParameter("collisionPairs", "collisionPairs", "Collision pair names per waypoint (DataTree — one branch per waypoint).\nEmpty branch = collision-free. Shows which links/obstacles collide.", GH_ParamAccess.tree);
+            pManager.AddPlaneParameter("frames", "frames", "The frames the solver worked to, one per path waypoint, as TOOLPATH frames (tool along −Z) whatever was wired in — the same convention as Px-ProcFrames, so they can go straight into Px-ExportJSON or Px-PlacePart.", GH_ParamAccess.list);
         }
 
         protected override void SolveInstance(IGH_DataAccess DA)
@@ -412,7 +411,7 @@ namespace Beltelor.Grasshopper.Components
                         var idxPath = new GH_Path(wpIndex);
 
                         string err = "";
-                        bool recover = (bIdx == 0 && ptIdx == 0) | needKick;
+                        bool recover = (bIdx == 0 && ptIdx == 0) || needKick;
                         if (recover && (bIdx != 0 || ptIdx != 0)) recoveryKicks++;
                         List<double> result;
                         if (recover)
@@ -580,10 +579,10 @@ namespace Beltelor.Grasshopper.Components
             var collidTree = new GH_Structure<GH_String>();
             var tcpPoints = new List<Point3d>();
             var solverFrames = new List<Plane>();   // the path targets, solver convention (fed DIRECTLY)
-            int pathCollisions = 0, travelCollisions = 0, pathWPs = 0, travelWPs = 0, inFeasibleFrames = 0;
+            int pathCollisions = 0, travelCollisions = 0, pathWPs = 0, travelWPs = 0;
             double posErrSum = 0, posErrSqSum = 0, posErrMax = 0;
             var collisionPairCounts = new Dictionary<string, int>();
-            var scoreableAgreement = new List<bool>();   // per PATH waypoint: did it collide here?
+            var collidedPerFrame = new List<bool>();   // per PATH waypoint: did it collide here?
 
             for (int i = 0; i < result.Waypoints.Count; i++)
             {
@@ -611,7 +610,7 @@ namespace Beltelor.Grasshopper.Components
                 if (collisionOn && scene != null)
                 {
                     var (ok, pairs) = CollisionHelper.CheckConfig(scene, wp.Config);
-                    if (!wp.IsTravel) scoreableAgreement.Add(!ok);
+                    if (!wp.IsTravel) collidedPerFrame.Add(!ok);
 
                     if (!ok)
                     {
@@ -628,14 +627,14 @@ namespace Beltelor.Grasshopper.Components
                 else
                 {
                     // No collision check ran: the path waypoint counts as collision-free.
-                    if (!wp.IsTravel) scoreableAgreement.Add(false);
+                    if (!wp.IsTravel) collidedPerFrame.Add(false);
                 }
             }
 
             logLines.AppendLine($"HANDOFF mode: {pathWPs} validated configs replayed across {planesTree.Branches.Count} branch(es) — path-waypoint IK skipped (0 solves).");
             logLines.AppendLine($"Travel injections: {result.TravelInjections} boundary(ies), {result.IkSolves} IK solves " +
                 $"({(collisionOn ? "scene-aware collision-selecting recovery" : "pose-only recovery — collisionOn is off")}), {travelWPs} interpolated waypoints" +
-                (result.TravelInjections > 0 ? " (F9c: per-branch injection unchanged, frozen pending redesign)." : "."));
+                (result.TravelInjections > 0 ? " (per-branch injection unchanged, frozen pending redesign)." : "."));
 
             double avgMm = pathWPs > 0 ? posErrSum / pathWPs : 0;
             logLines.AppendLine($"Config↔frame position agreement: avg {avgMm:F3} mm, max {posErrMax:F3} mm " +
@@ -646,9 +645,8 @@ namespace Beltelor.Grasshopper.Components
             {
                 // A NEAR-CONSTANT offset is the wrong-tool signature: a missing/different TCP
                 // shifts every config by the same vector. Different message, same severity.
-                double meanPos = posErrSum / pathWPs;
-                double varPos = Math.Max(0, posErrSqSum / pathWPs - meanPos * meanPos);
-                bool constantOffset = meanPos > 5.0 && Math.Sqrt(varPos) < 0.1 * meanPos;
+                double varPos = Math.Max(0, posErrSqSum / pathWPs - avgMm * avgMm);
+                bool constantOffset = avgMm > 5.0 && Math.Sqrt(varPos) < 0.1 * avgMm;
                 string msg = $"Config↔frame agreement is {avgMm:F1} mm avg / {posErrMax:F1} mm max — the replayed configs do NOT " +
                     $"land on the wired frames at this component's TCP. " +
                     (constantOffset
@@ -676,37 +674,37 @@ namespace Beltelor.Grasshopper.Components
 
                 // frameOK is Px-PlacePart's per-frame verdict: collisions on frames it already
                 // failed are expected, collisions on frames it passed are violations.
-                var x = CartesianPathPlanner.ClassifyPathCollisions(scoreableAgreement, frameStatus != null && frameStatus.Count == scoreableAgreement.Count ? frameStatus : null);
-                if (frameStatus != null && frameStatus.Count > 0 && frameStatus.Count != scoreableAgreement.Count)
+                var classification = CartesianPathPlanner.ClassifyPathCollisions(collidedPerFrame, frameStatus != null && frameStatus.Count == collidedPerFrame.Count ? frameStatus : null);
+                if (frameStatus != null && frameStatus.Count > 0 && frameStatus.Count != collidedPerFrame.Count)
                     AddRuntimeMessage(GH_RuntimeMessageLevel.Warning,
-                        $"frameOK carries {frameStatus.Count} values but there are {scoreableAgreement.Count} path frames — " +
+                        $"frameOK carries {frameStatus.Count} values but there are {collidedPerFrame.Count} path frames — " +
                         "ignoring it, which means every collision below is treated as a disagreement. Wire Px-PlacePart's frameOK from the SAME run.");
 
-                logLines.AppendLine(!x.HasFrameStatus
+                logLines.AppendLine(!classification.HasFrameStatus
                     ? "Cross-check against Px-PlacePart: frameOK not wired, so every collision found here counts as a disagreement. That is only correct if Px-PlacePart reported 100 % reachable."
-                    : $"Cross-check against Px-PlacePart — {x.ExpectedCollisions} " +
-                      $"collision(s) on frames it had already marked unreachable (expected), {x.GenuineViolations} on frames it said were fine, {x.CollidingFramesReplayedFree}/{x.FlaggedCollisionFrames} of its " +
+                    : $"Cross-check against Px-PlacePart — {classification.ExpectedCollisions} " +
+                      $"collision(s) on frames it had already marked unreachable (expected), {classification.GenuineViolations} on frames it said were fine, {classification.CollidingFramesReplayedFree}/{classification.FlaggedCollisionFrames} of its " +
                       $"flagged frames came out clear here.");
 
                 // PlacePart flagged collision frames AND the very same configs check FREE here:
                 // the two components hold different scenes, and that must not read as "0
                 // collisions — success".
-                if (x.SceneMismatchSuspected)
+                if (classification.SceneMismatchSuspected)
                     AddRuntimeMessage(GH_RuntimeMessageLevel.Warning,
-                        $"SCENE MISMATCH: Px-PlacePart flagged {x.FlaggedCollisionFrames} frame(s) as " +
+                        $"SCENE MISMATCH: Px-PlacePart flagged {classification.FlaggedCollisionFrames} frame(s) as " +
                         "COLLISION-infeasible, and ALL of them replay collision-FREE here on the same configs. The two " +
                         "components are not seeing the same scene, so this run's \"0 collisions\" proves nothing. Most " +
                         "likely: the 'workpiece' wired here is the part at its AUTHORING position instead of the PLACED " +
                         "mesh (apply Px-PlacePart's 'placement' transform first). Also check that the obstacle list and " +
                         "hull/capsule shape modes match the ones PlacePart used.");
 
-                if (x.IsViolation)
+                if (classification.IsViolation)
                 {
                     var top = collisionPairCounts.OrderByDescending(kv => kv.Value).FirstOrDefault();
                     bool toolVsWp = top.Key != null && top.Key.Contains("__tool__") && top.Key.Contains("workpiece");
                     // Same severity either way: a leak IS leaking, whichever list the count comes from.
-                    string survivedLabel = x.HasFrameStatus ? "frames Px-PlacePart reported as fine" : "poses Px-PlacePart is assumed to have cleared (frameOK not wired)";
-                    string leak = $"DISAGREES WITH Px-PlacePart: {x.GenuineViolations}/{pathWPs} replayed waypoints collide on " +
+                    string survivedLabel = classification.HasFrameStatus ? "frames Px-PlacePart reported as fine" : "poses Px-PlacePart is assumed to have cleared (frameOK not wired)";
+                    string leak = $"DISAGREES WITH Px-PlacePart: {classification.GenuineViolations}/{pathWPs} replayed waypoints collide on " +
                         $"{survivedLabel}. Most common pair: {top.Key} ({top.Value}×). " +
                         (toolVsWp && !toolContact ? "This is the tool against the workpiece, which means Px-PlacePart almost certainly ran with toolContact=true " +
                             "— switch toolContact on HERE too so both components check the same things."

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Grasshopper;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Types;
-using GrasshopperTreeMode = Grasshopper.Kernel.Data.GH_Path;
+using Grasshopper.Kernel.Data;
 using Rhino.Geometry;
 using Beltelor.Slicer.ScalarField;
 using Beltelor.Slicer.Slicers;
@@ -246,8 +246,8 @@ namespace Beltelor.Grasshopper.Components
 
                 if (seamModeInt >= 0 && seamModeInt <= 4)
                 {
-                    var stratSeam = (SeamMode)seamModeInt;
-                    SeamAligner.Align(layers, stratSeam, seamPoint);
+                    var seamMode = (SeamMode)seamModeInt;
+                    SeamAligner.Align(layers, seamMode, seamPoint);
                 }
 
                 if (simplifyTol > 0)
@@ -280,8 +280,8 @@ namespace Beltelor.Grasshopper.Components
                     {
                         var path = layer.Paths[pi];
                         var treePath = layer.Paths.Count == 1
-                            ? new GrasshopperTreeMode(li)
-                            : new GrasshopperTreeMode(li, pi);
+                            ? new GH_Path(li)
+                            : new GH_Path(li, pi);
 
                         foreach (var pt in path.Points)
                         {

@@ -81,15 +81,15 @@ namespace Beltelor.Grasshopper.Components
                 if (_selectionKey != IdentityKey) return; // a persisted robot choice → leave it
                 EnsureRegistryLoaded();
 
-                var value = new GH_ValueList();
-                value.CreateAttributes();
-                value.Attributes.Pivot = new PointF(
+                var valueList = new GH_ValueList();
+                valueList.CreateAttributes();
+                valueList.Attributes.Pivot = new PointF(
                     Attributes.Pivot.X - 240f, Attributes.Pivot.Y - 11f);
-                value.ListItems.Clear();
-                value.NickName = "robot config";
+                valueList.ListItems.Clear();
+                valueList.NickName = "robot config";
 
                 // Identity stays first as the safety default.
-                value.ListItems.Add(new GH_ValueListItem("Identity (simulation)", "\"identity\""));
+                valueList.ListItems.Add(new GH_ValueListItem("Identity (simulation)", "\"identity\""));
 
                 // Populate from the registry. Several mappings can share one robot, so
                 // each entry is keyed by robot id and mapping name.
@@ -110,13 +110,13 @@ namespace Beltelor.Grasshopper.Components
                             {
                                 displayLabel += " — " + ProvenanceLabels.ToDisplayLabel(mapping.Provenance.Value);
                             }
-                            value.ListItems.Add(new GH_ValueListItem(displayLabel, $"\"{comboKey}\""));
+                            valueList.ListItems.Add(new GH_ValueListItem(displayLabel, $"\"{comboKey}\""));
                         }
                     }
                 }
 
-                document.AddObject(value, false, int.MaxValue);
-                Params.Input[0].AddSource(value);
+                document.AddObject(valueList, false, int.MaxValue);
+                Params.Input[0].AddSource(valueList);
             }
             catch
             {
@@ -206,8 +206,8 @@ namespace Beltelor.Grasshopper.Components
                 return JointMapping.Identity6;
             }
 
-            var slash = _selectionKey!.Split(new[] { '/' }, 2);
-            if (slash.Length != 2)
+            var keyParts = _selectionKey!.Split(new[] { '/' }, 2);
+            if (keyParts.Length != 2)
             {
                 return null;
             }
@@ -217,12 +217,12 @@ namespace Beltelor.Grasshopper.Components
                 return null;
             }
 
-            if (!_registry.TryGetValue(slash[0], out var loadedRobot))
+            if (!_registry.TryGetValue(keyParts[0], out var loadedRobot))
             {
                 return null;
             }
 
-            if (!loadedRobot.Mappings.TryGetValue(slash[1], out var mapping))
+            if (!loadedRobot.Mappings.TryGetValue(keyParts[1], out var mapping))
             {
                 return null;
             }

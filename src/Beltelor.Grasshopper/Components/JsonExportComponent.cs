@@ -85,8 +85,7 @@ namespace Beltelor.Grasshopper.Components
             var errors = new List<string>();
 
             // --- frames ---
-            var frameTree = new GH_Structure<GH_Plane>();
-            if (!DA.GetDataTree(InFrames, out frameTree) || frameTree == null || frameTree.DataCount == 0)
+            if (!DA.GetDataTree(InFrames, out GH_Structure<GH_Plane> frameTree) || frameTree == null || frameTree.DataCount == 0)
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "frames: no planes received.");
                 return;

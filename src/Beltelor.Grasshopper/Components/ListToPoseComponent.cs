@@ -47,9 +47,7 @@ namespace Beltelor.Grasshopper.Components
                 .Select(n => n?.Trim(' ', '\r', '\n', ','))
                 .Where(n => !string.IsNullOrWhiteSpace(n));
 
-            string res = string.Join(",", cleaned);
-
-            DA.SetData(0, res);
+            DA.SetData(0, string.Join(",", cleaned));
         }
 
         protected override System.Drawing.Bitmap Icon => new System.Drawing.Bitmap(new System.IO.MemoryStream(

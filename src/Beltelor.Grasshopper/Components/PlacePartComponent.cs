@@ -677,7 +677,7 @@ namespace Beltelor.Grasshopper.Components
             {
                 var swp = Stopwatch.StartNew();
                 var candidates = PickValidationCandidates(report.BestX, screened, settings, ValidationCandidates);
-                PlacementValidationResult? stiEffective = null;
+                PlacementValidationResult? bestValidation = null;
                 double[] bestPlacement = report.BestX;
                 int winner = 0;
                 var verdicts = new List<string>();
@@ -691,10 +691,10 @@ namespace Beltelor.Grasshopper.Components
                     verdicts.Add($"   #{c + 1}{(c == 0 ? " (screening favourite)" : "")}"
                         + $" x={candidates[c][0]:F1} y={candidates[c][1]:F1} θ={candidates[c][2] * 180 / Math.PI:F1}°: "
                         + $"{val.FeasibleCount}/{snap.Frames.Count} feasible");
-                    if (stiEffective == null || val.FeasibleCount > stiEffective.FeasibleCount
-                        || (val.FeasibleCount == stiEffective.FeasibleCount
-                            && val.Score.Score < stiEffective.Score.Score))
-                    { stiEffective = val; bestPlacement = candidates[c]; winner = c; winSec = cs.Elapsed.TotalSeconds; }
+                    if (bestValidation == null || val.FeasibleCount > bestValidation.FeasibleCount
+                        || (val.FeasibleCount == bestValidation.FeasibleCount
+                            && val.Score.Score < bestValidation.Score.Score))
+                    { bestValidation = val; bestPlacement = candidates[c]; winner = c; winSec = cs.Elapsed.TotalSeconds; }
                     if (val.FeasibleCount == snap.Frames.Count) break;
                 }
                 swp.Stop();
@@ -702,25 +702,25 @@ namespace Beltelor.Grasshopper.Components
                 // Hull-mode cost: one capsule-only reference sweep at the SAME placement,
                 // so the report can compare times and colliding pairs.
                 PlacementValidationResult? capsuleRef = null;
-                TimeSpan hullSweep = default;
+                TimeSpan capsuleSweep = default;
                 if (hullLinks.Count > 0)
                 {
                     UpdateMessageFromWorker("capsule-only reference sweep…");
                     using (var capsuleEval = new PlacementFitnessEvaluator(chain, res.EffectiveTool, snap.Frames,
                                snap.PartMesh, snap.Obstacles, FullSweepOptions(Array.Empty<string>())))
                     {
-                        var swh = Stopwatch.StartNew();
+                        var swCapsule = Stopwatch.StartNew();
                         capsuleRef = capsuleEval.Validate(bestPlacement);
-                        swh.Stop();
-                        hullSweep = swh.Elapsed;
+                        swCapsule.Stop();
+                        capsuleSweep = swCapsule.Elapsed;
                     }
                 }
 
                 res.Placement = evaluator.PlacementTransform(bestPlacement);
-                res.BestScore = stiEffective.Score.Score;
-                res.FeasibleFraction = (double)stiEffective.FeasibleCount / snap.Frames.Count;
-                res.Trajectory.AddRange(stiEffective.Trajectory);
-                res.FrameStatus.AddRange(stiEffective.FrameStatus);
+                res.BestScore = bestValidation.Score.Score;
+                res.FeasibleFraction = (double)bestValidation.FeasibleCount / snap.Frames.Count;
+                res.Trajectory.AddRange(bestValidation.Trajectory);
+                res.FrameStatus.AddRange(bestValidation.FrameStatus);
                 var sb = new StringBuilder();
                 sb.AppendLine($"Px-PlacePart v1 — {Path.GetFileName(snap.UrdfPath)}, DOF={chain.DOF}, {snap.Frames.Count} frames");
                 if (appliedLocks.Count > 0)
@@ -745,7 +745,7 @@ namespace Beltelor.Grasshopper.Components
                               $"({report.CmaDuration.TotalSeconds:F1}s) = {report.TotalEvaluations} evaluations" + (report.Cancelled ? " [CANCELLED — best-so-far returned]" : ""));
                 sb.AppendLine($"Best placement: x={bestPlacement[0]:F1}mm y={bestPlacement[1]:F1}mm θ={bestPlacement[2] * 180 / Math.PI:F1}°"
                     + (winner > 0 ? $"  (candidate #{winner + 1} — it validated better than the screening favourite)" : ""));
-                sb.AppendLine($"Screening stride: {stride}" + (snap.Stride <= 0 ? $" (auto → ~{(snap.Frames.Count + stride - 1) / stride} samples" + ((snap.Frames.Count + 39) / 40 > 30 ? "; capped at 30 — the Pass-B-validated sparse range" : "") + ")" : " (wired)"));
+                sb.AppendLine($"Screening stride: {stride}" + (snap.Stride <= 0 ? $" (auto → ~{(snap.Frames.Count + stride - 1) / stride} samples" + ((snap.Frames.Count + 39) / 40 > 30 ? "; capped at 30 — the validated sparse range" : "") + ")" : " (wired)"));
                 sb.AppendLine($"Screening score: {report.BestScore.Score:F3} ({report.BestScore.Info})");
                 sb.AppendLine(verdicts.Count == 1
                     ? "Checked on every frame: the screening favourite (fully feasible, or the only candidate)."
@@ -753,19 +753,19 @@ namespace Beltelor.Grasshopper.Components
                       "(the screening score samples a few frames and can mislead when " +
                       "most of a path fails):");
                 if (verdicts.Count > 1) foreach (var v in verdicts) sb.AppendLine(v);
-                sb.AppendLine($"Validation (all {snap.Frames.Count} frames): {stiEffective.FeasibleCount} feasible " +
-                              $"({res.FeasibleFraction:P1}), {stiEffective.UnreachedCount} unreached, max posErr {stiEffective.MaxPosErrorMm:F2}mm, " +
-                              $"cumulative spin {stiEffective.CumulativeSpinRad * 180 / Math.PI:F0}°");
-                if (stiEffective.CollidingPairs.Count > 0)
+                sb.AppendLine($"Validation (all {snap.Frames.Count} frames): {bestValidation.FeasibleCount} feasible " +
+                              $"({res.FeasibleFraction:P1}), {bestValidation.UnreachedCount} unreached, max posErr {bestValidation.MaxPosErrorMm:F2}mm, " +
+                              $"cumulative spin {bestValidation.CumulativeSpinRad * 180 / Math.PI:F0}°");
+                if (bestValidation.CollidingPairs.Count > 0)
                 {
                     sb.AppendLine("Colliding pairs on infeasible frames (why frames fail):");
-                    foreach (var kv in stiEffective.CollidingPairs.OrderByDescending(k => k.Value).Take(6))
+                    foreach (var kv in bestValidation.CollidingPairs.OrderByDescending(k => k.Value).Take(6))
                         sb.AppendLine($"   {kv.Value,4}×  {kv.Key}");
                 }
                 if (hullLinks.Count > 0)
                 {
                     sb.AppendLine($"Hull-mode links (capsule → convex hull): {string.Join(", ", hullLinks)}");
-                    double capSec = hullSweep.TotalSeconds, hullSec = winSec;
+                    double capSec = capsuleSweep.TotalSeconds, hullSec = winSec;
                     sb.AppendLine($"Validation sweep wall clock: hull {hullSec:F2}s vs capsule-only {capSec:F2}s"
                         + (capSec > 0.01 ? $" ({(hullSec - capSec) / capSec:+0.0%;-0.0%} overhead)" : ""));
                     sb.AppendLine($"Capsule-only reference at the SAME placement: {capsuleRef.FeasibleCount}/{snap.Frames.Count} feasible " +
@@ -781,10 +781,10 @@ namespace Beltelor.Grasshopper.Components
                 foreach (var w in res.Warnings) sb.AppendLine("⚠ " + w);
                 res.Report = sb.ToString();
 
-                if (!stiEffective.Score.Feasible)
+                if (!bestValidation.Score.Feasible)
                     res.Warnings.Add($"NO FULLY FEASIBLE PLACEMENT FOUND — result is best-effort " +
-                        $"({res.FeasibleFraction:P1} of frames feasible, {stiEffective.UnreachedCount} unreached / " +
-                        $"{stiEffective.FrameStatus.Count(s => s == 2)} colliding). " +
+                        $"({res.FeasibleFraction:P1} of frames feasible, {bestValidation.UnreachedCount} unreached / " +
+                        $"{bestValidation.FrameStatus.Count(s => s == 2)} colliding). " +
                         $"The playback shows the best-effort pose at every frame, including infeasible ones — filter with " +
                         $"the frameOK output. Widen bounds, relax tolerance, check tool/obstacles, or accept partial coverage consciously.");
                 return res;

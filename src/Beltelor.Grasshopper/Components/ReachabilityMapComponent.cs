@@ -180,18 +180,18 @@ namespace Beltelor.Grasshopper.Components
             
             // Distances are measured from the robot base at the home pose.
             Point3d baseOrigin = chain.BaseTransform * Point3d.Origin;
-            double minD = 0, maxDist = double.MaxValue;
+            double maxDist = 0, minDist = double.MaxValue;
             
             // Calculate min/max reach distances from down-sampled points
             var rawD = new double[unique.Count];
             for (int i = 0; i < unique.Count; i++)
             {
                 rawD[i] = unique[i].DistanceTo(baseOrigin);
-                if (rawD[i] > minD) minD = rawD[i];
-                if (rawD[i] < maxDist) maxDist = rawD[i];
+                if (rawD[i] > maxDist) maxDist = rawD[i];
+                if (rawD[i] < minDist) minDist = rawD[i];
             }
             
-            double range = minD - maxDist;
+            double range = maxDist - minDist;
             if (range < 0.001) range = 1.0;
             
             var bbox = new BoundingBox(unique);
@@ -220,30 +220,30 @@ namespace Beltelor.Grasshopper.Components
                     a = new double[] { 0, 0, 0, 0, 0 };
                     merged[k] = a;
                 }
-                double t = (rawD[i] - maxDist) / range;
+                double t = (rawD[i] - minDist) / range;
                 a[0] += p.X; a[1] += p.Y; a[2] += p.Z;
                 a[3] += t;
                 a[4]++;
             }
             
-            var rawPoints = new List<Point3d>(merged.Count);
-            var rawColors = new List<Color>(merged.Count);
+            var mergedPoints = new List<Point3d>(merged.Count);
+            var mergedColors = new List<Color>(merged.Count);
             foreach (var a in merged.Values)
             {
                 double invN = 1.0 / a[4];
-                rawPoints.Add(new Point3d(a[0] * invN, a[1] * invN, a[2] * invN));
-                rawColors.Add(HeatmapColor(a[3] * invN));
+                mergedPoints.Add(new Point3d(a[0] * invN, a[1] * invN, a[2] * invN));
+                mergedColors.Add(HeatmapColor(a[3] * invN));
             }
             
             // --- COMPUTE 2D CONVEX HULL / WORKSPACE OUTLINE ---
-            Polyline outline = ComputeConvexHull2D(rawPoints);
+            Polyline outline = ComputeConvexHull2D(mergedPoints);
             
-            _previewPoints = rawPoints;
-            _previewColors = rawColors;
+            _previewPoints = mergedPoints;
+            _previewColors = mergedColors;
             _boundary = outline;
             
-            DA.SetDataList(0, rawPoints);
-            DA.SetDataList(1, rawColors);
+            DA.SetDataList(0, mergedPoints);
+            DA.SetDataList(1, mergedColors);
             
             // Boundary becomes a PolylineCurve for Grasshopper
             if (outline != null && outline.Count > 2)
@@ -251,7 +251,7 @@ namespace Beltelor.Grasshopper.Components
                 DA.SetData(2, new PolylineCurve(outline));
             }
             
-            Message = $"{rawPoints.Count} pts ({unique.Count} raw), {(outline != null ? outline.Count - 1 : 0)}-sided hull";
+            Message = $"{mergedPoints.Count} pts ({unique.Count} raw), {(outline != null ? outline.Count - 1 : 0)}-sided hull";
         }
 
         // --- HELPER: HEATMAP COLORS (blue = near, red = far) ---

@@ -455,7 +455,7 @@ namespace Beltelor.Grasshopper.Components
                     log.AppendLine("Port closed.");
                 }
                 else if (ownsPort) port?.Dispose();
-                else if (!ownsPort)
+                else
                 {
                     log.AppendLine("Port kept alive (persistent JSON connection).");
                 }

@@ -151,16 +151,16 @@ namespace Beltelor.Grasshopper.Components
                                 : rawAngles[i];
 
                             // Convert to correct unit for output
-                            double offsetOut = useDegrees
+                            double rawOut = useDegrees
                                 ? rawAngles[i] * 180.0 / Math.PI
                                 : rawAngles[i];
 
                             calibOffsets.Add(offset);
-                            rawOutput.Add(offsetOut);
+                            rawOutput.Add(rawOut);
                             okCount++;
 
                             string unit = useDegrees ? "°" : " rad";
-                            log.AppendLine($"  Joint {i}: raw = {offsetOut:F2}{unit} → offset = {offset:F2}{unit}");
+                            log.AppendLine($"  Joint {i}: raw = {rawOut:F2}{unit} → offset = {offset:F2}{unit}");
                         }
                     }
 

@@ -35,20 +35,20 @@ namespace Beltelor.Grasshopper.Components
 
         protected override void SolveInstance(IGH_DataAccess DA)
         {
-            GH_Structure<GH_Number> trajPath = null;
+            GH_Structure<GH_Number> trajectoryTree = null;
             int subs = 10;
             int methodInt = 0;
 
-            if (!DA.GetDataTree(0, out trajPath)) return;
+            if (!DA.GetDataTree(0, out trajectoryTree)) return;
             DA.GetData(1, ref subs);
             DA.GetData(2, ref methodInt);
 
             try
             {
                 var rawList = new List<double[]>();
-                foreach (GH_Path p in trajPath.Paths)
+                foreach (GH_Path p in trajectoryTree.Paths)
                 {
-                    var list = trajPath.get_Branch(p);
+                    var list = trajectoryTree.get_Branch(p);
                     double[] vals = new double[list.Count];
                     for (int i = 0; i < list.Count; i++) vals[i] = ((GH_Number)list[i]).Value;
                     rawList.Add(vals);

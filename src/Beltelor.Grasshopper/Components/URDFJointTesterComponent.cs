@@ -124,7 +124,7 @@ namespace Beltelor.Grasshopper.Components
             // Tool input — optional
             tool = ToolInput.Read(this, DA, 4);
 
-            // #5 Collision inputs
+            // Collision inputs
             var (obstacles, collisionEnabled) = CollisionHelper.ReadCollisionInputs(DA, _obsIdx, _togIdx);
 
             // Read preview style inputs — optional
@@ -268,7 +268,7 @@ namespace Beltelor.Grasshopper.Components
                     sb.AppendLine($"  Distance to upper limit: {(j.LimitUpper - cur) * toUnit:F3}{unit}");
                 }
 
-                // --- #5 Collision detection: only when toggle is ON ---
+                // --- Collision detection: only when toggle is ON ---
                 string collisionStatus = "Collision: OFF";
                 var redLinks = new HashSet<string>();
                 if (collisionEnabled)
@@ -300,7 +300,7 @@ namespace Beltelor.Grasshopper.Components
                     foreach (var m in visuals)
                     {
                         if (m == null) continue;
-                        var linkName = ((GeometryBase)m).GetUserString("LinkName");
+                        var linkName = m.GetUserString("LinkName");
                         if (!string.IsNullOrEmpty(linkName) && redLinks.Contains(linkName))
                         {
                             var colours = new Color[m.Vertices.Count];
@@ -345,7 +345,7 @@ namespace Beltelor.Grasshopper.Components
             {
                 if (mesh != null && mesh.IsValid)
                 {
-                    var ln = ((GeometryBase)mesh).GetUserString("LinkName");
+                    var ln = mesh.GetUserString("LinkName");
                     if (!string.IsNullOrEmpty(ln) && _cachedRedLinks != null && _cachedRedLinks.Contains(ln))
                     {
                         if (redMat == null) redMat = new Rhino.Display.DisplayMaterial(Color.FromArgb(230, 60, 60), _previewTransparency);

@@ -28,7 +28,7 @@ namespace Beltelor.Grasshopper.Components
     ///
     /// Two modes:
     ///   0 — LIVE READBACK: command test poses, read the robot's own reported joints back, compare
-    ///       against the predicted KinematicJointMap. Valid for robots that REPORT their pose.
+    ///       against the predicted JointMapping. Valid for robots that REPORT their pose.
     ///   1 — VENDOR-SIMULATOR ORACLE: for robots that do not (KUKA & co.) — the operator types the
     ///       predicted numbers into the manufacturer's simulator and records Match / Mismatch.
     ///
@@ -48,7 +48,7 @@ namespace Beltelor.Grasshopper.Components
         private string _comPort = "COM3";
         private int _protocol = 1;
         private int _baudRate;
-        private System.Collections.Generic.List<int> _servoIds = new System.Collections.Generic.List<int>();
+        private List<int> _servoIds = new List<int>();
         private int _poseCount = 5;
         private int _seed = 42;
         private string _operator = "";
@@ -253,7 +253,7 @@ namespace Beltelor.Grasshopper.Components
             {
                 try
                 {
-                    string dir = Beltelor.Core.Calibration.CalibrationYamlWriter.UserRegistryDirectory;
+                    string dir = CalibrationYamlWriter.UserRegistryDirectory;
                     Directory.CreateDirectory(dir);
                     Process.Start(new ProcessStartInfo { FileName = dir, UseShellExecute = true });
                 }
@@ -293,7 +293,7 @@ namespace Beltelor.Grasshopper.Components
         {
             // ---- Load + validate the inputs ----
             // configPath is SUPPOSED to be wired (or set via the menu) to a robot config YAML — the
-            // output of Px-CalibrateMapping or a config under %APPDATA%\Pixobots\Registry. If a runtime
+            // output of Px-CalibrateMapping or a config under %APPDATA%\Beltelor\Registry. If a runtime
             // value (a JointMapping object) ends up there instead, the error message points at the
             // contract mismatch rather than telling the user to "set configPath explicitly", which
             // would just repeat what the panel already shows.
@@ -338,7 +338,7 @@ namespace Beltelor.Grasshopper.Components
             { Fail($"Mapping '{mappingId}' not found/valid in config."); return; }
 
             // URDF: explicit override, else the mapping's kinematic description (relative paths
-            // resolve against the GH_A directory).
+            // resolve against the .gha directory).
             var mappingCfg = raw.JointMappings.FirstOrDefault(m =>
                 string.Equals(m.Id, mappingId, StringComparison.OrdinalIgnoreCase));
             string urdfPath = _urdfOverride;
@@ -385,13 +385,13 @@ namespace Beltelor.Grasshopper.Components
 
             // ---- Fail-fast port ownership before any serial I/O (Live mode only) ----
             var mode = _mode == 1 ? VerificationMode.Oracle : VerificationMode.Live;
-            IDisposable portAuth = null;
+            IDisposable portLease = null;
             Func<ICalibrationTransport> makeTransport = null;
             if (mode == VerificationMode.Live)
             {
-                portAuth = SerialPortArbiter.TryAcquire(_comPort, "Px-VerifyMapping wizard",
+                portLease = SerialPortArbiter.TryAcquire(_comPort, "Px-VerifyMapping wizard",
                         true, out string holder);
-                if (portAuth == null)
+                if (portLease == null)
                 {
                     Fail($"Serial port {_comPort} is currently held by '{holder}'. " +
                          "Stop the streaming component first, then relaunch.");
@@ -420,7 +420,7 @@ namespace Beltelor.Grasshopper.Components
             }
             finally
             {
-                portAuth?.Dispose();
+                portLease?.Dispose();
             }
             // Re-solve passively so the updated config info shows; the port is already released.
             ExpireSolution(true);

@@ -1,6 +1,3 @@
-using Eto.Drawing;
-using Eto.Forms;
-
 namespace Beltelor.Grasshopper.Dialogs
 {
     public enum VerificationMode

@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -18,10 +19,10 @@ namespace Beltelor.Grasshopper.Dialogs
     ///
     /// Live mode   : commands verification poses one at a time, reads back joint
     ///               angles, runs FK on both, auto-aborts on mismatch
-    /// Oracle mode : steps through poses via the in-robot oracle, prompts
+    /// Oracle mode : steps through poses for the vendor-simulator oracle, prompts
     ///               operator to drive their emulator, accepts confirm/abort
     ///
-    /// Both modes record pass/fail to the same VerificationConfig section.
+    /// Both modes record pass/fail as a VerificationRecordConfig in the mapping's verifications.
     /// This dialog is part of the calibration artifact — completing it produces
     /// an output file an operator can <c>git add</c> to their config repo.
     /// </summary>
@@ -336,8 +337,8 @@ namespace Beltelor.Grasshopper.Dialogs
         private void FinishOracle()
         {
             bool allPass = _oracleResults.Count == _poses.Count
-                           && System.Linq.Enumerable.All(_oracleResults, x => x);
-            int mismatchCount = System.Linq.Enumerable.Count(_oracleResults, x => !x);
+                           && _oracleResults.All(x => x);
+            int mismatchCount = _oracleResults.Count(x => !x);
             _progress.Value = 1000;
 
             var record = new VerificationRecordConfig
@@ -459,7 +460,7 @@ namespace Beltelor.Grasshopper.Dialogs
             Application.Instance.AsyncInvoke(() =>
             {
                 _readbackLabel.Text = $"Firmware readback: [{string.Join(", ",
-                    System.Linq.Enumerable.Select(firmwareAngles, a => double.IsNaN(a) ? "  n/a " : a.ToString("F4")))}]";
+                    firmwareAngles.Select(a => double.IsNaN(a) ? "  n/a " : a.ToString("F4")))}]";
             });
         }
 

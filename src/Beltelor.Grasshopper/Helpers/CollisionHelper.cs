@@ -213,7 +213,7 @@ namespace Beltelor.Grasshopper.Helpers
         /// Batch form of CheckConfig.
         /// </summary>
         public static (List<bool> clear, List<List<string>> pairs) CheckConfigs(
-            CollisionScene scene, System.Collections.Generic.IReadOnlyList<double[]> configs)
+            CollisionScene scene, IReadOnlyList<double[]> configs)
         {
             var clear = new List<bool>(configs.Count);
             var pairs = new List<List<string>>(configs.Count);

@@ -34,8 +34,7 @@ namespace Beltelor.Grasshopper.Helpers
                     continue;
                 }
                 string reason = null;
-                bool ok = chain.LockJoint(jointName, degrees * Math.PI / 180.0, ref reason);
-                if (ok) applied.Add((jointName, degrees));
+                if (chain.LockJoint(jointName, degrees * Math.PI / 180.0, ref reason)) applied.Add((jointName, degrees));
                 else problems.Add($"lockJoints entry '{raw}': {reason}");
             }
             return applied;

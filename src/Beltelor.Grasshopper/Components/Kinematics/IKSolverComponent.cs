@@ -78,7 +78,7 @@ namespace Beltelor.Grasshopper.Components
         {
             string urdfPath = string.Empty;
             Plane targetPlane = Plane.WorldXY;
-            var seedAnglesDeg = new System.Collections.Generic.List<double>();
+            var seedAnglesInput = new System.Collections.Generic.List<double>();
             bool run = false;
             bool useDeg = true;
             ToolData tool = null;
@@ -87,7 +87,7 @@ namespace Beltelor.Grasshopper.Components
 
             if (!DA.GetData(0, ref urdfPath)) return;
             DA.GetData(1, ref targetPlane);
-            DA.GetDataList(2, seedAnglesDeg);
+            DA.GetDataList(2, seedAnglesInput);
             DA.GetData(3, ref run);
             DA.GetData(4, ref useDeg);
             tool = ToolInput.Read(this, DA, 5);
@@ -108,15 +108,15 @@ namespace Beltelor.Grasshopper.Components
                 RobotChain chain = URDFParser.Parse(urdfPath);
                 var seedAngles = new System.Collections.Generic.List<double>();
 
-                if (seedAnglesDeg != null)
+                if (seedAnglesInput != null)
                 {
                     if (useDeg)
                     {
-                        foreach(var d in seedAnglesDeg) seedAngles.Add(d * Math.PI / 180.0);
+                        foreach(var d in seedAnglesInput) seedAngles.Add(d * Math.PI / 180.0);
                     }
                     else
                     {
-                        seedAngles.AddRange(seedAnglesDeg);
+                        seedAngles.AddRange(seedAnglesInput);
                     }
                 }
                 
@@ -129,12 +129,12 @@ namespace Beltelor.Grasshopper.Components
                 var solvedAngles = seedAngles;
                 string log = "";
                 
-                Plane wTarget = tool != null ? tool.TCFToT0CF(targetPlane) : targetPlane;
+                Plane flangeTarget = tool != null ? tool.TCFToT0CF(targetPlane) : targetPlane;
                 if (run && chain.DOF > 0)
                 {
                     solvedAngles = DLSSolver.Solve(
                         chain, targetPlane, seedAngles, out log, tool, rotWeight,
-                        rotTolRad: 0.002);
+                        rotTolRad: DLSSolver.DefaultRotTolRad);
                 }
 
                 // Output angles in requested unit
@@ -176,15 +176,15 @@ namespace Beltelor.Grasshopper.Components
                 {
                     // TCP-aware report — show both the user's requested TCP and the equivalent flange target
                     double tcpErr = (targetPlane.Origin - tcpPlane.Origin).Length;
-                    double flangeErr = (wTarget.Origin - flangePlane.Origin).Length;
+                    double flangeErr = (flangeTarget.Origin - flangePlane.Origin).Length;
 
                     sbRes.AppendLine("=== TCP-AWARE IK DEBUG ===");
                     sbRes.AppendLine($"Tool: \"{tool.Name}\"");
                     sbRes.AppendLine($"TCP Local Offset: ({tool.TCPInFlange.Origin.X:F2}, {tool.TCPInFlange.Origin.Y:F2}, {tool.TCPInFlange.Origin.Z:F2}) [{tool.TCPInFlange.Origin.DistanceTo(Point3d.Origin):F1}mm]");
                     sbRes.AppendLine($"---");
                     sbRes.AppendLine($"User Target (TCP):     ({targetPlane.Origin.X:F2}, {targetPlane.Origin.Y:F2}, {targetPlane.Origin.Z:F2})");
-                    sbRes.AppendLine($"Converted Target (Flange): ({wTarget.Origin.X:F2}, {wTarget.Origin.Y:F2}, {wTarget.Origin.Z:F2})");
-                    sbRes.AppendLine($"Target shift distance: {(targetPlane.Origin - wTarget.Origin).Length:F2} mm");
+                    sbRes.AppendLine($"Converted Target (Flange): ({flangeTarget.Origin.X:F2}, {flangeTarget.Origin.Y:F2}, {flangeTarget.Origin.Z:F2})");
+                    sbRes.AppendLine($"Target shift distance: {(targetPlane.Origin - flangeTarget.Origin).Length:F2} mm");
                     sbRes.AppendLine($"---");
                     sbRes.AppendLine($"Achieved Flange: ({flangePlane.Origin.X:F2}, {flangePlane.Origin.Y:F2}, {flangePlane.Origin.Z:F2})");
                     sbRes.AppendLine($"Achieved TCP:    ({tcpPlane.Origin.X:F2}, {tcpPlane.Origin.Y:F2}, {tcpPlane.Origin.Z:F2})");

@@ -56,7 +56,7 @@ namespace Beltelor.Grasshopper.Components.Nesting
             DA.GetData(5, ref allowRotation);
 
             Point3d minCorner = Point3d.Origin;
-            double sheetGap = sheetWidth + (sheetWidth * 0.1); // 10% visual gap between sheet envelopes
+            double sheetPitch = sheetWidth + (sheetWidth * 0.1); // 10% visual gap between sheet envelopes
             Curve? baseBoundary = null;
 
             if (boundaryCurve != null && boundaryCurve.IsValid)
@@ -65,7 +65,7 @@ namespace Beltelor.Grasshopper.Components.Nesting
                 sheetWidth = bbox.Max.X - bbox.Min.X;
                 sheetHeight = bbox.Max.Y - bbox.Min.Y;
                 minCorner = new Point3d(bbox.Min.X, bbox.Min.Y, 0.0);
-                sheetGap = sheetWidth + (sheetWidth * 0.1);
+                sheetPitch = sheetWidth + (sheetWidth * 0.1);
                 baseBoundary = boundaryCurve.DuplicateCurve();
             }
             else
@@ -86,7 +86,7 @@ namespace Beltelor.Grasshopper.Components.Nesting
                 var boundaryCopy = baseBoundary.DuplicateCurve();
                 if (s > 0)
                 {
-                    boundaryCopy.Transform(Transform.Translation(new Vector3d(s * sheetGap, 0, 0)));
+                    boundaryCopy.Transform(Transform.Translation(new Vector3d(s * sheetPitch, 0, 0)));
                 }
                 allBoundaries.Add(boundaryCopy);
 
@@ -94,7 +94,7 @@ namespace Beltelor.Grasshopper.Components.Nesting
                 {
                     // Offset each packed layout item globally by the sheet origin coordinates
                     var cCopy = c.DuplicateCurve();
-                    var offset = new Vector3d(minCorner.X + s * sheetGap, minCorner.Y, 0.0);
+                    var offset = new Vector3d(minCorner.X + s * sheetPitch, minCorner.Y, 0.0);
                     cCopy.Transform(Transform.Translation(offset));
                     tree.Append(new GH_Curve(cCopy), path);
                 }
@@ -107,7 +107,7 @@ namespace Beltelor.Grasshopper.Components.Nesting
                 var xf = result.Transformations[i];
                 if (shIdx >= 0)
                 {
-                    xf = Transform.Translation(new Vector3d(minCorner.X + shIdx * sheetGap, minCorner.Y, 0.0)) * xf;
+                    xf = Transform.Translation(new Vector3d(minCorner.X + shIdx * sheetPitch, minCorner.Y, 0.0)) * xf;
                 }
                 transforms.Add(xf);
             }
